@@ -1,0 +1,125 @@
+using Newtonsoft.Json;
+using System;
+using TaldeNo.Platforms.Android;
+
+namespace TaldeNo
+{
+    public class ApkUpdater
+    {
+        private readonly string _versionInfoUrl = "https://updates.example/mobile-apk/apk_info.json";
+        private readonly string _apkDownloadUrl = "https://updates.example/mobile-apk/{0}";
+
+        public async Task CheckAndUpdateAsync()
+        {
+            var client = new HttpClient();
+            try
+            {
+                client.Timeout = TimeSpan.FromMinutes(5);
+                var response = await client.GetStringAsync(_versionInfoUrl);
+                var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
+
+                var newVersion = Convert.ToInt32(versionInfo.VersionString.Replace(".", ""));
+                var currentVersion = Convert.ToInt32(AppInfo.VersionString.Replace(".", ""));
+
+                if (newVersion > currentVersion)
+                {
+                        // Get APK path from cache
+                        var cacheDirectory = Path.TrimEndingDirectorySeparator(
+                            Path.GetFullPath(FileSystem.Current.CacheDirectory));
+                        var apkPath = Path.GetFullPath(Path.Combine(
+                            cacheDirectory,
+                            versionInfo.AppName));
+
+                        if (!apkPath.StartsWith(cacheDirectory + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                        {
+                            return;
+                        }
+
+                        if (!File.Exists(apkPath))
+                        {
+                            var apkBytes = await client.GetByteArrayAsync(
+                                string.Format(_apkDownloadUrl, versionInfo.AppName));
+                            await File.WriteAllBytesAsync(apkPath, apkBytes);
+
+                            ApkInstallHelper.InstallApk(apkPath);
+                        }else
+                        {
+                            ApkInstallHelper.InstallApk(apkPath);
+                        }
+                    
+                    return;
+                }
+            }
+            finally
+            {
+                client?.Dispose();
+            }
+        }
+
+        public async Task<int> CheckVersionForUpdate()
+        {
+            int mandatory = 0;
+            try
+            {
+                // 1. Fetch latest version from server
+                using var client = new HttpClient();
+                var response = await client.GetStringAsync(_versionInfoUrl);
+                var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
+
+                // 2. Convert versions to numeric values
+                int newVersion = int.Parse(versionInfo.VersionString.Replace(".", ""));
+                int currentVersion = Convert.ToInt32(AppInfo.VersionString.Replace(".", ""));
+
+                if (newVersion > currentVersion)
+                {
+                    mandatory = 1;
+                    if (versionInfo.IsMandatory)
+                    {
+                        mandatory = 2;
+                    }
+                }
+                return mandatory;
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        public async Task<string> GetLatestVersion() 
+        {
+            var client = new HttpClient();
+            try
+            {
+                var response = await client.GetStringAsync(_versionInfoUrl);
+                var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
+                var newVersion = versionInfo.VersionString;
+                return newVersion;
+            }
+            finally
+            {
+                client?.Dispose();
+            }
+        }
+
+        public bool CheckInstallApkPermissions()
+        {
+            // Call method to check if install apks permissions are granted
+            return ApkInstallHelper.CheckInstallApkPermissions();
+        }
+        public void RequestInstallApkPermissions() 
+        {
+            // Call method to request install apks permissions
+            ApkInstallHelper.RequestInstallApkPermissions();
+        }
+
+    }
+
+    public class ApkDetails 
+    {
+        public string PackageName { get; set; }
+        public string VersionString { get; set; }
+        public bool IsMandatory { get; set; }
+        public string AppName { get; set; }
+    }
+}

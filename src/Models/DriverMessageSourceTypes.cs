@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace TaldeNo.Models;
+
+public partial class DriverMessageSourceTypes
+{
+      public int Id { get; set; }
+
+      /// <summary>
+      /// Source code that DriverMessageDetail.MessageSourceTypeId points to.
+      /// </summary>
+      public int MessageSourceId { get; set; }
+
+      public string SourceDescription { get; set; } = null!;
+
+      public virtual ICollection<DriverMessageDetail> DriverMessageDetail { get; set; } = new List<DriverMessageDetail>();
+}

@@ -1,0 +1,6 @@
+namespace TaldeNo
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+    }
+}

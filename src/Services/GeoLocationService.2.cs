@@ -1,0 +1,30 @@
+using Microsoft.AppCenter.Crashes;
+
+namespace TaldeNo.Services
+{
+    public class GeoLocationService : IGeoLocationService
+    {
+        public GeoLocationService()
+        {
+        }
+
+        public async Task<Location> GetLocationAsync()
+        {
+            try
+            {
+               return await Geolocation.GetLocationAsync(GeoLocationRequest);
+            }
+            catch (FeatureNotEnabledException)
+            {
+                return null;
+            }
+            catch (Exception ex)
+            {
+                Crashes.TrackError(ex);
+                return null;
+            }
+        }
+
+        private GeolocationRequest GeoLocationRequest => new(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
+    }
+}
