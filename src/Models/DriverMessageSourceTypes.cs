@@ -15,3 +15,11 @@ public partial class DriverMessageSourceTypes
 
       public virtual ICollection<DriverMessageDetail> DriverMessageDetail { get; set; } = new List<DriverMessageDetail>();
 }
+
+/// <summary>
+/// Where a message comes from; the lookup's MessageSourceId holds the same values.
+/// </summary>
+public enum DriverMessageSource
+{
+      DORVEFEN = 1
+}

@@ -15,3 +15,12 @@ public partial class DriverMessageStatusLookup
 
       public virtual ICollection<DriverMessageDetail> DriverMessageDetail { get; set; } = new List<DriverMessageDetail>();
 }
+
+/// <summary>
+/// Status codes of a driver message; the lookup's StatusId holds the same values.
+/// </summary>
+public enum DriverMessagesStatus
+{
+      New = 1,
+      Closed = 2
+}

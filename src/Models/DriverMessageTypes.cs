@@ -4,6 +4,11 @@ namespace TaldeNo.Models;
 
 public partial class DriverMessageTypes
 {
+      /// <summary>
+      /// Message type of a message the driver writes.
+      /// </summary>
+      public const int DriverMessage = 1;
+
       public int Id { get; set; }
 
       public int MessageTypeId { get; set; }

@@ -34,7 +34,7 @@ public partial class ItemScanEvent
 
       public ItemDetail ItemDetail { get; set; }
 
-      public ScanType ScanType { get; set; }
+      public Utils.ScanTypesFormat? ScanType { get; set; }
 
       public MobileStop StopDetail { get; set; }
 

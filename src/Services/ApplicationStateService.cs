@@ -768,7 +768,7 @@ namespace TaldeNo.Services
                             {
                                 itemScanEventToSend.IsServerUpdated = false;
                                 var result =
-                                    await ItemScanEventService.AddItemScanEvent(itemScanEventToSend, isAddInCache: false);
+                                    await ItemScanEventService.AddItemScanEvent(itemScanEventToSend, updateCache: false);
                                 if (result.Id > 0)
                                 {
                                     itemScanEventToSend.IsServerUpdated = true;
@@ -852,8 +852,8 @@ namespace TaldeNo.Services
                     }
 
                     var stops = await StopService.GetStopsFromApi(SignedInDriverDetail.DriverNumber,
-                        manifestNumber: SignedInDriverDetail.ManifestNumber,
-                        useStopCache: isCachedItemUsed);
+                        manifest_number: SignedInDriverDetail.ManifestNumber,
+                        refresh: isCachedItemUsed);
                     if (stops != null && stops.Count > 0)
                     {
                         // LastSyncDateTime only advances when the server returned at least one
@@ -1141,7 +1141,7 @@ namespace TaldeNo.Services
                         {
                             //If iD<=0, Adding issue
                             var newIssue =
-                                await DriverMessagesService.AddUnknownFreightIssue(item, isFromOfflineSync: true);
+                                await DriverMessagesService.AddUnknownFreightIssue(item, updateCache: false);
                             if (newIssue.Id > 0)
                             {
                                 item.IsUpdatedToServer = true;

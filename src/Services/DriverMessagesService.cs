@@ -391,7 +391,7 @@ namespace TaldeNo.Services
 
         public bool AddDeletedStopItemsToSendCache(UnknownFreightBarcode item)
         {
-            CacheService.AddToCachedList("DeletedUnknownFreightBarcodeToSend", item);
+            CacheService.AddToCachedList("DeleteUnknownFreightBarcodeToSend", item);
             return true;
         }
 
@@ -402,13 +402,13 @@ namespace TaldeNo.Services
         /// </summary>
         public bool RemoveDeleteStopItemsFromCache(UnknownFreightBarcode itm)
         {
-            if (CacheService.CacheAvailable("DeletedUnknownFreightBarcodeToSend"))
+            if (CacheService.CacheAvailable("DeleteUnknownFreightBarcodeToSend"))
             {
-                var cachedList = CacheService.GetCacheByKey<List<UnknownFreightBarcode>>("DeletedUnknownFreightBarcodeToSend");
+                var cachedList = CacheService.GetCacheByKey<List<UnknownFreightBarcode>>("DeleteUnknownFreightBarcodeToSend");
                 if (cachedList.Any(x => x.IssueId == itm.IssueId && x.BarcodeValue == itm.BarcodeValue && x.BarcodeTypeId == itm.BarcodeTypeId))
                     cachedList.Remove(cachedList.Where(x => x.IssueId == itm.IssueId && x.BarcodeValue == itm.BarcodeValue && x.BarcodeTypeId == itm.BarcodeTypeId)?.FirstOrDefault());
                 // Writing back resets the one-day expiry even when nothing was removed.
-                CacheService.SaveToCache("DeletedUnknownFreightBarcodeToSend", new List<UnknownFreightBarcode>(cachedList));
+                CacheService.SaveToCache("DeleteUnknownFreightBarcodeToSend", new List<UnknownFreightBarcode>(cachedList));
             }
 
             return true;

@@ -124,7 +124,7 @@ namespace TaldeNo.Services
                 var body = new DriverActivityLog
                 {
                     DriverNumber = detail.DriverNumber,
-                    LoginDatetime = ApplicationStateService.GetCurrentDateTime(isLog: true),
+                    LoginDatetime = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true),
                     GeoLong = detail.GeoLong,
                     GeoLat = detail.GeoLat,
                     IsActive = detail.IsActive,
@@ -137,7 +137,7 @@ namespace TaldeNo.Services
                     PhoneManf = detail.PhoneManf,
                     PhoneModel = detail.PhoneModel,
                     PhoneName = detail.PhoneName,
-                    ActivityDatetime = ApplicationStateService.GetCurrentDateTime(isLog: true),
+                    ActivityDatetime = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true),
                     DriverDetailId = detail.DriverDetailId,
                     DevicePhoneNumber = detail.PhoneNumber,
                     DriverManifestId = detail.DriverManifestId
@@ -183,7 +183,7 @@ namespace TaldeNo.Services
                 {
                     try
                     {
-                        ApplicationStateService.ManifestSyncDate = ApplicationStateService.GetCurrentDateTime(isLog: true);
+                        ApplicationStateService.ManifestSyncDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
 
                         var queryParams = $"driver_id={driver_id}&date={DateTime.Now.Date.ToString("MM-dd-yyyy")}";
                         string newEndPoint = $"{driverManifestEndPoint}".Replace("{0}", $"{App.APIEndPoint}") + "?" + queryParams;

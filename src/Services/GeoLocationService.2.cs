@@ -2,13 +2,13 @@ using Microsoft.AppCenter.Crashes;
 
 namespace TaldeNo.Services
 {
-    public class GeoLocationService : IGeoLocationService
+    public partial class GeoLocationService : IGeoLocationService
     {
         public GeoLocationService()
         {
         }
 
-        public async Task<Location> GetLocationAsync()
+        public async Task<Location> GetBestLocationAsync()
         {
             try
             {

@@ -8,7 +8,7 @@ namespace TaldeNo.Services;
 /// last known position, then a polling loop that steps accuracy down. Returns null when every stage
 /// fails; callers must handle a null location.
 /// </summary>
-public class GeoLocationService : IGeoLocationService
+public partial class GeoLocationService : IGeoLocationService
 {
     public async Task<Location> GetLocationAsync()
     {

@@ -1,0 +1,216 @@
+// Part of the Android stand-in: the UI thread's looper. Work posted from any thread waits in a
+// queue that the host runs on the thread that installed the device, as Android's main looper
+// does; timers run on the host's clock (HostClock), which `wait` moves on at once.
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Microsoft.Maui.Dispatching;
+
+namespace AndroidStandIn
+{
+    /// <summary>
+    /// Real time plus an offset that the host adds to; timers fall due against it.
+    /// </summary>
+    public sealed class HostClock : TimeProvider
+    {
+        private readonly DateTimeOffset _start = DateTimeOffset.UtcNow;
+        private readonly Stopwatch _elapsed = Stopwatch.StartNew();
+
+        public TimeSpan Offset { get; private set; }
+
+        public override DateTimeOffset GetUtcNow() => _start + _elapsed.Elapsed + Offset;
+
+        public void MoveOn(TimeSpan by) => Offset += by;
+    }
+
+    public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
+    {
+        private readonly Thread _thread = Thread.CurrentThread;
+        private readonly ConcurrentQueue<Action> _queue = new();
+        private readonly AutoResetEvent _posted = new(false);
+        private readonly List<HostTimer> _timers = new();
+        private static int _httpInFlight;
+
+        static HostDispatcher()
+        {
+            // HttpClient reports each request's start and stop here; a request in flight means the
+            // app is not idle yet.
+            DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
+            {
+                if (listener.Name == "HttpHandlerDiagnosticListener")
+                    listener.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
+                    {
+                        if (e.Key == "System.Net.Http.HttpRequestOut.Start") Interlocked.Increment(ref _httpInFlight);
+                        else if (e.Key == "System.Net.Http.HttpRequestOut.Stop") Interlocked.Decrement(ref _httpInFlight);
+                    }), name => name.StartsWith("System.Net.Http.HttpRequestOut"));
+            }));
+        }
+
+        public HostDispatcher(HostClock clock)
+        {
+            Clock = clock;
+            SynchronizationContext.SetSynchronizationContext(new HostSynchronizationContext(this));
+        }
+
+        public HostClock Clock { get; }
+
+        public bool IsDispatchRequired => Thread.CurrentThread != _thread;
+
+        public bool Dispatch(Action action)
+        {
+            _queue.Enqueue(action);
+            _posted.Set();
+            return true;
+        }
+
+        public bool DispatchDelayed(TimeSpan delay, Action action)
+        {
+            var timer = new HostTimer(this) { Interval = delay, IsRepeating = false };
+            timer.Tick += (s, e) => action();
+            timer.Start();
+            return true;
+        }
+
+        public IDispatcherTimer CreateTimer() => new HostTimer(this);
+
+        public IDispatcher GetForCurrentThread() => this;
+
+        internal void Track(HostTimer timer, bool running)
+        {
+            lock (_timers)
+            {
+                _timers.Remove(timer);
+                if (running) _timers.Add(timer);
+            }
+        }
+
+        /// <summary>
+        /// Runs what is queued now, and the ticks of timers that are due.
+        /// </summary>
+        public bool RunPending()
+        {
+            var ran = false;
+            while (_queue.TryDequeue(out var action))
+            {
+                ran = true;
+                try { action(); }
+                catch (Exception ex) { Console.Error.WriteLine($"[android] unhandled on the UI thread: {ex}"); }
+            }
+            HostTimer due;
+            lock (_timers)
+                due = _timers.Where(t => t.DueAt <= Clock.GetUtcNow()).OrderBy(t => t.DueAt).FirstOrDefault();
+            if (due != null)
+            {
+                due.Fire();
+                ran = true;
+            }
+            return ran;
+        }
+
+        /// <summary>
+        /// Runs the queue until the app has been idle for a short while: nothing queued, no web
+        /// request in flight and no work waiting in the thread pool.
+        /// </summary>
+        public void RunUntilIdle(TimeSpan? timeout = null)
+        {
+            var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+            var quietSince = DateTime.UtcNow;
+            while (DateTime.UtcNow < end)
+            {
+                if (RunPending() || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0)
+                    quietSince = DateTime.UtcNow;
+                else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(150))
+                    return;
+                _posted.WaitOne(10);
+            }
+        }
+
+        /// <summary>
+        /// Runs the queue until the condition holds or the timeout passes.
+        /// </summary>
+        public bool RunUntil(Func<bool> condition, TimeSpan? timeout = null)
+        {
+            var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+            while (DateTime.UtcNow < end)
+            {
+                RunPending();
+                if (condition()) return true;
+                _posted.WaitOne(10);
+            }
+            return condition();
+        }
+
+        /// <summary>
+        /// Moves the clock on by the given time at once, running every timer tick that falls due
+        /// on the way, each with the app left to settle after it.
+        /// </summary>
+        public void Wait(TimeSpan span)
+        {
+            var target = Clock.GetUtcNow() + span;
+            while (true)
+            {
+                HostTimer next;
+                lock (_timers)
+                    next = _timers.Where(t => t.DueAt <= target).OrderBy(t => t.DueAt).FirstOrDefault();
+                if (next == null) break;
+                var gap = next.DueAt - Clock.GetUtcNow();
+                if (gap > TimeSpan.Zero) Clock.MoveOn(gap);
+                RunUntilIdle();
+            }
+            var rest = target - Clock.GetUtcNow();
+            if (rest > TimeSpan.Zero) Clock.MoveOn(rest);
+            RunUntilIdle();
+        }
+
+        private sealed class Observer<T>(Action<T> onNext) : IObserver<T>
+        {
+            public void OnCompleted() { }
+            public void OnError(Exception error) { }
+            public void OnNext(T value) => onNext(value);
+        }
+    }
+
+    public sealed class HostTimer(HostDispatcher dispatcher) : IDispatcherTimer
+    {
+        public TimeSpan Interval { get; set; }
+        public bool IsRepeating { get; set; } = true;
+        public bool IsRunning { get; private set; }
+        internal DateTimeOffset DueAt { get; private set; }
+
+        public event EventHandler Tick;
+
+        public void Start()
+        {
+            IsRunning = true;
+            DueAt = dispatcher.Clock.GetUtcNow() + Interval;
+            dispatcher.Track(this, true);
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+            dispatcher.Track(this, false);
+        }
+
+        internal void Fire()
+        {
+            if (IsRepeating) DueAt += Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
+            else Stop();
+            Tick?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    internal sealed class HostSynchronizationContext(HostDispatcher dispatcher) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => dispatcher.Dispatch(() => d(state));
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (!dispatcher.IsDispatchRequired) { d(state); return; }
+            using var done = new ManualResetEventSlim();
+            dispatcher.Dispatch(() => { try { d(state); } finally { done.Set(); } });
+            done.Wait();
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
+    }
+}
