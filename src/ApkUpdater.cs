@@ -6,8 +6,8 @@ namespace TaldeNo
 {
     public class ApkUpdater
     {
-        private readonly string _versionInfoUrl = "https://updates.example/mobile-apk/apk_info.json";
-        private readonly string _apkDownloadUrl = "https://updates.example/mobile-apk/{0}";
+        private readonly string _versionInfoUrl = $"{App.ApkUpdateEndPoint}/mobile-apk/apk_info.json";
+        private readonly string _apkDownloadUrl = App.ApkUpdateEndPoint + "/mobile-apk/{0}";
 
         public async Task CheckAndUpdateAsync()
         {

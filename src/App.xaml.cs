@@ -12,6 +12,11 @@ public partial class App : Application
     /// </summary>
     public static string APIEndPoint = @"https://mobileapi.example/api";
 
+    /// <summary>
+    /// Base address of the APK update files that ApkUpdater reads.
+    /// </summary>
+    public static string ApkUpdateEndPoint = @"https://updates.example";
+
     public App()
 	{
 		InitializeComponent();

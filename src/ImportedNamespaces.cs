@@ -5,6 +5,7 @@ namespace TaldeNo.Utility { }
 namespace TaldeNo.UserControls { }
 namespace TaldeNo.Resources.Constants { }
 namespace TaldeNo.Helper.Storage { }
+namespace TaldeNo.Helper.Constants { }
 namespace TaldeNo.Models.ServerResponceModels { }
 namespace TaldeNo.Views.Base { }
 namespace TaldeNo.Views.MobileStops { }

@@ -86,7 +86,7 @@ public class CameraScannerViewModel : BaseViewModel
     /// With Multiple enabled, one detection can report several codes, and the handler loops over
     /// all of them.
     /// </summary>
-    public BarcodeReaderOptions BarcodeReaderOptions = new()
+    public BarcodeReaderOptions BarcodeReaderOptions { get; } = new()
     {
         AutoRotate = false,
         TryHarder = true,

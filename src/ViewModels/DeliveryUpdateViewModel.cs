@@ -349,7 +349,7 @@ namespace TaldeNo.ViewModels
         /// </summary>
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
-            NavigationMode mode = parameters.GetNavigationMode();
+            var mode = parameters.GetNavigationMode();
             parameters.Add("stop", this.Stop);
             parameters.Add("IsNaviFromBack", true);
         }

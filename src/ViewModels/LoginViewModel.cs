@@ -247,29 +247,29 @@ namespace TaldeNo.ViewModels
                                 await SecureStorage.SetAsync("DefaultDriverPasswordForThisDevice", "");
                             }
                             var phoneNumber = DeviceInfoService.GetUniqueNumber();
-                            var activityLog = new DriverActivityLog();
+                            var terminalActivityLog = new DriverActivityLog();
                             var location = await GeoLocationService.GetLocationAsync();
                             if (location != null)
                             {
-                                activityLog.GeoLat = (decimal)location.Latitude;
-                                activityLog.GeoLong = (decimal)location.Longitude;
+                                terminalActivityLog.GeoLat = (decimal)location.Latitude;
+                                terminalActivityLog.GeoLong = (decimal)location.Longitude;
                             }
-                            activityLog.IsActive = true;
-                            activityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
-                            activityLog.DriverNumber = DriverNumber;
-                            activityLog.PhoneNumber = phoneNumber;
-                            activityLog.ActivityType = 1; //Login
-                            activityLog.RecordNote = "";
-                            activityLog.AppVersion = AppInfo.VersionString;
-                            activityLog.OsVersion = DeviceInfo.VersionString;
-                            activityLog.PhoneManf = DeviceInfo.Manufacturer;
-                            activityLog.PhoneModel = DeviceInfo.Model;
-                            activityLog.PhoneName = DeviceInfo.Name;
+                            terminalActivityLog.IsActive = true;
+                            terminalActivityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
+                            terminalActivityLog.DriverNumber = DriverNumber;
+                            terminalActivityLog.PhoneNumber = phoneNumber;
+                            terminalActivityLog.ActivityType = 1; //Login
+                            terminalActivityLog.RecordNote = "";
+                            terminalActivityLog.AppVersion = AppInfo.VersionString;
+                            terminalActivityLog.OsVersion = DeviceInfo.VersionString;
+                            terminalActivityLog.PhoneManf = DeviceInfo.Manufacturer;
+                            terminalActivityLog.PhoneModel = DeviceInfo.Model;
+                            terminalActivityLog.PhoneName = DeviceInfo.Name;
                             // SignedInDriverDetail must already be set at this point. If it is
                             // null, the exception lands in the catch block below, which logs it
                             // and clears IsBusy.
-                            activityLog.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
-                            await DriverService.InsertDriverActivityLog(activityLog);
+                            terminalActivityLog.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
+                            await DriverService.InsertDriverActivityLog(terminalActivityLog);
                             IsBusy = false;
                             // This runs in the background without being awaited, so navigation
                             // does not wait for it and its exceptions are never observed here.

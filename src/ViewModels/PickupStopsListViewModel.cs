@@ -556,6 +556,21 @@ namespace TaldeNo.ViewModels
             }
         }
 
+        public ICommand ShowStopDetailsCommand => new DelegateCommand<MobileStopViewModel>(HandleShowStopDetailsClick);
+        /// <summary>
+        /// Opens the stop detail page for the tapped pickup.
+        /// </summary>
+        public async void HandleShowStopDetailsClick(MobileStopViewModel stop)
+        {
+            if (stop == null)
+            {
+                return;
+            }
+            NavigationParameters parameters = new NavigationParameters();
+            parameters.Add("stop", stop);
+            await NavigationService.NavigateAsync(PageUris.StopDetailPageUri, parameters);
+        }
+
         public ICommand ShowStopExceptionCommand => new DelegateCommand<MobileStopViewModel>(ShowStopExceptionClick);
         /// <summary>
         /// Prepares the exception popup for one stop. The notes box starts with the stop's current

@@ -455,7 +455,7 @@ namespace TaldeNo.ViewModels
                             // move the delivery time.
                             if (stopToSend.DeliverySyncDate is null)
                             {
-                                stopToSend.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(isCanadaTime: true);
+                                stopToSend.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
                                 isDeliveredStop = true;
                             }
                         }
@@ -470,7 +470,7 @@ namespace TaldeNo.ViewModels
                                 stopToSend.ServerSyncDetailsColor = "#fff700";
                                 // On success the sync date is replaced with the time the server
                                 // accepted the stop.
-                                stopToSend.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(isCanadaTime: true);
+                                stopToSend.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
                                 stopToSend.ServerSyncDetails = $"{stopToSend.DeliverySyncDate.Value.ToString("hh:mm tt")} - Succeeded";
                             }
 
@@ -488,7 +488,7 @@ namespace TaldeNo.ViewModels
                                 // text.
                                 if ((stopToSend.Status is 30 or 40) && isDeliveredStop)
                                 {
-                                    stopToSend.SyncTryingDate = ApplicationStateService.GetCurrentDateTime(isCanadaTime: true);
+                                    stopToSend.SyncTryingDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
                                     stopToSend.SyncTryingCount += 1;
                                     stopToSend.DeliverySyncDate = null;
                                     stopToSend.ServerSyncDetails = $"Failed{(stopToSend.SyncTryingDate is null ? "" : $"-{stopToSend.SyncTryingDate!.Value.ToString("hh:mm tt")}({stopToSend.SyncTryingCount})")}";
@@ -563,7 +563,7 @@ namespace TaldeNo.ViewModels
                         // it is added. Otherwise only its status is updated.
                         if (item.Id <= 0)
                         {
-                            var unknownFreightIssueresult = await DriverMessagesService.AddUnknownFreightIssue(item: item, isNeedToProceedInOfflineMode: true);
+                            var unknownFreightIssueresult = await DriverMessagesService.AddUnknownFreightIssue(unknownFreightIssue: item, updateCache: true);
                             if (unknownFreightIssueresult.Id > 0)
                             {
                                 item.IsUpdatedToServer = true;
@@ -571,7 +571,7 @@ namespace TaldeNo.ViewModels
                         }
                         else
                         {
-                            var isUpdated = await DriverMessagesService.UpdateUnknownFreightIssueStatus(item: item, isNeedToProceedInOfflineMode: true);
+                            var isUpdated = await DriverMessagesService.UpdateUnknownFreightIssueStatus(unknownFreightIssue: item, updateCache: true);
                             // Any non-null result from the status update counts as success.
                             if (isUpdated != null)
                             {
@@ -588,7 +588,7 @@ namespace TaldeNo.ViewModels
                     foreach (var item in ApplicationStateService.DeleteUnknownFreightBarcodeToSend)
                     {
                         item.IsUpdatedToServer = false;
-                        var isDeleted = await DriverMessagesService.DeletePiece(item: item);
+                        var isDeleted = await DriverMessagesService.DeletePiece(freightBarcode: item);
                         if (isDeleted)
                         {
                             item.IsUpdatedToServer = true;

@@ -4,7 +4,7 @@ namespace TaldeNo.Views;
 
 public partial class AddFrightScanPage : ContentPage
 {
-	public AddFrightScanPage(AddFrightScanPageViewModel viewModel)
+	public AddFrightScanPage(AddFrightScanViewModel viewModel)
 	{
 		InitializeComponent();
 		BindingContext = viewModel;
@@ -17,7 +17,7 @@ public partial class AddFrightScanPage : ContentPage
     /// </summary>
     private async void OnScanned(object sender, ZXing.Net.Maui.BarcodeDetectionEventArgs e)
     {
-        var viewModel = BindingContext as AddFrightScanPageViewModel;
+        var viewModel = BindingContext as AddFrightScanViewModel;
         if (viewModel == null)
             return;
 

@@ -11,6 +11,11 @@ public partial class CameraScannerPage : ContentPage
     private Telerik.Maui.Controls.RadSideDrawer drawer;
     private ZXing.Net.Maui.Controls.CameraBarcodeReaderView barcodeView;
 
+    public CameraScannerPage()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
     /// Builds the whole page in code: title view, then a side drawer holding the scanner as main
     /// content and the menu as drawer content.
@@ -256,6 +261,23 @@ public partial class CameraScannerPage : ContentPage
         headerGrid.Children.Add(barCodeList);
 
         return headerGrid;
+    }
+
+    /// <summary>
+    /// One scanned code of the list, in the colour of its result: green for the latest match,
+    /// black for earlier ones, red for a miss.
+    /// </summary>
+    private object LoadBarCodeDataTemplate()
+    {
+        var codeLabel = new Label
+        {
+            Margin = new Thickness(10, 2),
+            FontAttributes = FontAttributes.Bold,
+            VerticalTextAlignment = TextAlignment.Center
+        };
+        codeLabel.SetBinding(Label.TextProperty, new Binding("ScanResult"));
+        codeLabel.SetBinding(Label.TextColorProperty, new Binding("LoadScanColor", converter: (IValueConverter)FindResource("StringToColorConverter")));
+        return new ViewCell { View = codeLabel };
     }
 
     private Grid CreateFooter()

@@ -7,6 +7,11 @@ namespace TaldeNo.Views;
 
 public partial class DeliveryUpdatePage : ContentPage
 {
+	public DeliveryUpdatePage()
+	{
+		InitializeComponent();
+	}
+
 	private sealed partial class bt
 	{
 		/// <summary>

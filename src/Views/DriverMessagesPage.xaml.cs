@@ -32,8 +32,12 @@ public partial class DriverMessagesPage : ContentPage
     /// </summary>
     private void ImageTakenForDriverMessage(Stream obj)
     {
-       radMessagesList.DataContext = new DriverMessagesViewModel();
+       radMessagesList.BindingContext = BindingContext;
     }
+
+    private DriverMessagesPage DriverMessages;
+    private RadSideDrawer drawer;
+    private Telerik.Maui.Controls.Compatibility.DataControls.RadListView radMessagesList;
 
     [MemberNotNull(nameof(DriverMessages))]
     [MemberNotNull(nameof(drawer))]
@@ -496,6 +500,126 @@ public partial class DriverMessagesPage : ContentPage
         rootGrid.Children.Add(popupHost);
 
         Content = rootGrid;
+    }
+
+    /// <summary>
+    /// Base of the page's template loaders: each builds one item view, and finds resources in the
+    /// elements of parentValues first, then in the application.
+    /// </summary>
+    private abstract class TemplateLoader
+    {
+        internal DriverMessagesPage root;
+        internal object[] parentValues;
+
+        internal abstract object LoadDataTemplate();
+
+        protected object FindResource(string key)
+        {
+            foreach (var parent in parentValues)
+            {
+                if (parent is VisualElement element && element.Resources.TryGetValue(key, out var value))
+                    return value;
+            }
+            return Application.Current.Resources[key];
+        }
+
+        protected Label BoundLabel(string path, string colorKey, FontAttributes attributes = FontAttributes.None)
+        {
+            var label = new Label { TextColor = (Color)FindResource(colorKey), FontAttributes = attributes, LineBreakMode = LineBreakMode.WordWrap };
+            label.SetBinding(Label.TextProperty, new Binding(path));
+            return label;
+        }
+    }
+
+    /// <summary>
+    /// The date divider of a thread; its look comes from the TimeBreakView control template.
+    /// </summary>
+    private sealed class TimeBreakTemplateLoader : TemplateLoader
+    {
+        internal override object LoadDataTemplate() => new ContentView { ControlTemplate = (ControlTemplate)FindResource("TimeBreakView_ControlTemplate") };
+    }
+
+    private sealed class TimeBreakViewControlTemplateLoader : TemplateLoader
+    {
+        internal override object LoadDataTemplate()
+        {
+            var dateLabel = BoundLabel("Text", "DORVEFENBlack", FontAttributes.Bold);
+            dateLabel.HorizontalOptions = LayoutOptions.Center;
+            return new Grid { Padding = new Thickness(5), Children = { dateLabel } };
+        }
+    }
+
+    /// <summary>
+    /// A message the driver sent, on the right.
+    /// </summary>
+    private sealed class OutgoingTemplateLoader : TemplateLoader
+    {
+        internal override object LoadDataTemplate()
+        {
+            var image = new Image { HeightRequest = 120 };
+            image.SetBinding(Image.SourceProperty, new Binding("Image"));
+            image.SetBinding(VisualElement.IsVisibleProperty, new Binding("Image", converter: (IValueConverter)FindResource("NullObjectToFalseBoolConverter")));
+            return new VerticalStackLayout
+            {
+                Margin = new Thickness(60, 2, 5, 2),
+                Padding = new Thickness(8),
+                BackgroundColor = (Color)FindResource("DORVEFENBlue"),
+                Children = { BoundLabel("Text", "DORVEFENWhite"), image }
+            };
+        }
+    }
+
+    /// <summary>
+    /// A message from the CS team, on the left with the sender's name.
+    /// </summary>
+    private sealed class IncomingTemplateLoader : TemplateLoader
+    {
+        internal override object LoadDataTemplate()
+        {
+            var image = new Image { HeightRequest = 120 };
+            image.SetBinding(Image.SourceProperty, new Binding("Image"));
+            image.SetBinding(VisualElement.IsVisibleProperty, new Binding("Image", converter: (IValueConverter)FindResource("NullObjectToFalseBoolConverter")));
+            return new VerticalStackLayout
+            {
+                Margin = new Thickness(5, 2, 60, 2),
+                Padding = new Thickness(8),
+                BackgroundColor = (Color)FindResource("DORVEFENYellow"),
+                Children = { BoundLabel("Author.Name", "DORVEFENBlack", FontAttributes.Bold), BoundLabel("Text", "DORVEFENBlack"), image }
+            };
+        }
+    }
+
+    /// <summary>
+    /// One message of the list: its date, type and text, its replies, and a mark while it waits
+    /// for the driver. A tap opens its thread.
+    /// </summary>
+    private sealed class MessageItemTemplateLoader : TemplateLoader
+    {
+        internal override object LoadDataTemplate()
+        {
+            var newLabel = new Label { Text = "NEW", FontAttributes = FontAttributes.Bold, TextColor = (Color)FindResource("DORVEFENRed") };
+            newLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsNewMessage"));
+            var dateLabel = BoundLabel("MessageDate", "DORVEFENBlack");
+            dateLabel.SetBinding(Label.TextProperty, new Binding("MessageDate", stringFormat: "{0:MM/dd/yyyy}"));
+            var repliesLabel = BoundLabel("RepliesCount", "DORVEFENBlack");
+            repliesLabel.SetBinding(Label.TextProperty, new Binding("RepliesCount", stringFormat: "Replies : {0}"));
+            var row = new VerticalStackLayout
+            {
+                Padding = new Thickness(10, 5),
+                Children =
+                {
+                    new HorizontalStackLayout { Spacing = 10, Children = { dateLabel, BoundLabel("MessageTypeDescription", "DORVEFENBlue", FontAttributes.Bold), newLabel } },
+                    BoundLabel("Message", "DORVEFENBlack"),
+                    repliesLabel,
+                    new BoxView { HeightRequest = 1, Color = (Color)FindResource("DORVEFENBlack") }
+                }
+            };
+            var tap = new TapGestureRecognizer();
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMessageDetailsCommand", source: parentValues[1]));
+            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+            row.GestureRecognizers.Add(tap);
+            return row;
+        }
     }
 
     /// <summary>

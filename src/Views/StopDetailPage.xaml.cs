@@ -21,5 +21,8 @@ namespace TaldeNo.Views;
 
 public partial class StopDetailPage : ContentPage
 {
-
+    public StopDetailPage()
+    {
+        InitializeComponent();
+    }
 }

@@ -5,4 +5,8 @@ namespace TaldeNo.Views;
 
 public partial class StopsListPage : ContentPage
 {
+    public StopsListPage()
+    {
+        InitializeComponent();
+    }
 }

@@ -12,6 +12,9 @@ namespace TaldeNo.Views
 {
     public partial class TerminalFunctionsPage : ContentPage
     {
+        // Terminal groups that DriverId adds the driver to
+        private DriverViewModel DriverViewModel { get; } = new DriverViewModel { ViewTerminalFunctionalityGroup = new() };
+
         // Adds the signed-in driver to the terminal groups of the view model
         public int DriverId
         {
@@ -21,8 +24,8 @@ namespace TaldeNo.Views
                 // otherwise it is dropped and the entry joins the existing group.
                 EnumerableViewTerminalFunctionalityGroup groupedData = new EnumerableViewTerminalFunctionalityGroup { };              
 
-                // Retrieving and casting Driver details from Preferences class and assigning to variable
-                Driver driver = Preferences.DriverDetails;
+                // Retrieving the Driver details of this session and assigning to variable
+                Driver driver = SessionInfo.DriverDetails;
 
                 // Check if driver and it's properties are not null
                 if (driver != null && driver.Terminal != null && driver.Terminal.Name != null)

@@ -1,6 +1,8 @@
 using TaldeNo.ViewModels;
 using TaldeNo.Views.Shared;
 using Telerik.Maui.Controls;
+using Telerik.Maui.Controls.Compatibility.Common;
+using ListViewTemplateCell = Telerik.Maui.Controls.Compatibility.DataControls.ListView.ListViewTemplateCell;
 
 namespace TaldeNo.Views
 {
@@ -476,6 +478,52 @@ namespace TaldeNo.Views
             var tap = new TapGestureRecognizer();
             tap.SetBinding(TapGestureRecognizer.CommandProperty, path);
             return tap;
+        }
+
+        /// <summary>
+        /// Builds the list row of one freight issue: its number and date, status and terminal,
+        /// latest note, and a button that opens the issue.
+        /// </summary>
+        private ListViewTemplateCell CreateIssueItemTemplate()
+        {
+            var content = new Grid
+            {
+                RowDefinitions = new RowDefinitionCollection(
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto)),
+                BackgroundColor = ResourceColor("Gray100")
+            };
+
+            Grid issueGrid = CreateInfoGrid(0);
+            issueGrid.Children.Add(CreateInfoLabel(0, "Issue # ", "Id"));
+            issueGrid.Children.Add(CreateInfoLabel(1, "Date : ", "CreatedAt"));
+            content.Children.Add(issueGrid);
+
+            Grid statusGrid = CreateInfoGrid(1);
+            statusGrid.Children.Add(CreateInfoLabel(0, "Status : ", "StatusDescription"));
+            statusGrid.Children.Add(CreateInfoLabel(1, "Terminal : ", "TerminalName"));
+            content.Children.Add(statusGrid);
+
+            var noteLabel = CreateInfoLabel(0, "Note : ", "LatestNote");
+            Grid.SetRow(noteLabel, 2);
+            content.Children.Add(noteLabel);
+
+            var detailsButton = new Button
+            {
+                Margin = new Thickness(10, 5, 10, 5),
+                Style = (Style)FindResource("BlueButton"),
+                Text = "View Details"
+            };
+            Grid.SetRow(detailsButton, 3);
+            var clickedBehavior = new RadEventToCommandBehavior { EventName = "Clicked" };
+            clickedBehavior.SetBinding(RadEventToCommandBehavior.CommandProperty, new Binding("BindingContext.ViewIssueDetailsCommand", source: this));
+            clickedBehavior.SetBinding(RadEventToCommandBehavior.CommandParameterProperty, new Binding("."));
+            detailsButton.Behaviors.Add(clickedBehavior);
+            content.Children.Add(detailsButton);
+
+            return new ListViewTemplateCell { View = content };
         }
 
         static Color ResourceColor(string key)

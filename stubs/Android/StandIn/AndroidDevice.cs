@@ -11,7 +11,7 @@ using Microsoft.Maui.Storage;
 
 namespace AndroidStandIn
 {
-    public static class AndroidDevice
+    public static partial class AndroidDevice
     {
         private static ConnectivityStandIn _connectivity;
 
@@ -34,11 +34,14 @@ namespace AndroidStandIn
         }
 
         /// <summary>
-        /// Sets the device up for an app with the given package name and version, with its data
-        /// kept in dataDirectory. The calling thread becomes the UI thread.
+        /// Sets the device up for the app whose AndroidManifest.xml is given (package name, version,
+        /// file provider), with its data kept in dataDirectory. The calling thread becomes the UI
+        /// thread.
         /// </summary>
-        public static void Install(string dataDirectory, string packageName = "com.taldeno.dorvefen", string versionName = "8.1.2")
+        public static void Install(string dataDirectory, string manifestPath = null)
         {
+            var packageName = "com.taldeno.dorvefen";
+            var versionName = "1.0";
             DataDirectory = Directory.CreateDirectory(dataDirectory).FullName;
             var files = Directory.CreateDirectory(Path.Combine(DataDirectory, "files")).FullName;
             // Android keeps an app's local application data in its own files folder.
@@ -50,6 +53,7 @@ namespace AndroidStandIn
                 .Invoke(null, new object[] { (Func<bool>)(() => !Dispatcher.IsDispatchRequired), (Action<Action>)(a => Dispatcher.Dispatch(a)) });
             MonkeyCache.SQLite.Barrel.Clock = Dispatcher.Clock;
 
+            InstallDevices(manifestPath, ref packageName, ref versionName);
             _connectivity = new ConnectivityStandIn();
             Set(typeof(SecureStorage), "SetDefault", new SecureStorageStandIn(DataDirectory));
             Set(typeof(Preferences), "SetDefault", new PreferencesStandIn(DataDirectory));

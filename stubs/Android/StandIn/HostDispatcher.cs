@@ -107,16 +107,21 @@ namespace AndroidStandIn
         }
 
         /// <summary>
-        /// Runs the queue until the app has been idle for a short while: nothing queued, no web
-        /// request in flight and no work waiting in the thread pool.
+        /// Does the action on the UI thread, then runs the queue until the app has been idle for
+        /// a short while: nothing queued, no web request in flight, no work waiting in the thread
+        /// pool, and no delay the action started still running (for up to five seconds).
         /// </summary>
-        public void RunUntilIdle(TimeSpan? timeout = null)
+        public void RunUntilIdle(Action action = null, TimeSpan? timeout = null)
         {
-            var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
-            var quietSince = DateTime.UtcNow;
+            var timers = Timer.ActiveCount;
+            action?.Invoke();
+            var start = DateTime.UtcNow;
+            var end = start + (timeout ?? TimeSpan.FromSeconds(30));
+            var quietSince = start;
             while (DateTime.UtcNow < end)
             {
-                if (RunPending() || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0)
+                var delaying = Timer.ActiveCount > timers && DateTime.UtcNow - start < TimeSpan.FromSeconds(5);
+                if (RunPending() || delaying || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0)
                     quietSince = DateTime.UtcNow;
                 else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(150))
                     return;
@@ -152,9 +157,12 @@ namespace AndroidStandIn
                 lock (_timers)
                     next = _timers.Where(t => t.DueAt <= target).OrderBy(t => t.DueAt).FirstOrDefault();
                 if (next == null) break;
-                var gap = next.DueAt - Clock.GetUtcNow();
-                if (gap > TimeSpan.Zero) Clock.MoveOn(gap);
-                RunUntilIdle();
+                RunUntilIdle(() =>
+                {
+                    var gap = next.DueAt - Clock.GetUtcNow();
+                    if (gap > TimeSpan.Zero) Clock.MoveOn(gap);
+                    RunPending();
+                });
             }
             var rest = target - Clock.GetUtcNow();
             if (rest > TimeSpan.Zero) Clock.MoveOn(rest);

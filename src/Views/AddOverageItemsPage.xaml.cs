@@ -1,0 +1,9 @@
+namespace TaldeNo.Views;
+
+public partial class AddOverageItemsPage : ContentPage
+{
+    public AddOverageItemsPage()
+    {
+        InitializeComponent();
+    }
+}

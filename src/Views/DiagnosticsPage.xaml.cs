@@ -1,0 +1,9 @@
+namespace TaldeNo.Views;
+
+public partial class DiagnosticsPage : ContentPage
+{
+    public DiagnosticsPage()
+    {
+        InitializeComponent();
+    }
+}

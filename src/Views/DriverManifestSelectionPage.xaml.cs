@@ -1,0 +1,9 @@
+namespace TaldeNo.Views;
+
+public partial class DriverManifestSelectionPage : ContentPage
+{
+    public DriverManifestSelectionPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+namespace TaldeNo.Views;
+
+public partial class LoginPage : ContentPage
+{
+    public LoginPage()
+    {
+        InitializeComponent();
+    }
+}

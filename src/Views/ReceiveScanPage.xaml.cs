@@ -1,0 +1,9 @@
+namespace TaldeNo.Views;
+
+public partial class ReceiveScanPage : ContentPage
+{
+    public ReceiveScanPage()
+    {
+        InitializeComponent();
+    }
+}

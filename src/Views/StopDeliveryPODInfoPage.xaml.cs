@@ -1,0 +1,9 @@
+namespace TaldeNo.Views;
+
+public partial class StopDeliveryPODInfoPage : ContentPage
+{
+    public StopDeliveryPODInfoPage()
+    {
+        InitializeComponent();
+    }
+}
