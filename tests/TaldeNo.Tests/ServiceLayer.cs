@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using AndroidStandIn;
 using Microsoft.Extensions.DependencyInjection;
 using MobileApi;
-using Prism.Events;
 using TaldeNo.Models;
 using TaldeNo.Services;
 
@@ -12,7 +11,7 @@ using TaldeNo.Services;
 namespace TaldeNo.Tests;
 
 /// <summary>
-/// The app's services as MauiProgram registers them, on a freshly installed Android stand-in,
+/// The app's services as MauiProgram builds them, on a freshly installed Android stand-in,
 /// against the mobile API stand-in started once per test process. With the network on, the
 /// server's store starts again from its seed.
 /// </summary>
@@ -27,31 +26,27 @@ public sealed class ServiceLayer
         MobileApiServer.Start(url);
         // The app's services copy the endpoint when they are first built.
         App.APIEndPoint = url + "/api";
+        App.ApkUpdateEndPoint = url;
         return url;
     });
 
     public ServiceLayer(bool networkOn = false)
     {
-        _ = Server.Value;
-        AndroidDevice.Install(Path.Combine(Path.GetTempPath(), "taldeno-tests", Guid.NewGuid().ToString("N")));
+        StartServer(networkOn);
+        AndroidDevice.Install(NewDataDirectory());
+        AndroidDevice.IsNetworkOn = networkOn;
+        Provider = MauiProgram.CreateMauiApp().Services;
         // Tests await the services themselves; no UI loop runs here to take their continuations.
         SynchronizationContext.SetSynchronizationContext(null);
-        AndroidDevice.IsNetworkOn = networkOn;
-        if (networkOn) MobileApiServer.Store.Reload();
-        var services = new ServiceCollection();
-        services.AddSingleton<IEventAggregator, EventAggregator>();
-        services.AddSingleton<IApiService, ApiService>();
-        services.AddSingleton<IApplicationStateService, ApplicationStateService>();
-        services.AddSingleton<ICacheService, CacheService>();
-        services.AddSingleton<IConnectivityService, ConnectivityService>();
-        services.AddSingleton<IDriverService, DriverService>();
-        services.AddSingleton<IItemScanEventService, ItemScanEventService>();
-        services.AddSingleton<IItemService, ItemService>();
-        services.AddSingleton<IStopService, StopService>();
-        services.AddSingleton<IGeoLocationService, GeoLocationService>();
-        services.AddSingleton<IDriverMessagesService, DriverMessagesService>();
-        Provider = services.BuildServiceProvider();
     }
+
+    public static void StartServer(bool reload)
+    {
+        _ = Server.Value;
+        if (reload) MobileApiServer.Store.Reload();
+    }
+
+    public static string NewDataDirectory() => Path.Combine(Path.GetTempPath(), "taldeno-tests", Guid.NewGuid().ToString("N"));
 
     public IServiceProvider Provider { get; }
 
