@@ -153,7 +153,7 @@ namespace AndroidHost
             var titleView = page.Parent is NavigationPage ? NavigationPage.GetTitleView(page) : null;
             foreach (var element in (titleView == null ? Enumerable.Empty<Element>() : Visible(titleView)).Concat(Visible(page)))
             {
-                var line = Describe(element);
+                var line = Describe(element)?.ReplaceLineEndings(" ");
                 if (line == null) continue;
                 _numbered.Add(element);
                 text.AppendLine($"{_numbered.Count,3} {line}");
