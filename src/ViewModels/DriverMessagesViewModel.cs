@@ -894,8 +894,8 @@ public class DriverMessagesViewModel : BaseViewModel
                 // reset instead of many incremental adds.
                 DriverMessageItems = new ObservableCollection<ChatMessage>(DriverMessageItems);
                 // Reply stays enabled for threads without a required response while replies are
-                // unread or no acknowledgement exists. IsAcknowledgeRequired is only ever set to
-                // false here.
+                // unread; with none unread, a thread not yet acknowledged asks for the
+                // acknowledgement.
                 IsReplyEnabled = detail.RequiresResponse;
                 if (IsReplyEnabled == false)
                 {
@@ -905,7 +905,7 @@ public class DriverMessagesViewModel : BaseViewModel
                     }
                     else if (CurrentDriverMessageItems.DriverAcknowledgedDatetime == null)
                     {
-                        IsReplyEnabled = true;
+                        IsAcknowledgeRequired = true;
                     }
                     else
                     {

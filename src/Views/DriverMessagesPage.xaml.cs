@@ -224,6 +224,13 @@ public partial class DriverMessagesPage : ContentPage
             PropertyName = "MessageDate",
             SortOrder = Telerik.Maui.Controls.Compatibility.Common.SortOrder.Descending
         });
+        // The view model keeps only the day of MessageDate, so the time a message was created
+        // puts the day's messages newest first.
+        messagesList.SortDescriptors.Add(new Telerik.Maui.Controls.Compatibility.DataControls.ListView.ListViewPropertySortDescriptor
+        {
+            PropertyName = "CreatedAtUtc",
+            SortOrder = Telerik.Maui.Controls.Compatibility.Common.SortOrder.Descending
+        });
 
         var messageItemTemplate = new DataTemplate();
         var messageItemLoader = new MessageItemTemplateLoader
@@ -590,8 +597,8 @@ public partial class DriverMessagesPage : ContentPage
     }
 
     /// <summary>
-    /// One message of the list: its date, type and text, its replies, and a mark while it waits
-    /// for the driver. A tap opens its thread.
+    /// One message of the list: its date, sender, type and text, its replies, and a mark while it waits
+    /// for the driver. A tap on its text opens its thread.
     /// </summary>
     private sealed class MessageItemTemplateLoader : TemplateLoader
     {
@@ -601,24 +608,24 @@ public partial class DriverMessagesPage : ContentPage
             newLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsNewMessage"));
             var dateLabel = BoundLabel("MessageDate", "DORVEFENBlack");
             dateLabel.SetBinding(Label.TextProperty, new Binding("MessageDate", stringFormat: "{0:MM/dd/yyyy}"));
+            var messageLabel = BoundLabel("Message", "DORVEFENBlack");
+            var tap = new TapGestureRecognizer();
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMessageDetailsCommand", source: parentValues[1]));
+            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+            messageLabel.GestureRecognizers.Add(tap);
             var repliesLabel = BoundLabel("RepliesCount", "DORVEFENBlack");
             repliesLabel.SetBinding(Label.TextProperty, new Binding("RepliesCount", stringFormat: "Replies : {0}"));
-            var row = new VerticalStackLayout
+            return new VerticalStackLayout
             {
                 Padding = new Thickness(10, 5),
                 Children =
                 {
-                    new HorizontalStackLayout { Spacing = 10, Children = { dateLabel, BoundLabel("MessageTypeDescription", "DORVEFENBlue", FontAttributes.Bold), newLabel } },
-                    BoundLabel("Message", "DORVEFENBlack"),
+                    new HorizontalStackLayout { Spacing = 10, Children = { dateLabel, BoundLabel("UserName", "DORVEFENBlack", FontAttributes.Bold), BoundLabel("MessageTypeDescription", "DORVEFENBlue", FontAttributes.Bold), newLabel } },
+                    messageLabel,
                     repliesLabel,
                     new BoxView { HeightRequest = 1, Color = (Color)FindResource("DORVEFENBlack") }
                 }
             };
-            var tap = new TapGestureRecognizer();
-            tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMessageDetailsCommand", source: parentValues[1]));
-            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
-            row.GestureRecognizers.Add(tap);
-            return row;
         }
     }
 
