@@ -597,8 +597,8 @@ public partial class DriverMessagesPage : ContentPage
     }
 
     /// <summary>
-    /// One message of the list: its date, sender, type and text, its replies, and a mark while it waits
-    /// for the driver. A tap on its text opens its thread.
+    /// One message of the list: its date, sender, type and text, its replies, and a mark while it
+    /// waits for the driver. A tap on its text opens its thread.
     /// </summary>
     private sealed class MessageItemTemplateLoader : TemplateLoader
     {
