@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace TaldeNo.Models;
 
@@ -30,6 +31,18 @@ public partial class UnknownFreightIssue
     public List<UnknownFreightNotes> UnknownFreightNotes { get; set; }
 
     public List<UnknownFreightBarcode> UnknownFreightBarcode { get; set; } = new List<UnknownFreightBarcode>();
+
+    /// <summary>
+    /// Flattened descriptions the server fills for the issue list.
+    /// </summary>
+    public string StatusDescription { get; set; }
+
+    public string TerminalName { get; set; }
+
+    /// <summary>
+    /// The text of the issue's last note, shown in the issue list.
+    /// </summary>
+    public string LatestNote => UnknownFreightNotes?.LastOrDefault()?.NoteText;
 
     #region Not Mapped Properties
 

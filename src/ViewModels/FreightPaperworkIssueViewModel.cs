@@ -397,7 +397,8 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
         var terminals = await StopService.GetTerminals(ApplicationStateService.SignedInDriverDetail.Id);
         if (terminals != null)
         {
-            foreach (var terminal in terminals)
+            // A return from a child page finds the terminals already listed.
+            foreach (var terminal in terminals.Where(x => !Terminals.Any(t => t.Id == x.Id)))
             {
                 Terminals.Add(terminal);
             }

@@ -241,11 +241,11 @@ public static class MobileApiServer
 
         api.MapGet("freightissue/status", H((c, b) => s["FreightIssueStatuses"]));
         api.MapGet("freightissue", H((c, b) => s.All("FreightIssues").Where(i => (QInt(c, "driver_Id") is not int driver || Int(i["DriverDetailId"]) == driver)
-            && (QInt(c, "status") is not int status || status == -1 || Int(i["Status"]) == status)).ToList()));
+            && (QInt(c, "status") is not int status || status == -1 || Int(i["Status"]) == status)).Select(FreightIssueRow).ToList()));
         api.MapPost("freightissue", H((c, b) =>
         {
             var issue = s.New(b);
-            Drop(issue, "BarcodeTypes", "IsUpdatedToServer");
+            Drop(issue, "BarcodeTypes", "IsUpdatedToServer", "LatestNote");
             var id = Int(issue["Id"])!.Value;
             foreach (var image in Arr(issue, "UnknownFreightImage").OfType<JsonObject>())
             {
@@ -321,6 +321,15 @@ public static class MobileApiServer
         if (Day(reply["CreatedAtUtc"])?.Year is null or 1) reply["CreatedAtUtc"] = DateTime.UtcNow.ToString("s") + "Z";
         if (Day(reply["CreatedAtLocal"])?.Year is null or 1) reply["CreatedAtLocal"] = Now();
         return reply;
+    }
+
+    /// <summary>A copy of the issue with the descriptions its list shows: status and terminal names.</summary>
+    private static JsonObject FreightIssueRow(JsonObject issue)
+    {
+        var row = issue.DeepClone().AsObject();
+        row["StatusDescription"] = Str(Store.All("FreightIssueStatuses").FirstOrDefault(x => Int(x["StatusCode"]) == Int(issue["Status"]))?["StatusDescription"]);
+        row["TerminalName"] = Str(Store.Find("Terminals", Int(issue["TerminalLocatedId"]) ?? 0)?["Name"]);
+        return row;
     }
 
     /// <summary>Replaces the issue's notes and barcodes by the body's; new barcodes get Ids.</summary>
