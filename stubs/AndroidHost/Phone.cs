@@ -63,7 +63,7 @@ namespace AndroidHost
                     case "pick": Pick(Target(parts), parts.Length > 2 ? parts[2] : ""); break;
                     case "check": Check(Target(parts)); break;
                     case "answer": AndroidDevice.Answer(Rest(line)); break;
-                    case "scan": result = AndroidDevice.ScannerReads(Rest(line)) ? null : "the scanner is not connected to the app"; break;
+                    case "scan": result = AndroidDevice.ScannerReads(Rest(line)) ? null : "the scanner is not connected to the app"; AndroidDevice.Dispatcher.Settle(TimeSpan.FromSeconds(1.5)); break;
                     case "camera": result = Camera(Rest(line)); break;
                     case "network": AndroidDevice.IsNetworkOn = Rest(line) == "on"; break;
                     case "wait": AndroidDevice.Dispatcher.Wait(TimeSpan.FromSeconds(double.Parse(Rest(line), System.Globalization.CultureInfo.InvariantCulture))); break;
@@ -151,7 +151,7 @@ namespace AndroidHost
             var page = Page;
             text.AppendLine($"== {page.GetType().Name}{(string.IsNullOrEmpty(page.Title) ? "" : $" \"{page.Title}\"")}");
             var titleView = page.Parent is NavigationPage ? NavigationPage.GetTitleView(page) : null;
-            foreach (var element in (titleView == null ? Enumerable.Empty<Element>() : Visible(titleView)).Concat(Visible(page)))
+            foreach (var element in (titleView == null ? Enumerable.Empty<Element>() : Visible(titleView)).Concat(Visible(page, titleView)))
             {
                 var line = Describe(element)?.ReplaceLineEndings(" ");
                 if (line == null) continue;
@@ -166,9 +166,9 @@ namespace AndroidHost
         /// <summary>
         /// The visible elements under the root, in order; list rows are made from their templates.
         /// </summary>
-        public static IEnumerable<Element> Visible(Element root)
+        public static IEnumerable<Element> Visible(Element root, Element except = null)
         {
-            if (root is VisualElement { IsVisible: false })
+            if (root is VisualElement { IsVisible: false } || root == except)
                 yield break;
             yield return root;
             IEnumerable<Element> children = root switch
@@ -179,7 +179,7 @@ namespace AndroidHost
                 _ => Enumerable.Empty<Element>(),
             };
             foreach (var child in children.ToList())
-                foreach (var element in Visible(child))
+                foreach (var element in Visible(child, except))
                     yield return element;
         }
 

@@ -29,6 +29,7 @@ namespace AndroidStandIn
         private readonly AutoResetEvent _posted = new(false);
         private readonly List<HostTimer> _timers = new();
         private static int _httpInFlight;
+        private int _handlersRunning;
 
         static HostDispatcher()
         {
@@ -74,6 +75,8 @@ namespace AndroidStandIn
 
         public IDispatcher GetForCurrentThread() => this;
 
+        internal void HandlerStarted(int change) => Interlocked.Add(ref _handlersRunning, change);
+
         internal void Track(HostTimer timer, bool running)
         {
             lock (_timers)
@@ -109,24 +112,36 @@ namespace AndroidStandIn
         /// <summary>
         /// Does the action on the UI thread, then runs the queue until the app has been idle for
         /// a short while: nothing queued, no web request in flight, no work waiting in the thread
-        /// pool, and no delay the action started still running (for up to five seconds).
+        /// pool, and no async handler of the UI thread still running, unless it waits for the
+        /// user's answer to a dialog or has waited five seconds with nothing else going on.
         /// </summary>
         public void RunUntilIdle(Action action = null, TimeSpan? timeout = null)
         {
-            var timers = Timer.ActiveCount;
             action?.Invoke();
-            var start = DateTime.UtcNow;
-            var end = start + (timeout ?? TimeSpan.FromSeconds(30));
-            var quietSince = start;
+            var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+            var quietSince = DateTime.UtcNow;
+            var activeSince = DateTime.UtcNow;
             while (DateTime.UtcNow < end)
             {
-                var delaying = Timer.ActiveCount > timers && DateTime.UtcNow - start < TimeSpan.FromSeconds(5);
-                if (RunPending() || delaying || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0)
+                var working = RunPending() || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0;
+                if (working) activeSince = DateTime.UtcNow;
+                var handling = Volatile.Read(ref _handlersRunning) > 0 && AndroidDevice.Dialogs.Count == 0 && DateTime.UtcNow - activeSince < TimeSpan.FromSeconds(5);
+                if (working || handling)
                     quietSince = DateTime.UtcNow;
                 else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(150))
                     return;
                 _posted.WaitOne(10);
             }
+        }
+
+        /// <summary>
+        /// Runs the queue for the given real time, then until idle: what the app does in the
+        /// background (threads of its own, delays off the UI thread) gets the time it takes.
+        /// </summary>
+        public void Settle(TimeSpan span)
+        {
+            RunUntil(() => false, span);
+            RunUntilIdle();
         }
 
         /// <summary>
@@ -166,7 +181,7 @@ namespace AndroidStandIn
             }
             var rest = target - Clock.GetUtcNow();
             if (rest > TimeSpan.Zero) Clock.MoveOn(rest);
-            RunUntilIdle();
+            Settle(TimeSpan.FromSeconds(1.5));
         }
 
         private sealed class Observer<T>(Action<T> onNext) : IObserver<T>
@@ -207,8 +222,16 @@ namespace AndroidStandIn
         }
     }
 
+    /// <summary>
+    /// The UI thread's context: continuations go to the queue, and async void handlers started on
+    /// it are counted while they run.
+    /// </summary>
     internal sealed class HostSynchronizationContext(HostDispatcher dispatcher) : SynchronizationContext
     {
+        public override void OperationStarted() => dispatcher.HandlerStarted(+1);
+
+        public override void OperationCompleted() => dispatcher.HandlerStarted(-1);
+
         public override void Post(SendOrPostCallback d, object state) => dispatcher.Dispatch(() => d(state));
 
         public override void Send(SendOrPostCallback d, object state)
