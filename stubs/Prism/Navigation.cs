@@ -298,7 +298,9 @@ namespace Prism.Navigation
                 return (Page)ActivatorUtilities.CreateInstance(container.Provider, registration.View);
             var navigation = new PageNavigationService(container, window, null);
             var dialogs = new PageDialogService();
-            var viewModel = ActivatorUtilities.CreateInstance(container.Provider, registration.ViewModel, navigation, dialogs);
+            // Only the services the view model's constructor asks for are handed to it.
+            var services = new object[] { navigation, dialogs }.Where(s => registration.ViewModel.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType.IsInstanceOfType(s)))).ToArray();
+            var viewModel = ActivatorUtilities.CreateInstance(container.Provider, registration.ViewModel, services);
             var takesViewModel = registration.View.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType.IsAssignableFrom(registration.ViewModel)));
             var created = (Page)(takesViewModel
                 ? ActivatorUtilities.CreateInstance(container.Provider, registration.View, viewModel)

@@ -1,7 +1,7 @@
 // Part of the Android stand-in: the device's own parts that the host drives — the dialog the
 // app's alerts show in, the activities the app starts, the paired Bluetooth scanner, the camera
 // and gallery — and the patches for the few Essentials calls whose net10.0 build gives no other
-// way in (permissions, file picker types, PlatformImage's save).
+// way in (permissions, file picker types, reading a photo's file, PlatformImage's save).
 using System.Reflection;
 using Android.Bluetooth;
 using Android.Content;
@@ -145,6 +145,7 @@ namespace AndroidStandIn
             foreach (var name in new[] { "PlatformImageFileType", "PlatformPngFileType", "PlatformJpegFileType", "PlatformVideoFileType", "PlatformPdfFileType" })
                 harmony.Patch(AccessTools.Method(typeof(FilePickerFileType), name), new HarmonyMethod(typeof(AndroidDevice), nameof(AnyFileType)));
             harmony.Patch(AccessTools.Method(typeof(PlatformImage), nameof(PlatformImage.Save)), new HarmonyMethod(typeof(AndroidDevice), nameof(SaveAsIs)));
+            harmony.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"), new HarmonyMethod(typeof(AndroidDevice), nameof(OpenFile)));
         }
 
         /// <summary>
@@ -169,6 +170,15 @@ namespace AndroidStandIn
         private static bool SaveAsIs(PlatformImage __instance, Stream stream)
         {
             stream.Write(__instance.Bytes);
+            return false;
+        }
+
+        /// <summary>
+        /// A photo or picked file is read from where it lies.
+        /// </summary>
+        private static bool OpenFile(FileBase __instance, ref Task<Stream> __result)
+        {
+            __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
             return false;
         }
     }
