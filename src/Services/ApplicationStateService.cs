@@ -997,16 +997,15 @@ namespace TaldeNo.Services
                 EventAggregator.GetEvent<BarCodeCaptureEvent>().Unsubscribe(BarCodeScanSubscriptionToken);
             }
 
-            // This token and the scanner token are removed from BarCodeCaptureEvent; each token
-            // must belong to the event it is removed from.
+            // Each token is removed from the event it was subscribed to.
             if (StopChangeSubscriptionToken != null)
             {
-                EventAggregator.GetEvent<BarCodeCaptureEvent>().Unsubscribe(StopChangeSubscriptionToken);
+                EventAggregator.GetEvent<MobileStopsChangedEvent>().Unsubscribe(StopChangeSubscriptionToken);
             }
 
             if (ScannerConnectSubscriptionToken != null)
             {
-                EventAggregator.GetEvent<BarCodeCaptureEvent>().Unsubscribe(ScannerConnectSubscriptionToken);
+                EventAggregator.GetEvent<ScannerConnectionStateEvent>().Unsubscribe(ScannerConnectSubscriptionToken);
             }
 
             if (NewMessageSubscriptionToken != null)

@@ -270,71 +270,7 @@ namespace TaldeNo.ViewModels
                         item.TotalPickupStops = groupStops.Count;
                         item.TotalPickupPcs = groupStops.Where(x => x.ReqPuPcs.HasValue).Sum(x => x.ReqPuPcs.Value);
                         item.TotalPickupPallets = groupStops.Where(x => x.ReqPuPallets.HasValue).Sum(x => x.ReqPuPallets.Value);
-                        item.StopRecivedAt = item.RecordCreated.ToString("MM/dd/yyyy") + " at " + item.RecordCreated.ToString("hh:mm tt");
-                        // Exception pieces are the sum of the four exception counters. For
-                        // example, 1 not received + 2 rejected damaged + 0 + 0 gives 3.
-                        item.ExceptionPcs = item.ExpItemNotReceived + item.ExpCustRejDamage + item.ExpCustRejOther + item.ExpDrvLostTransit;
-                        // Priority 1 shows Orange and 2 shows Red. Any other value, including 0,
-                        // shows Green.
-                        if (item.PriorityLevel == 1)
-                        {
-                            item.PriorityLevelColor = "Orange";
-                        }
-                        else if (item.PriorityLevel == 2)
-                        {
-                            item.PriorityLevelColor = "Red";
-                        }
-                        else
-                        {
-                            item.PriorityLevelColor = "Green";
-                        }
-                        // Stops with items count their ItemDetail entries. Others use the
-                        // requested delivery piece count.
-                        item.PcsDetails = $"Tot Pcs: {(item.IsStopWithItems ? item.ItemDetail.Count() : item.ReqDelPcs)} | Tot Pallets: {item.ReqDelPallets} | Tot Wgt:{item.Weight} | HazMat:{item.Hazmat}";
-                        item.OpenSectionHeight = "0";
-                        item.DeliveredDetailsHeight = "0";
-                        item.IsExceptionShow = false;
-                        // Texts longer than 25 characters are cut to their first 25 characters
-                        // followed by "..". A 30-character note shows 25 characters and "..". Null
-                        // and shorter texts pass through unchanged.
-                        item.ShipmentShortDescription = item.ShipmentDescription != null && item.ShipmentDescription.Length > 25 ? item.ShipmentDescription.Substring(0, 25) + ".." : item.ShipmentDescription;
-                        item.ShipmentShortNotes = item.ShipmentNotes != null && item.ShipmentNotes.Length > 25 ? item.ShipmentNotes.Substring(0, 25) + ".." : item.ShipmentNotes;
-                        item.DeliveryShortNotes = item.DeliveryNotes != null && item.DeliveryNotes.Length > 25 ? item.DeliveryNotes.Substring(0, 25) + ".." : item.DeliveryNotes;
-                        item.PickupShipmentShortDescription = item.PickupShipmentDescription != null && item.PickupShipmentDescription.Length > 25 ? item.PickupShipmentDescription.Substring(0, 25) + ".." : item.PickupShipmentDescription;
-                        item.PickupShipmentShortNotes = item.PickupShipmentNotes != null && item.PickupShipmentNotes.Length > 25 ? item.PickupShipmentNotes.Substring(0, 25) + ".." : item.PickupShipmentNotes;
-                        item.PickupShortNotes = item.PickupNotes != null && item.PickupNotes.Length > 25 ? item.PickupNotes.Substring(0, 25) + ".." : item.PickupNotes;
-                        // This default is overwritten by the three-way status check below.
-                        item.ServerSyncDetails = item.DeliverySyncDate.HasValue ? item.DeliverySyncDate.Value.ToString("hh:mm tt") + " - succeeded" : "Failed";
-                        item.ExceptionCodeDetails = item.ExceptionCodeNavigation != null ? item.ExceptionCodeNavigation.ExceptionCode + "-" + item.ExceptionCodeNavigation.Description : "";
-                        item.Address2 = item.Address2 == null ? "" : item.Address2;
-                        item.ShipDateToDisplay = !item.ShipDate.HasValue ? "" : item.ShipDate.Value.ToString("MM/dd/yyyy");
-                        item.ItemsCount = item.IsStopWithItems ? item.ItemDetail.Count() : 0;
-                        // A sync date means success and clears the retry date and count. Otherwise
-                        // a retry date shows "Failed-hh:mm tt(n)". With neither date, the stop
-                        // shows "Waiting".
-                        if (item.DeliverySyncDate.HasValue)
-                        {
-                            item.ServerSyncDetails = item.DeliverySyncDate.Value.ToString("hh:mm tt") + " - succeeded";
-                            item.SyncTryingDate = null;
-                            item.SyncTryingCount = 0;
-                            item.ServerSyncDetailsColor = "#12f10f";
-                        }
-                        else if (item.SyncTryingDate.HasValue)
-                        {
-                            item.ServerSyncDetails = "Failed" + (!item.SyncTryingDate.HasValue ? "" : "-" + item.SyncTryingDate.Value.ToString("hh:mm tt") + "(" + item.SyncTryingCount.ToString() + ")");
-                            item.ServerSyncDetailsColor = "Red";
-                        }
-                        else
-                        {
-                            item.ServerSyncDetails = "Waiting";
-                            item.ServerSyncDetailsColor = "#F26730";
-                        }
-                        item.PaperworkPhotoCountDetails = item.PaperworkPhotoCount.ToString() + "/" + item.PaperworkPhotoCountOriginal.ToString();
-                        item.PodPaperworkPhotoCountDetails = item.PODPaperworkPhotoCount.ToString() + "/" + item.PODPaperworkPhotoCountOriginal.ToString();
-                        item.FreightPhotoCountDetails = item.FreightPhotoCount.ToString() + "/" + item.FreightPhotoCountOriginal.ToString();
-                        // A null pickup photo count is shown as 0, as in "0/3".
-                        int pickupPhotoCount = item.PickupPhotoCount.HasValue ? item.PickupPhotoCount.Value : 0;
-                        item.PickupPhotoCountDetails = pickupPhotoCount.ToString() + "/" + item.PickupPhotoCountOriginal.ToString();
+                        PresentStop(item);
                         // Incremented before use, so header numbers start at 1.
                         index++;
                         item.StopHeaderDescription = GetStopDescription(index);
@@ -346,6 +282,80 @@ namespace TaldeNo.ViewModels
             {
                 Crashes.TrackError(ex);
             }
+        }
+
+        /// <summary>
+        /// Fills a stop's display fields for a list row: received time, exception pieces, priority
+        /// colour, piece details, shortened texts, sync state and photo counts. The stop list
+        /// shows its rows the same way.
+        /// </summary>
+        public static void PresentStop(MobileStopViewModel item)
+        {
+            item.StopRecivedAt = item.RecordCreated.ToString("MM/dd/yyyy") + " at " + item.RecordCreated.ToString("hh:mm tt");
+            // Exception pieces are the sum of the four exception counters. For
+            // example, 1 not received + 2 rejected damaged + 0 + 0 gives 3.
+            item.ExceptionPcs = item.ExpItemNotReceived + item.ExpCustRejDamage + item.ExpCustRejOther + item.ExpDrvLostTransit;
+            // Priority 1 shows Orange and 2 shows Red. Any other value, including 0,
+            // shows Green.
+            if (item.PriorityLevel == 1)
+            {
+                item.PriorityLevelColor = "Orange";
+            }
+            else if (item.PriorityLevel == 2)
+            {
+                item.PriorityLevelColor = "Red";
+            }
+            else
+            {
+                item.PriorityLevelColor = "Green";
+            }
+            // Stops with items count their ItemDetail entries. Others use the
+            // requested delivery piece count.
+            item.PcsDetails = $"Tot Pcs: {(item.IsStopWithItems ? item.ItemDetail.Count() : item.ReqDelPcs)} | Tot Pallets: {item.ReqDelPallets} | Tot Wgt:{item.Weight} | HazMat:{item.Hazmat}";
+            item.OpenSectionHeight = "0";
+            item.DeliveredDetailsHeight = "0";
+            item.IsExceptionShow = false;
+            // Texts longer than 25 characters are cut to their first 25 characters
+            // followed by "..". A 30-character note shows 25 characters and "..". Null
+            // and shorter texts pass through unchanged.
+            item.ShipmentShortDescription = item.ShipmentDescription != null && item.ShipmentDescription.Length > 25 ? item.ShipmentDescription.Substring(0, 25) + ".." : item.ShipmentDescription;
+            item.ShipmentShortNotes = item.ShipmentNotes != null && item.ShipmentNotes.Length > 25 ? item.ShipmentNotes.Substring(0, 25) + ".." : item.ShipmentNotes;
+            item.DeliveryShortNotes = item.DeliveryNotes != null && item.DeliveryNotes.Length > 25 ? item.DeliveryNotes.Substring(0, 25) + ".." : item.DeliveryNotes;
+            item.PickupShipmentShortDescription = item.PickupShipmentDescription != null && item.PickupShipmentDescription.Length > 25 ? item.PickupShipmentDescription.Substring(0, 25) + ".." : item.PickupShipmentDescription;
+            item.PickupShipmentShortNotes = item.PickupShipmentNotes != null && item.PickupShipmentNotes.Length > 25 ? item.PickupShipmentNotes.Substring(0, 25) + ".." : item.PickupShipmentNotes;
+            item.PickupShortNotes = item.PickupNotes != null && item.PickupNotes.Length > 25 ? item.PickupNotes.Substring(0, 25) + ".." : item.PickupNotes;
+            // This default is overwritten by the three-way status check below.
+            item.ServerSyncDetails = item.DeliverySyncDate.HasValue ? item.DeliverySyncDate.Value.ToString("hh:mm tt") + " - succeeded" : "Failed";
+            item.ExceptionCodeDetails = item.ExceptionCodeNavigation != null ? item.ExceptionCodeNavigation.ExceptionCode + "-" + item.ExceptionCodeNavigation.Description : "";
+            item.Address2 = item.Address2 == null ? "" : item.Address2;
+            item.ShipDateToDisplay = !item.ShipDate.HasValue ? "" : item.ShipDate.Value.ToString("MM/dd/yyyy");
+            item.ItemsCount = item.IsStopWithItems ? item.ItemDetail.Count() : 0;
+            // A sync date means success and clears the retry date and count. Otherwise
+            // a retry date shows "Failed-hh:mm tt(n)". With neither date, the stop
+            // shows "Waiting".
+            if (item.DeliverySyncDate.HasValue)
+            {
+                item.ServerSyncDetails = item.DeliverySyncDate.Value.ToString("hh:mm tt") + " - succeeded";
+                item.SyncTryingDate = null;
+                item.SyncTryingCount = 0;
+                item.ServerSyncDetailsColor = "#12f10f";
+            }
+            else if (item.SyncTryingDate.HasValue)
+            {
+                item.ServerSyncDetails = "Failed" + (!item.SyncTryingDate.HasValue ? "" : "-" + item.SyncTryingDate.Value.ToString("hh:mm tt") + "(" + item.SyncTryingCount.ToString() + ")");
+                item.ServerSyncDetailsColor = "Red";
+            }
+            else
+            {
+                item.ServerSyncDetails = "Waiting";
+                item.ServerSyncDetailsColor = "#F26730";
+            }
+            item.PaperworkPhotoCountDetails = item.PaperworkPhotoCount.ToString() + "/" + item.PaperworkPhotoCountOriginal.ToString();
+            item.PodPaperworkPhotoCountDetails = item.PODPaperworkPhotoCount.ToString() + "/" + item.PODPaperworkPhotoCountOriginal.ToString();
+            item.FreightPhotoCountDetails = item.FreightPhotoCount.ToString() + "/" + item.FreightPhotoCountOriginal.ToString();
+            // A null pickup photo count is shown as 0, as in "0/3".
+            int pickupPhotoCount = item.PickupPhotoCount.HasValue ? item.PickupPhotoCount.Value : 0;
+            item.PickupPhotoCountDetails = pickupPhotoCount.ToString() + "/" + item.PickupPhotoCountOriginal.ToString();
         }
 
         /// <summary>
