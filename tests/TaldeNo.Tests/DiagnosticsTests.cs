@@ -48,7 +48,7 @@ public class DiagnosticsTests
         var phone = SignedIn("T500", "term500");
         phone.Tap("link: =");
         Go(phone, "link: Settings");
-        Assert.True(phone.Shows($"Device Id : {AndroidDevice.AndroidId}") && phone.Shows("V:8.1.2"));
+        Assert.True(phone.Shows($"Device Id : {AndroidDevice.AndroidId}") && phone.Shows("V:8.1.2"), phone.Render());
         Assert.True(phone.Shows($"picker Select Scanner: {Scanner} (chosen: none)"));
 
         phone.Pick("Select Scanner", Scanner);

@@ -126,6 +126,7 @@ namespace AndroidStandIn
                 File.WriteAllText(idFile, Convert.ToHexString(Guid.NewGuid().ToByteArray())[..16].ToLowerInvariant());
             AndroidId = File.ReadAllText(idFile);
             lock (OpenDialogs) OpenDialogs.Clear();
+            Scanner.Connected = null;
             lock (StartedActivities) StartedActivities.Clear();
             Set(typeof(MediaPicker), "SetDefault", new CameraStandIn());
             Set(typeof(FilePicker), "SetDefault", new CameraStandIn());
