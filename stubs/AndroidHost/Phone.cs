@@ -18,7 +18,7 @@ namespace AndroidHost
         /// </summary>
         public Phone(string dataDirectory)
         {
-            AndroidDevice.Install(dataDirectory, Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
+            AndroidDevice.Install(dataDirectory);
             AndroidDevice.StartApplication<TaldeNo.MainApplication>();
             AndroidDevice.Launch<TaldeNo.MainActivity>();
             AndroidDevice.Dispatcher.RunUntilIdle();

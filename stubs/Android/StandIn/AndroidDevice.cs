@@ -35,11 +35,12 @@ namespace AndroidStandIn
 
         /// <summary>
         /// Sets the device up for the app whose AndroidManifest.xml is given (package name, version,
-        /// file provider), with its data kept in dataDirectory. The calling thread becomes the UI
-        /// thread.
+        /// file provider; by default the one packaged beside the app), with its data kept in
+        /// dataDirectory. The calling thread becomes the UI thread.
         /// </summary>
         public static void Install(string dataDirectory, string manifestPath = null)
         {
+            manifestPath ??= Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml");
             var packageName = "com.taldeno.dorvefen";
             var versionName = "1.0";
             DataDirectory = Directory.CreateDirectory(dataDirectory).FullName;
