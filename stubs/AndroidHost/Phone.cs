@@ -151,7 +151,9 @@ namespace AndroidHost
             var page = Page;
             text.AppendLine($"== {page.GetType().Name}{(string.IsNullOrEmpty(page.Title) ? "" : $" \"{page.Title}\"")}");
             var titleView = page.Parent is NavigationPage ? NavigationPage.GetTitleView(page) : null;
-            foreach (var element in (titleView == null ? Enumerable.Empty<Element>() : Visible(titleView)).Concat(Visible(page)))
+            // The title view is also among the page's own children: it is shown once, first.
+            var title = titleView == null ? new List<Element>() : Visible(titleView).ToList();
+            foreach (var element in title.Concat(Visible(page).Except(title)))
             {
                 var line = Describe(element)?.ReplaceLineEndings(" ");
                 if (line == null) continue;
