@@ -248,7 +248,7 @@ public class CameraScannerViewModel : BaseViewModel
                         TotalScanned = TotalScanned + 1;
                         // These two counters change only for new matching codes. Unmatched codes
                         // leave them as they are.
-                        ExpectedPieceCount = ExpectedPieceCount + 1;
+                        ExpectedScanned = ExpectedScanned + 1;
                     }
                 }
                 else
@@ -275,6 +275,7 @@ public class CameraScannerViewModel : BaseViewModel
                     // Unlike matched codes, unmatched codes are appended every time, so repeats
                     // appear more than once.
                     BadScanCodeList.Add(BarCode);
+                    UnexpectedScanned = UnexpectedScanned + 1;
                     BarCodeData = new ObservableCollection<BarCodeResult>(BarCodeData);
                     IAudioManager audioManager = AudioManager.Current;
                     Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shorterror.mp3");

@@ -372,7 +372,7 @@ namespace TaldeNo.ViewModels
             LastSyncDatetime = ApplicationStateService.LastSyncDateTime.ToString("MM/dd hh:mm t");
             IsManualDelivery = false;
             IsSelectAll = false;
-            Task.Run(LoadPageData);
+            LoadPageData();
             TotalScanPiecesCount = 0;
             RemainScanPiecesCount = 0;
             RemainBarCodeScanList = new ObservableCollection<ItemDetail>();
@@ -413,11 +413,6 @@ namespace TaldeNo.ViewModels
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
-            }
-            if (!string.IsNullOrWhiteSpace(ApplicationStateService.ScannerName))
-            {
-                SelectedBthDevice = ApplicationStateService.ScannerName;
-                ConnectBluetoothDevice();
             }
 
             string barcode = parameters["Barcode"] as string;
