@@ -24,7 +24,8 @@ namespace AndroidStandIn
 
     public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
     {
-        private readonly Thread _thread = Thread.CurrentThread;
+        private readonly HostSynchronizationContext _context;
+        private Thread _thread = Thread.CurrentThread;
         private readonly ConcurrentQueue<Action> _queue = new();
         private readonly AutoResetEvent _posted = new(false);
         private readonly List<HostTimer> _timers = new();
@@ -49,7 +50,18 @@ namespace AndroidStandIn
         public HostDispatcher(HostClock clock)
         {
             Clock = clock;
-            SynchronizationContext.SetSynchronizationContext(new HostSynchronizationContext(this));
+            _context = new HostSynchronizationContext(this);
+            Loop();
+        }
+
+        /// <summary>
+        /// The thread that runs the queue is the UI thread, with the UI thread's context.
+        /// </summary>
+        private void Loop()
+        {
+            _thread = Thread.CurrentThread;
+            if (SynchronizationContext.Current != _context)
+                SynchronizationContext.SetSynchronizationContext(_context);
         }
 
         public HostClock Clock { get; }
@@ -117,6 +129,7 @@ namespace AndroidStandIn
         /// </summary>
         public void RunUntilIdle(Action action = null, TimeSpan? timeout = null)
         {
+            Loop();
             action?.Invoke();
             var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
             var quietSince = DateTime.UtcNow;
@@ -149,6 +162,7 @@ namespace AndroidStandIn
         /// </summary>
         public bool RunUntil(Func<bool> condition, TimeSpan? timeout = null)
         {
+            Loop();
             var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
             while (DateTime.UtcNow < end)
             {
