@@ -56,6 +56,7 @@ namespace AndroidStandIn
 
             InstallDevices(manifestPath, ref packageName, ref versionName);
             _connectivity = new ConnectivityStandIn();
+            HttpClient.DefaultProxy = new NetworkRoute(_connectivity);
             Set(typeof(SecureStorage), "SetDefault", new SecureStorageStandIn(DataDirectory));
             Set(typeof(Preferences), "SetDefault", new PreferencesStandIn(DataDirectory));
             Set(typeof(Connectivity), "SetCurrent", _connectivity);

@@ -120,6 +120,21 @@ namespace AndroidStandIn
         public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
     }
 
+    /// <summary>
+    /// The device's route to the network: direct while Wi-Fi is on; with it off, every request of
+    /// the app fails to connect, as on a phone with no network.
+    /// </summary>
+    internal sealed class NetworkRoute(ConnectivityStandIn connectivity) : System.Net.IWebProxy
+    {
+        private static readonly Uri Nowhere = new("http://127.0.0.1:1");
+
+        public System.Net.ICredentials Credentials { get; set; }
+
+        public Uri GetProxy(Uri destination) => Nowhere;
+
+        public bool IsBypassed(Uri host) => connectivity.IsOn;
+    }
+
     internal sealed class GeolocationStandIn(TimeProvider clock) : IGeolocation
     {
         /// <summary>
