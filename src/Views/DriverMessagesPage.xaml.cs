@@ -530,6 +530,17 @@ public partial class DriverMessagesPage : ContentPage
             return Application.Current.Resources[key];
         }
 
+        /// <summary>
+        /// The picture of a chat item, shown only when it has one.
+        /// </summary>
+        protected Image MessageImage()
+        {
+            var image = new Image { HeightRequest = 120 };
+            image.SetBinding(Image.SourceProperty, new Binding("Image"));
+            image.SetBinding(VisualElement.IsVisibleProperty, new Binding("Image", converter: (IValueConverter)FindResource("NullObjectToFalseBoolConverter")));
+            return image;
+        }
+
         protected Label BoundLabel(string path, string colorKey, FontAttributes attributes = FontAttributes.None)
         {
             var label = new Label { TextColor = (Color)FindResource(colorKey), FontAttributes = attributes, LineBreakMode = LineBreakMode.WordWrap };
@@ -563,15 +574,12 @@ public partial class DriverMessagesPage : ContentPage
     {
         internal override object LoadDataTemplate()
         {
-            var image = new Image { HeightRequest = 120 };
-            image.SetBinding(Image.SourceProperty, new Binding("Image"));
-            image.SetBinding(VisualElement.IsVisibleProperty, new Binding("Image", converter: (IValueConverter)FindResource("NullObjectToFalseBoolConverter")));
             return new VerticalStackLayout
             {
                 Margin = new Thickness(60, 2, 5, 2),
                 Padding = new Thickness(8),
                 BackgroundColor = (Color)FindResource("DORVEFENBlue"),
-                Children = { BoundLabel("Text", "DORVEFENWhite"), image }
+                Children = { BoundLabel("Text", "DORVEFENWhite"), MessageImage() }
             };
         }
     }
@@ -583,15 +591,12 @@ public partial class DriverMessagesPage : ContentPage
     {
         internal override object LoadDataTemplate()
         {
-            var image = new Image { HeightRequest = 120 };
-            image.SetBinding(Image.SourceProperty, new Binding("Image"));
-            image.SetBinding(VisualElement.IsVisibleProperty, new Binding("Image", converter: (IValueConverter)FindResource("NullObjectToFalseBoolConverter")));
             return new VerticalStackLayout
             {
                 Margin = new Thickness(5, 2, 60, 2),
                 Padding = new Thickness(8),
                 BackgroundColor = (Color)FindResource("DORVEFENYellow"),
-                Children = { BoundLabel("Author.Name", "DORVEFENBlack", FontAttributes.Bold), BoundLabel("Text", "DORVEFENBlack"), image }
+                Children = { BoundLabel("Author.Name", "DORVEFENBlack", FontAttributes.Bold), BoundLabel("Text", "DORVEFENBlack"), MessageImage() }
             };
         }
     }

@@ -16,20 +16,6 @@ public class OfflineSyncTests
 {
     private static MobileApiStore Store => MobileApiServer.Store;
 
-    /// <summary>
-    /// D200 on the stop list of M-2001, with the seeded message taken away so that no unread
-    /// message holds the work back.
-    /// </summary>
-    private static Phone OnStopList()
-    {
-        var phone = PhoneSteps.Start();
-        lock (Store) Store["Messages"].Clear();
-        phone.SignIn("D200", "pass200");
-        phone.Check("check box");
-        phone.Tap("button (Start Route)");
-        return phone;
-    }
-
     private static void OpenUpdateCache(Phone phone)
     {
         phone.Tap("link: Menu");
@@ -40,7 +26,7 @@ public class OfflineSyncTests
     [Fact]
     public void A_delivery_made_working_offline_waits_and_update_now_sends_it()
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
         phone.Tap("link: Harbor Foods");
         phone.Tap("button (Deliver)");
         AndroidDevice.Dispatcher.RunUntil(() => phone.Shows("text: Harbor Foods"));
@@ -63,7 +49,7 @@ public class OfflineSyncTests
     [Fact]
     public void Update_now_says_when_nothing_waits_and_asks_to_retry_without_a_network()
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
         OpenUpdateCache(phone);
 
         phone.Tap("button (Update Now)");
@@ -78,7 +64,7 @@ public class OfflineSyncTests
     [Fact]
     public void A_stop_added_on_the_server_arrives_at_the_minute_sync_with_a_notification()
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
         LocalNotificationCenter.Current.Shown.Clear();
         var stop = Store.Get("Stops", 1001);
         stop["stop_event_id"] = 5099;
@@ -94,7 +80,7 @@ public class OfflineSyncTests
     [Fact]
     public void Gps_points_are_posted_each_minute_and_sent_in_a_batch_after_being_offline()
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
         int Points() => Store.All("Gps").Count(p => p["DriverId"]?.ToString() == "2");
 
         phone.Do("wait 60");

@@ -57,6 +57,20 @@ public static class PhoneSteps
         phone.Tap("button (Login)");
     }
 
+    /// <summary>
+    /// D200 on the stop list of M-2001, with the seeded message to the driver taken away so that
+    /// no unread message holds the work back.
+    /// </summary>
+    public static Phone OnStopList()
+    {
+        var phone = Start();
+        lock (MobileApi.MobileApiServer.Store) MobileApi.MobileApiServer.Store["Messages"].Clear();
+        phone.SignIn("D200", "pass200");
+        phone.Check("check box");
+        phone.Tap("button (Start Route)");
+        return phone;
+    }
+
     public static bool Shows(this Phone phone, string text) => phone.Render().Contains(text);
 
     private static void Ok(Phone phone, string answer) => Assert.True(answer == null, $"{answer}\n{phone.Render()}");

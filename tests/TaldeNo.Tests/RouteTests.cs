@@ -14,23 +14,9 @@ public class RouteTests
 {
     private static MobileApiStore Store => MobileApiServer.Store;
 
-    /// <summary>
-    /// D200 on the stop list of M-2001, with the seeded message to the driver taken away so that
-    /// no unread message holds the delivery back.
-    /// </summary>
-    private static Phone OnStopList()
-    {
-        var phone = PhoneSteps.Start();
-        lock (Store) Store["Messages"].Clear();
-        phone.SignIn("D200", "pass200");
-        phone.Check("check box");
-        phone.Tap("button (Start Route)");
-        return phone;
-    }
-
     private static Phone AtDelivery(string stopName)
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
         phone.Tap($"link: {stopName}");
         phone.Tap("button (Deliver)");
         // The delivery page reads its stop after a second's delay.
@@ -110,7 +96,7 @@ public class RouteTests
     [Fact]
     public void The_stop_list_shows_the_manifests_stops_and_redraws_once_on_each_sync()
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
         var list = Assert.IsType<StopsListViewModel>(phone.Page.BindingContext);
 
         Assert.Equal(["Harbor Foods", "Mercy Clinic", "Bright Office", "Corner Books", "ACME Pickup"], list.StopsList.Select(s => s.StopNameForSort));
@@ -137,7 +123,7 @@ public class RouteTests
     [Fact]
     public void A_tapped_stop_opens_its_details_which_open_the_delivery_page_its_items_ask_for()
     {
-        var phone = OnStopList();
+        var phone = PhoneSteps.OnStopList();
 
         phone.Tap("link: Harbor Foods");
         Assert.IsType<StopDetailPage>(phone.Page);
