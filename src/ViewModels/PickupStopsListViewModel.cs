@@ -229,9 +229,10 @@ namespace TaldeNo.ViewModels
             }
             IsConnectionAvailable = ApplicationStateService.IsWorkInOffline.HasValue;
             this.ConnectivityStatusText = this.IsConnectionAvailable ? "Offline" : "ONLINE";
-            // The "stop" parameter must be present. PopulateList reads Stop.PickupStopName to
+            // The "stop" parameter must be present on the first visit; a page gone back from
+            // without it keeps the group's stop. PopulateList reads Stop.PickupStopName to
             // filter, so this mapping has to happen first.
-            Stop = Mapper.Map<MobileStopViewModel>(parameters["stop"]);
+            Stop = Mapper.Map<MobileStopViewModel>(parameters["stop"] ?? Stop);
             PopulateList();
             this.IsBusy = false;
         }
@@ -261,6 +262,8 @@ namespace TaldeNo.ViewModels
                     Stop.TotalPickupStops = groupStops.Count;
                     Stop.TotalPickupPcs = groupStops.Where(x => x.ReqPuPcs.HasValue).Sum(x => x.ReqPuPcs.Value);
                     Stop.TotalPickupPallets = groupStops.Where(x => x.ReqPuPallets.HasValue).Sum(x => x.ReqPuPallets.Value);
+                    // The header read Stop before its totals were written.
+                    RaisePropertyChanged(nameof(Stop));
                     // True when any stop in the group has Status 20.
                     IsStopsCompleted = groupStops.Any(x => x.Status == 20);
                     // Stops are numbered in StopName order, and each one carries the totals for
