@@ -177,10 +177,9 @@ namespace TaldeNo.Views
                 completedButton.Padding = new global::Microsoft.Maui.Thickness(5, 8);
                 completedButton.Style = (global::Microsoft.Maui.Controls.Style)FindResource("GreenButton");
                 // Every status button starts hidden. A DataTrigger shows it only while Status
-                // matches the trigger's value. Status is compared as the string "30" here, "40"
-                // for Exceptioned, and "20" for Pickup Now and Exception. The match uses object
-                // equality, so a Status of another type, such as the integer 30, does not match
-                // the string and the button stays hidden.
+                // matches the trigger's value. Status is compared with the string "30" here, "40"
+                // for Exceptioned, and "20" for Pickup Now and Exception. The trigger converts the
+                // string to the type of the bound value, so an integer Status of 30 matches "30".
                 completedButton.IsVisible = false;
                 completedButton.Text = "Completed";
                 var completedTrigger = new global::Microsoft.Maui.Controls.DataTrigger(typeof(global::Microsoft.Maui.Controls.Button));
