@@ -59,12 +59,13 @@ public static class PhoneSteps
 
     /// <summary>
     /// D200 on the stop list of M-2001, with the seeded message to the driver taken away so that
-    /// no unread message holds the work back.
+    /// no unread message holds the work back, and the scanner's name saved first when given.
     /// </summary>
-    public static Phone OnStopList()
+    public static Phone OnStopList(string scannerName = null)
     {
         var phone = Start();
         lock (MobileApi.MobileApiServer.Store) MobileApi.MobileApiServer.Store["Messages"].Clear();
+        if (scannerName != null) SecureStorage.SetAsync("ScannerName", scannerName).Wait();
         phone.SignIn("D200", "pass200");
         phone.Check("check box");
         phone.Tap("button (Start Route)");
@@ -72,6 +73,16 @@ public static class PhoneSteps
     }
 
     public static bool Shows(this Phone phone, string text) => phone.Render().Contains(text);
+
+    /// <summary>
+    /// Lets the app run until the condition holds, for what the scanner's service does on its
+    /// own thread (it polls its socket every 200 ms).
+    /// </summary>
+    public static void WaitFor(this Phone phone, Func<bool> condition)
+    {
+        for (var i = 0; i < 40 && !condition(); i++) phone.Do("wait 0.3");
+        Assert.True(condition(), phone.Render());
+    }
 
     private static void Ok(Phone phone, string answer) => Assert.True(answer == null, $"{answer}\n{phone.Render()}");
 }

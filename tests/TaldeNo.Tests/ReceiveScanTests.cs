@@ -28,13 +28,6 @@ public class ReceiveScanTests : IDisposable
         _receive = Assert.IsType<ReceiveScanViewModel>(Assert.IsType<ReceiveScanPage>(_phone.Page).BindingContext);
     }
 
-    /// <summary>The scanner's service polls its socket every 200 ms on a pool thread: lets the app run until the condition holds.</summary>
-    private void WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 40 && !condition(); i++) _phone.Do("wait 0.3");
-        Assert.True(condition(), _phone.Render());
-    }
-
     private static List<int?> ScanTypes(int itemId)
         => MobileApiServer.Store.FindItem(itemId)["ItemScanEvent"].AsArray().Select(e => MobileApiStore.Int(e["ScanTypeId"])).ToList();
 
@@ -51,10 +44,10 @@ public class ReceiveScanTests : IDisposable
     public void A_barcode_from_the_paired_scanner_is_received_on_the_server_and_complete_returns_to_login()
     {
         OpenReceiveScan("CS4070");
-        WaitFor(() => _phone.Shows("text: Connected"));
+        _phone.WaitFor(() => _phone.Shows("text: Connected"));
 
         Assert.Null(_phone.Do("scan RCV-1001"));
-        WaitFor(() => ScanTypes(3101).Count > 0);
+        _phone.WaitFor(() => ScanTypes(3101).Count > 0);
 
         Assert.Equal([1], ScanTypes(3101));
         Assert.Equal(["shortdign.wav"], Sounds());
@@ -68,17 +61,17 @@ public class ReceiveScanTests : IDisposable
     public void A_scan_made_offline_is_queued_and_complete_sends_it()
     {
         OpenReceiveScan("CS4070");
-        WaitFor(() => _phone.Shows("text: Connected"));
+        _phone.WaitFor(() => _phone.Shows("text: Connected"));
         _phone.Do("network off");
 
         _phone.Do("scan RCV-1002");
-        WaitFor(() => _receive.ApplicationStateService.ItemScanEventsToSend.Count > 0);
+        _phone.WaitFor(() => _receive.ApplicationStateService.ItemScanEventsToSend.Count > 0);
 
         Assert.True(_phone.Shows("link: Offline") && _phone.Shows("Scanned/Total : 1/7"));
         Assert.Empty(ScanTypes(3102));
         _phone.Do("network on");
         _phone.Tap("button (Complete)");
-        WaitFor(() => ScanTypes(3102).Count > 0);
+        _phone.WaitFor(() => ScanTypes(3102).Count > 0);
         Assert.Equal([1], ScanTypes(3102));
         Assert.IsType<LoginPage>(_phone.Page);
     }
@@ -87,10 +80,10 @@ public class ReceiveScanTests : IDisposable
     public void An_unknown_barcode_plays_the_error_sound_and_changes_nothing()
     {
         OpenReceiveScan("CS4070");
-        WaitFor(() => _phone.Shows("text: Connected"));
+        _phone.WaitFor(() => _phone.Shows("text: Connected"));
 
         _phone.Do("scan NOT-A-PIECE");
-        WaitFor(() => Sounds().Count > 0);
+        _phone.WaitFor(() => Sounds().Count > 0);
 
         Assert.Equal(["shorterror.mp3"], Sounds());
         Assert.True(_phone.Shows("Scanned/Total : 0/7"));
@@ -102,15 +95,15 @@ public class ReceiveScanTests : IDisposable
     public void The_scanner_connects_by_its_saved_name_and_its_codes_arrive_upper_case_without_repeats()
     {
         OpenReceiveScan("cs4070");
-        WaitFor(() => _phone.Shows("text: Connected"));
+        _phone.WaitFor(() => _phone.Shows("text: Connected"));
         _receive.EventAggregator.GetEvent<BarCodeCaptureEvent>().Subscribe(_arrived.Add);
 
         _phone.Do("scan rcv-1003");
-        WaitFor(() => _arrived.Count == 1);
+        _phone.WaitFor(() => _arrived.Count == 1);
         _phone.Do("scan rcv-1003");
         for (var i = 0; i < 3; i++) _phone.Do("wait 0.3");
         _phone.Do("scan RCV-1004");
-        WaitFor(() => _arrived.Count == 2);
+        _phone.WaitFor(() => _arrived.Count == 2);
 
         Assert.Equal(["RCV-1003", "RCV-1004"], _arrived);
         Assert.True(_phone.Shows("Scanned/Total : 2/7"));
@@ -148,7 +141,7 @@ public class ReceiveScanTests : IDisposable
         _phone.Tap("button (Complete/Close)");
 
         Assert.IsType<ReceiveScanPage>(_phone.Page);
-        WaitFor(() => ScanTypes(3103).Count > 0);
+        _phone.WaitFor(() => ScanTypes(3103).Count > 0);
         Assert.Equal([1], ScanTypes(3103));
         Assert.True(_phone.Shows("Scanned/Total : 1/7"));
     }

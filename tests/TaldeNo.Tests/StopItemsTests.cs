@@ -14,20 +14,12 @@ namespace TaldeNo.Tests;
 public class StopItemsTests : IDisposable
 {
     private static MobileApiStore Store => MobileApiServer.Store;
-    private readonly Phone _phone = PhoneSteps.Start();
+    private Phone _phone;
     private StopItemsDeliveryUpdateViewModel _items;
 
-    /// <summary>
-    /// The stop's details on the route, with the seeded message taken away so that its gate does
-    /// not hold the work back, and the scanner's name saved first when given.
-    /// </summary>
     private void AtStop(string stopName, string scannerName = null)
     {
-        lock (Store) Store["Messages"].Clear();
-        if (scannerName != null) SecureStorage.SetAsync("ScannerName", scannerName).Wait();
-        _phone.SignIn("D200", "pass200");
-        _phone.Check("check box");
-        _phone.Tap("button (Start Route)");
+        _phone = PhoneSteps.OnStopList(scannerName);
         _phone.Tap($"link: {stopName}");
     }
 
@@ -36,12 +28,6 @@ public class StopItemsTests : IDisposable
         AtStop("Bright Office", scannerName);
         _phone.Tap("button (Deliver)");
         _items = Assert.IsType<StopItemsDeliveryUpdateViewModel>(Assert.IsType<StopItemsDeliveryUpdatePage>(_phone.Page).BindingContext);
-    }
-
-    private void WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 40 && !condition(); i++) _phone.Do("wait 0.3");
-        Assert.True(condition(), _phone.Render());
     }
 
     private static List<int?> ScanTypes(int itemId)
@@ -59,16 +45,16 @@ public class StopItemsTests : IDisposable
     public void Pieces_scanned_camera_read_and_ticked_are_delivery_scans_on_the_server_and_the_delivery_goes_back_to_the_list()
     {
         AtItems("CS4070");
-        WaitFor(() => _phone.Shows("text: Connected"));
+        _phone.WaitFor(() => _phone.Shows("text: Connected"));
 
         _phone.Do("scan ITM-0001");
-        WaitFor(() => ScanTypes(3001).Count > 0);
+        _phone.WaitFor(() => ScanTypes(3001).Count > 0);
         _phone.Do("scan NOT-A-PIECE");
-        WaitFor(() => AudioManager.Played.Count > 1);
+        _phone.WaitFor(() => AudioManager.Played.Count > 1);
         _phone.Tap("button (Camera)");
         _phone.Do("camera ITM-0002");
         _phone.Tap("button (Complete/Close)");
-        WaitFor(() => ScanTypes(3002).Count > 0);
+        _phone.WaitFor(() => ScanTypes(3002).Count > 0);
         _phone.Tap("button (Manual)");
         TickRow("ITM-0003");
         _phone.Tap("button (Go)");
