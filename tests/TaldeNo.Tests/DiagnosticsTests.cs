@@ -18,23 +18,7 @@ public class DiagnosticsTests
     {
         var phone = PhoneSteps.Start();
         phone.SignIn(driverNumber, password);
-        Settle(phone);
         return phone;
-    }
-
-    /// <summary>
-    /// Taps, then lets the page's busy work (its one-second delays) finish.
-    /// </summary>
-    private static void Go(Phone phone, string text)
-    {
-        phone.Tap(text);
-        Settle(phone);
-    }
-
-    private static void Settle(Phone phone)
-    {
-        Assert.True(AndroidDevice.Dispatcher.RunUntil(() => !((BaseViewModel)phone.Page.BindingContext).IsBusy));
-        AndroidDevice.Dispatcher.RunUntilIdle();
     }
 
     private static T ViewModel<T>(Phone phone) => Assert.IsType<T>(phone.Page.BindingContext);
@@ -47,7 +31,7 @@ public class DiagnosticsTests
     {
         var phone = SignedIn("T500", "term500");
         phone.Tap("link: =");
-        Go(phone, "link: Settings");
+        phone.Tap("link: Settings");
         Assert.True(phone.Shows($"Device Id : {AndroidDevice.AndroidId}") && phone.Shows("V:8.1.2"), phone.Render());
         Assert.True(phone.Shows($"picker Select Scanner: {Scanner} (chosen: none)"));
 
@@ -56,13 +40,13 @@ public class DiagnosticsTests
         Assert.True(AndroidDevice.Dispatcher.RunUntil(() => phone.Shows("text: Connected")));
         phone.Pick("Select Picture Quality", "0.5");
         Assert.Equal(0.5, ViewModel<DiagnosticsPageViewModel>(phone).ApplicationStateService.GetPictureQualityValue());
-        Go(phone, "button (Back)");
+        phone.Tap("button (Back)");
         Assert.IsType<TerminalFunctionsPage>(phone.Page);
 
         // The app starts again: the receive page finds the scanner in what was saved.
         phone = new Phone(AndroidDevice.DataDirectory);
         phone.SignIn("I300", "ind300");
-        Go(phone, "button (Receive Scan)");
+        phone.Tap("button (Receive Scan)");
         var receive = ViewModel<ReceiveScanViewModel>(phone);
         Assert.True(AndroidDevice.Dispatcher.RunUntil(() => receive.IsScannerConnected));
         Assert.Equal(Scanner, receive.SelectedBthDevice);
@@ -73,13 +57,13 @@ public class DiagnosticsTests
     public void Diagnostics_opened_from_a_freight_issue_hands_the_issue_back()
     {
         var phone = SignedIn("T500", "term500");
-        Go(phone, "button (View Details)");
+        phone.Tap("button (View Details)");
         Assert.True(phone.Shows("Pro Numbers : 1"));
 
         phone.Tap("link: =");
-        Go(phone, "link: Settings");
+        phone.Tap("link: Settings");
         Assert.IsType<DiagnosticsPage>(phone.Page);
-        Go(phone, "button (Back)");
+        phone.Tap("button (Back)");
 
         Assert.IsType<FreightPaperworkIssuePage>(phone.Page);
         Assert.True(phone.Shows("Pro Numbers : 1"));
@@ -97,7 +81,6 @@ public class DiagnosticsTests
         phone.Tap("link: =");
         phone.Tap("link: Log Out");
         phone.Answer("Yes");
-        Settle(phone);
 
         Assert.IsType<LoginPage>(phone.Page);
         var log = Assert.Single(Logs(2));
@@ -108,14 +91,13 @@ public class DiagnosticsTests
     public void Log_out_from_receive_scan_stops_the_polling_and_GPS()
     {
         var phone = SignedIn("I300", "ind300");
-        Go(phone, "button (Receive Scan)");
+        phone.Tap("button (Receive Scan)");
         phone.Do("wait 60");
         var posted = MobileApiServer.Store.All("Gps").Count();
         Assert.True(posted > 0);
 
         AndroidDevice.Dispatcher.RunUntilIdle(() => ViewModel<ReceiveScanViewModel>(phone).LogOutCommand.Execute(null));
         phone.Answer("Yes");
-        Settle(phone);
         Assert.IsType<LoginPage>(phone.Page);
         Assert.Equal("I300", MobileApiStore.Str(Assert.Single(Logs(2))["DriverNumber"]));
 
@@ -129,7 +111,7 @@ public class DiagnosticsTests
         var phone = SignedIn("A900", "admin900");
         phone.Type("Issue Driver Number", "D200");
         phone.Type("Issue Driver Password", "pass200");
-        Go(phone, "button (Login As Issue Driver)");
+        phone.Tap("button (Login As Issue Driver)");
         Assert.IsType<DriverManifestSelectionPage>(phone.Page);
 
         AndroidDevice.Dispatcher.RunUntilIdle(() => ViewModel<DriverManifestSelectionViewModel>(phone).LogOutCommand.Execute(null));

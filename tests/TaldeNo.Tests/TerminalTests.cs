@@ -19,25 +19,8 @@ public class TerminalTests
         var phone = PhoneSteps.Start();
         SecureStorage.SetAsync("ScannerName", "CS4070 Barcode Scanner").Wait();
         phone.SignIn("T500", "term500");
-        Settle(phone);
         Assert.IsType<TerminalFunctionsPage>(phone.Page);
         return phone;
-    }
-
-    /// <summary>
-    /// Taps, then lets the page's busy work (its one-second delays) finish: the host's idle check
-    /// counts the process's timers, which earlier tests' apps also hold.
-    /// </summary>
-    private static void Go(Phone phone, string text, int skip = 0)
-    {
-        phone.Tap(text, skip);
-        Settle(phone);
-    }
-
-    private static void Settle(Phone phone)
-    {
-        AndroidDevice.Dispatcher.RunUntil(() => !((BaseViewModel)phone.Page.BindingContext).IsBusy);
-        AndroidDevice.Dispatcher.RunUntilIdle();
     }
 
     [Fact]
@@ -59,19 +42,19 @@ public class TerminalTests
     public void A_new_issue_is_checked_saved_with_a_photo_and_a_note_then_updated_with_a_second_note()
     {
         var phone = SignedIn();
-        Go(phone, "button (Start New Issue)");
+        phone.Tap("button (Start New Issue)");
 
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
         Assert.Equal("Please select terminal", phone.Answer("Okay"));
         phone.Pick("Select Terminal", "Seattle Terminal");
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
         Assert.Equal("Please capture images", phone.Answer("Okay"));
-        Go(phone, "button (Take Photo)");
+        phone.Tap("button (Take Photo)");
         Assert.True(phone.Shows("Images : 1"));
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
         Assert.Equal("Please enter issue", phone.Answer("Okay"));
         phone.Type("Enter Issue", "Crate with no label");
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
 
         Assert.IsType<TerminalFunctionsPage>(phone.Page);
         Assert.True(phone.Shows("Note : Crate with no label"));
@@ -80,10 +63,10 @@ public class TerminalTests
         Assert.Equal(2, (int)issue["TerminalLocatedId"]);
         Assert.Single(issue["UnknownFreightImage"].AsArray());
 
-        Go(phone, "button (View Details)", skip: 1);
+        phone.Tap("button (View Details)", skip: 1);
         Assert.True(phone.Shows("Images : 1") && phone.Shows("Crate with no label"));
         phone.Type("Enter Issue", "Forklift damage noted");
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
 
         Assert.IsType<TerminalFunctionsPage>(phone.Page);
         Assert.True(phone.Shows("Note : Forklift damage noted"));
@@ -96,23 +79,23 @@ public class TerminalTests
     public void Pro_numbers_are_scanned_typed_and_seen_by_the_camera_and_one_is_removed()
     {
         var phone = SignedIn();
-        Go(phone, "button (View Details)");
-        Go(phone, "button (Pro Numbers)");
+        phone.Tap("button (View Details)");
+        phone.Tap("button (Pro Numbers)");
         Assert.True(phone.Shows("text: 123456789"));
 
         phone.Type("Scanned codes", "111222333");
         Assert.Null(phone.Do("camera 444555666"));
         Assert.Null(phone.Do("scan 777888999"));
-        Go(phone, "button (Remove)");
+        phone.Tap("button (Remove)");
         Assert.Empty(MobileApiServer.Store.Get("FreightIssues", 601)["UnknownFreightBarcode"].AsArray());
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
 
         Assert.IsType<FreightPaperworkIssuePage>(phone.Page);
         Assert.True(phone.Shows("Pro Numbers : 3") && phone.Shows("Barcodes : 0"));
         Assert.True(phone.Shows("Select Terminal: Portland Terminal | Seattle Terminal (chosen: Portland Terminal)"));
-        Go(phone, "button (Take Photo)");
+        phone.Tap("button (Take Photo)");
         phone.Type("Enter Issue", "Three pro labels found");
-        Go(phone, "button (Save)");
+        phone.Tap("button (Save)");
         var barcodes = MobileApiServer.Store.Get("FreightIssues", 601)["UnknownFreightBarcode"].AsArray();
         Assert.Equal(["111222333", "444555666", "777888999"], barcodes.Select(b => (string)b["BarcodeValue"]));
         Assert.All(barcodes, b => Assert.True((int)b["Id"] > 0 && (int)b["BarcodeTypeId"] == 1));
@@ -122,11 +105,11 @@ public class TerminalTests
     public void A_pro_number_removed_offline_is_queued_for_deleting()
     {
         var phone = SignedIn();
-        Go(phone, "button (View Details)");
-        Go(phone, "button (Pro Numbers)");
+        phone.Tap("button (View Details)");
+        phone.Tap("button (Pro Numbers)");
         phone.Do("network off");
 
-        Go(phone, "button (Remove)");
+        phone.Tap("button (Remove)");
 
         Assert.False(phone.Shows("text: 123456789"));
         Assert.Single(MobileApiServer.Store.Get("FreightIssues", 601)["UnknownFreightBarcode"].AsArray());
@@ -140,13 +123,13 @@ public class TerminalTests
     {
         var phone = SignedIn();
         phone.Pick("Select Status", "Closed");
-        Go(phone, "button (View Details)");
+        phone.Tap("button (View Details)");
 
-        Go(phone, "button (Take Photo)");
+        phone.Tap("button (Take Photo)");
         Assert.Equal("This issue is closed. You cannot add new images", phone.Answer("Okay"));
-        Go(phone, "button (Pro Numbers)");
+        phone.Tap("button (Pro Numbers)");
         Assert.Equal("This issue is closed. You cannot add pronumbers", phone.Answer("Okay"));
-        Go(phone, "button (Barcodes)");
+        phone.Tap("button (Barcodes)");
         Assert.Equal("This issue is closed. You cannot add barcodes", phone.Answer("Okay"));
         Assert.True(phone.Shows("Images : 0"));
         Assert.IsType<FreightPaperworkIssuePage>(phone.Page);
