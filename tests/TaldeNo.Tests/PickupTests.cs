@@ -16,16 +16,11 @@ public class PickupTests
 
     /// <summary>
     /// D200's pickups of ACME Pickup, rows in stop name order: Lake Office Supply (1006), Pine
-    /// Grocers (1007), Westside Hardware (1005). The seeded message is taken away so that no
-    /// unread message holds the pickups back.
+    /// Grocers (1007), Westside Hardware (1005).
     /// </summary>
     private static Phone OnPickups()
     {
-        var phone = PhoneSteps.Start();
-        lock (Store) Store["Messages"].Clear();
-        phone.SignIn("D200", "pass200");
-        phone.Check("check box");
-        phone.Tap("button (Start Route)");
+        var phone = PhoneSteps.OnStopList();
         phone.Tap("link: ACME Pickup");
         // The list reads its stops after a second's delay.
         AndroidDevice.Dispatcher.RunUntil(() => phone.Shows("button (Pickup Now)"));
