@@ -83,6 +83,8 @@ public class DriverManifestSelectionViewModel : BaseViewModel
 
         IsNewMessageAvailable = ApplicationStateService.IsNewMessageAvailable;
 
+        DriverNumber = ApplicationStateService.SignedInDriverDetail?.DriverNumber ?? "";
+
         DriverInfo = $"{ApplicationStateService.SignedInDriverDetail.FirstName} {ApplicationStateService.SignedInDriverDetail.LastName} : {ApplicationStateService.SignedInDriverDetail.DriverNumber}";
 
         NoManifestInfo = "NotFound";

@@ -67,7 +67,7 @@ public class RouteTests
         Assert.Equal("10", Store.Get("Manifests", 101)["StatusId"].ToString());
         Assert.Equal("1", Store.Get("Manifests", 102)["StatusId"].ToString());
         var log = Store.All("ActivityLogs").Last();
-        Assert.Equal("1 101", $"{log["ActivityType"]} {log["DriverManifestId"]}");
+        Assert.Equal("1 101 D100", $"{log["ActivityType"]} {log["DriverManifestId"]} {log["DriverNumber"]}");
 
         phone.Tap("link: Menu");
         phone.Tap("button (Log Out)");
