@@ -25,7 +25,7 @@ public class AddOverageScansViewModel : BaseViewModel
 
     public AddOverageScansViewModel(INavigationService navigationService, IApplicationStateService applicationStateService,
         IEventAggregator eventAggregator, IConnectivityService connectivityService, IStopService stopService,
-        IPageDialogService pageDialogService, IMapper mapper) : base(navigationService)
+        IPageDialogService pageDialogService, IMapper mapper, IBluetoothSerialService bluetoothSerialService) : base(navigationService)
     {
         ApplicationStateService = applicationStateService;
         EventAggregator = eventAggregator;
@@ -33,6 +33,7 @@ public class AddOverageScansViewModel : BaseViewModel
         StopService = stopService;
         PageDialogService = pageDialogService;
         Mapper = mapper;
+        BluetoothSerialService = bluetoothSerialService;
     }
 
     public IApplicationStateService ApplicationStateService { get; }
@@ -41,6 +42,7 @@ public class AddOverageScansViewModel : BaseViewModel
     public IStopService StopService { get; }
     public IPageDialogService PageDialogService { get; }
     public IMapper Mapper { get; }
+    public IBluetoothSerialService BluetoothSerialService { get; }
 
     /// <summary>
     /// The barcode scanned or typed.
@@ -66,16 +68,42 @@ public class AddOverageScansViewModel : BaseViewModel
         set => SetProperty(ref _overageItems, value);
     }
 
-    public override void OnNavigatedTo(INavigationParameters parameters)
+    public override void OnNavigatedFrom(INavigationParameters parameters)
+    {
+        parameters.Add("stop", Stop);
+        parameters.Add("IsNaviFromBack", true);
+    }
+
+    public override async void OnNavigatedTo(INavigationParameters parameters)
     {
         Stop = Mapper.Map<MobileStopViewModel>(parameters["stop"]);
         Stop.ItemDetail ??= new List<ItemDetail>();
         OverageItems = new ObservableCollection<ItemDetail>(Stop.ItemDetail.Where(x => x.IsManualItem));
 
-        // The paired scanner's codes come here while this page is open
+        // The paired scanner's codes come here while this page is open; the saved scanner is
+        // connected when it is not yet.
         ApplicationStateService.UnsubscribeEvents();
+        ApplicationStateService.ScannerConnectSubscriptionToken = EventAggregator.GetEvent<ScannerConnectionStateEvent>()
+            .Subscribe(HandledScannerConnectionState);
         ApplicationStateService.BarCodeScanSubscriptionToken = EventAggregator.GetEvent<BarCodeCaptureEvent>()
             .Subscribe(HandledBarCodeCapture);
+
+        if (string.IsNullOrWhiteSpace(ApplicationStateService.ScannerName))
+        {
+            ApplicationStateService.ScannerName = await SecureStorage.GetAsync("ScannerName");
+        }
+        if (!ApplicationStateService.IsScannerConnect && !string.IsNullOrWhiteSpace(ApplicationStateService.ScannerName))
+        {
+            BluetoothSerialService.Start(ApplicationStateService.ScannerName);
+        }
+    }
+
+    private void HandledScannerConnectionState(string connectionStatus)
+    {
+        if (!string.IsNullOrWhiteSpace(connectionStatus))
+        {
+            ApplicationStateService.IsScannerConnect = connectionStatus.ToUpper() == "CONNECTED";
+        }
     }
 
     /// <summary>

@@ -51,8 +51,8 @@ public class StopDetailViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// The stop is read on the first arrival. A delivery that comes back with "completestopid"
-    /// sends the driver on back to the stop list.
+    /// The stop is read on the first arrival and again when a page hands it back. A delivery that
+    /// comes back with "completestopid" sends the driver on back to the stop list.
     /// </summary>
     public override async void OnNavigatedTo(INavigationParameters parameters)
     {
@@ -61,7 +61,7 @@ public class StopDetailViewModel : BaseViewModel
             await NavigationService.GoBackAsync();
             return;
         }
-        if (Stop != null)
+        if (Stop != null && parameters["stop"] == null)
         {
             return;
         }

@@ -154,6 +154,13 @@ public class StopsListViewModel : BaseViewModel
         await NavigationService.NavigateAsync(PageUris.UpdateCachePageUri);
     }
 
+    public ICommand SettingsCommand => new DelegateCommand(HandleSettingsClick);
+    public async void HandleSettingsClick()
+    {
+        DrawerStatus = false;
+        await NavigationService.NavigateAsync(PageUris.DiagnosticsPagePageUri);
+    }
+
     public ICommand LogOutCommand => new DelegateCommand(HandleLogOutButtonClick);
     /// <summary>
     /// After the driver confirms, a driver who is not an admin gets a sign-out activity log

@@ -125,6 +125,42 @@ public class StopItemsTests : IDisposable
     }
 
     [Fact]
+    public void The_scanner_set_from_the_stop_list_connects_on_the_overage_page_whose_pieces_the_delivery_then_lists_and_scans()
+    {
+        _phone = PhoneSteps.OnStopList();
+        _phone.Tap("link: Menu");
+        _phone.Tap("button (Settings)");
+        _phone.Pick("Select Scanner", "CS4070 Barcode Scanner");
+        _phone.Tap("button (Connect)");
+        Assert.True(AndroidDevice.Dispatcher.RunUntil(() => _phone.Shows("text: Connected")));
+        _phone.Tap("button (Back)");
+        Assert.IsType<StopsListPage>(_phone.Page);
+
+        // The app and the server start again, as the start does: the overage page connects the
+        // saved scanner and its piece reaches the stop's delivery.
+        ServiceLayer.StartServer(reload: true);
+        lock (Store) Store["Messages"].Clear();
+        _phone = new Phone(AndroidDevice.DataDirectory);
+        _phone.SignIn("D200", "pass200");
+        _phone.Check("check box");
+        _phone.Tap("button (Start Route)");
+        _phone.Tap("link: Bright Office");
+        _phone.Tap("button (Add Overage Pieces)");
+        var overage = Assert.IsType<AddOverageScansViewModel>(_phone.Page.BindingContext);
+        _phone.WaitFor(() => overage.ApplicationStateService.IsScannerConnect);
+        _phone.Do("scan OV-1");
+        _phone.WaitFor(() => Pieces().Contains("OV-1"));
+        _phone.Tap("button (Close)");
+
+        _phone.Tap("button (Deliver)");
+        _items = Assert.IsType<StopItemsDeliveryUpdateViewModel>(_phone.Page.BindingContext);
+        // The scanner does not repeat the code it read last, so another piece comes between.
+        _phone.Do("scan ITM-0001");
+        _phone.Do("scan OV-1");
+        _phone.WaitFor(() => _phone.Shows("Scanned/Total : 2/4"));
+    }
+
+    [Fact]
     public void Overage_pieces_added_and_deleted_offline_reach_the_server_when_the_network_is_back()
     {
         AtStop("Bright Office");
