@@ -18,8 +18,8 @@ namespace TaldeNo
                 var response = await client.GetStringAsync(_versionInfoUrl);
                 var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
 
-                var newVersion = Convert.ToInt32(versionInfo.VersionString.Replace(".", ""));
-                var currentVersion = Convert.ToInt32(AppInfo.VersionString.Replace(".", ""));
+                var newVersion = Version.Parse(versionInfo.VersionString);
+                var currentVersion = Version.Parse(AppInfo.VersionString);
 
                 if (newVersion > currentVersion)
                 {
@@ -66,9 +66,9 @@ namespace TaldeNo
                 var response = await client.GetStringAsync(_versionInfoUrl);
                 var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
 
-                // 2. Convert versions to numeric values
-                int newVersion = int.Parse(versionInfo.VersionString.Replace(".", ""));
-                int currentVersion = Convert.ToInt32(AppInfo.VersionString.Replace(".", ""));
+                // 2. Convert versions to comparable values, component by component
+                var newVersion = Version.Parse(versionInfo.VersionString);
+                var currentVersion = Version.Parse(AppInfo.VersionString);
 
                 if (newVersion > currentVersion)
                 {

@@ -157,6 +157,21 @@ public class SignInJobTests
     }
 
     [Fact]
+    public void Versions_are_compared_part_by_part()
+    {
+        var phone = PhoneSteps.Start();
+        Offer("8.0.10", mandatory: true);
+        phone.SignIn("D200", "pass200");
+        Assert.IsType<DriverManifestSelectionPage>(phone.Page);
+
+        phone.Tap("button (Log Out)");
+        Offer("10.0", mandatory: true);
+        phone.SignIn("D200", "pass200");
+
+        Assert.Contains("there is a newer version 10.0 available. This is mandatory version", phone.Answer("Okay"));
+    }
+
+    [Fact]
     public void An_empty_password_is_refused_before_the_update_check()
     {
         var phone = PhoneSteps.Start();
