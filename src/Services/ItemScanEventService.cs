@@ -69,7 +69,7 @@ namespace TaldeNo.Services
                 {
                     if (Connectivity.NetworkAccess == NetworkAccess.Internet)
                     {
-                        string newEndPoint = $"{endpoint}".Replace("{0}", $"{App.APIEndPoint}") + (scanItems.Count > 0 ? "&filter=modified" : "");
+                        string newEndPoint = $"{endpoint}".Replace("{0}", $"{App.APIEndPoint}") + (scanItems.Count > 0 ? "?filter=modified" : "");
                         List<ItemScanEvent> scanEventList = await ApiService.GetAsync<List<ItemScanEvent>>($"{newEndPoint}");
 
                         if (scanEventList != null)
@@ -108,17 +108,14 @@ namespace TaldeNo.Services
                 {
                     if (ConnectivityService.CheckConnectivity())
                     {
-                        if (scanItem.IsServerUpdated.HasValue)
+                        if (scanItem.IsServerUpdated != true)
                         {
-                            if (!scanItem.IsServerUpdated.Value)
-                            {
-                                scanItem.ScanDatetime = scanItem.ScanDatetime.HasValue ? DateTime.SpecifyKind(scanItem.ScanDatetime.Value, DateTimeKind.Unspecified) : scanItem.ScanDatetime;
+                            scanItem.ScanDatetime = scanItem.ScanDatetime.HasValue ? DateTime.SpecifyKind(scanItem.ScanDatetime.Value, DateTimeKind.Unspecified) : scanItem.ScanDatetime;
 
-                                var httpContent = new StringContent(JsonConvert.SerializeObject(scanItem), Encoding.UTF8, "application/json");
-                                ItemScanEvent response = await ApiService.PostAsync<ItemScanEvent>(string.Format(endpoint, App.APIEndPoint), httpContent, true);
-                            }
+                            var httpContent = new StringContent(JsonConvert.SerializeObject(scanItem), Encoding.UTF8, "application/json");
+                            ItemScanEvent response = await ApiService.PostAsync<ItemScanEvent>(string.Format(endpoint, App.APIEndPoint), httpContent, true);
+                            scanItem.IsServerUpdated = response != null;
                         }
-                        scanItem.IsServerUpdated = true;
                         CacheService.SaveToCache<List<ItemScanEvent>>("ItemScanEvents", new List<ItemScanEvent>(itemScanEventList));
                     }
                 }

@@ -64,6 +64,21 @@ public class StopTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Cached_scans_count_as_sent_once_the_server_takes_them_and_a_read_adds_the_servers_scans()
+    {
+        var scans = _app.Get<IItemScanEventService>();
+        var item = (await _app.Get<IItemService>().GetItemList()).Single(i => i.Barcode == "RCV-1001");
+        _app.Get<ICacheService>().SaveToCache("ItemScanEvents", new List<ItemScanEvent> {
+            new() { ItemDetailId = 999999, ScanTypeId = 1, Barcode = "NO-SUCH-PIECE", IsServerUpdated = false },
+            new() { ItemDetailId = item.Id, StopDetailId = item.StopDetailId, ScanTypeId = 1, Barcode = item.Barcode, ScanDatetime = DateTime.Now } });
+
+        await scans.UpdateItemScans();
+
+        Assert.Equal([false, true], scans.GetCachedScanEvents().Select(s => s.IsServerUpdated));
+        Assert.Contains(await scans.GetScanItemsEvents(), s => s.ItemDetailId == item.Id && s.Id > 0);
+    }
+
+    [Fact]
     public async Task New_pieces_join_their_stop_and_one_is_deleted()
     {
         Assert.True(await Stops.AddNewPieces([
