@@ -57,8 +57,8 @@ namespace TaldeNo.Services
         }
         /// <summary>
         /// With a manifest number, a stop is kept if it has no manifest or a matching one. With an
-        /// empty manifest number, every stop of the driver is kept. The filtered copy then replaces
-        /// the whole "MobileStops" entry, so other drivers' stops leave the cache.
+        /// empty manifest number, every stop of the driver is kept. All the driver's cached stops
+        /// then replace the whole "MobileStops" entry, so other drivers' stops leave the cache.
         /// </summary>
         public List<MobileStop> GetCachedStops(string driverNumber,string manifest_number)
         {
@@ -66,12 +66,12 @@ namespace TaldeNo.Services
             if(string.IsNullOrEmpty(manifest_number)) {
                 stops = CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList();
             }
-            // Keeps the result non-null, so callers and the cache write get an empty list instead.
+            // Keeps the result non-null, so callers get an empty list instead.
             if (stops == null)
             {
                 stops = new List<MobileStop>();
             }
-            CacheService.SaveToCache("MobileStops", new List<MobileStop>(stops));
+            CacheService.SaveToCache("MobileStops", CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList());
             return stops;
         }
         /// <summary>

@@ -1,3 +1,4 @@
+using AndroidStandIn;
 using MobileApi;
 using TaldeNo.Models;
 using TaldeNo.Services;
@@ -76,6 +77,18 @@ public class StopTests : IAsyncLifetime
 
         Assert.Equal([false, true], scans.GetCachedScanEvents().Select(s => s.IsServerUpdated));
         Assert.Contains(await scans.GetScanItemsEvents(), s => s.ItemDetailId == item.Id && s.Id > 0);
+    }
+
+    [Fact]
+    public async Task Offline_reading_one_manifests_stops_keeps_the_drivers_other_manifest_cached()
+    {
+        MobileApiServer.Store.Update("Stops", 1102, s => s["Manifest"] = "M-1002");
+        await _app.SignIn("D100", "pass100");
+        _app.Get<ICacheService>().SaveToCache("MobileStops", await Stops.GetStopsFromApi("D100"));
+        AndroidDevice.IsNetworkOn = false;
+
+        Assert.Equal([1101], (await Stops.GetStopsFromApi("D100", manifest_number: "M-1001")).Select(s => s.Id));
+        Assert.Equal([1102], (await Stops.GetStopsFromApi("D100", manifest_number: "M-1002")).Select(s => s.Id));
     }
 
     [Fact]
