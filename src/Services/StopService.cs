@@ -240,9 +240,9 @@ namespace TaldeNo.Services
         {
             try
             {
-                // Builds, for example, "{base}/item/42?stopid=7&scan_code=ABC". The id and barcode
-                // are inserted without URL encoding.
-                var response = await ApiService.DeleteAsync<bool>(string.Format(AddOverageEndApipoint, App.APIEndPoint, "/" + itemDetail.Id + "?stopid=" + itemDetail.StopDetailId + "&scan_code=" + itemDetail.Barcode) ?? "");
+                // Builds, for example, "{base}/item/42?stopid=7&scan_code=ABC", with the barcode
+                // URL-encoded.
+                var response = await ApiService.DeleteAsync<bool>(string.Format(AddOverageEndApipoint, App.APIEndPoint, "/" + itemDetail.Id + "?stopid=" + itemDetail.StopDetailId + "&scan_code=" + Uri.EscapeDataString(itemDetail.Barcode)) ?? "");
                 if (response)
                 {
                     // The local delete queue entry is removed only after a true response.
@@ -265,7 +265,7 @@ namespace TaldeNo.Services
         {
             foreach (var item in items)
             {
-                Task.Delay(500);
+                await Task.Delay(500);
                 CacheService.AddToCachedList("StopItemsToSend", item);
             }
             return true;
@@ -425,7 +425,7 @@ namespace TaldeNo.Services
         {
             try
             {
-                var url = String.Format(StopEndApipoint, App.APIEndPoint) + "/pronumberdtl?pronumber=" + pronumber;
+                var url = String.Format(StopEndApipoint, App.APIEndPoint) + "/pronumberdtl?pronumber=" + Uri.EscapeDataString(pronumber);
 
 
                 var response = await ApiService.GetAsync<string>(url);
