@@ -102,7 +102,7 @@ namespace TaldeNo.Services
                         NullValueHandling = NullValueHandling.Ignore
                     }), Encoding.UTF8, "application/json");
 
-                DriverActivityLog response = await ApiService.SendAsync<DriverActivityLog>($"{driverActivityEndPoint}/{driverLog.DriverNumber}", httpContent);
+                DriverActivityLog response = await ApiService.SendAsync<DriverActivityLog>($"{driverActivityEndPoint}{driverLog.DriverNumber}", httpContent);
 
                 return response;
             }
@@ -160,7 +160,7 @@ namespace TaldeNo.Services
         public async Task<DriverDetail> GetDriverDetail()
         {
             string driverDetail = await SecureStorage.GetAsync(driverDetailKey);
-            var driverObject = JsonConvert.DeserializeObject<DriverDetail>(driverDetail);
+            var driverObject = driverDetail == null ? null : JsonConvert.DeserializeObject<DriverDetail>(driverDetail);
 
             return driverObject;
         }

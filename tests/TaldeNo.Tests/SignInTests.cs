@@ -13,6 +13,7 @@ public class SignInTests
     [Fact]
     public async Task The_right_password_answers_the_driver_and_stores_the_basic_header()
     {
+        Assert.Null(await Drivers.GetDriverDetail());
         var driver = await _app.SignIn("D200", "pass200");
 
         Assert.Equal((2, "Sam", "Stops"), (driver.Id, driver.FirstName, driver.LastName));
