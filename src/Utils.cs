@@ -90,12 +90,8 @@ namespace TaldeNo
             PickupScan = 30,
             [Description("Pickup Scan Manual")]
             PickupScanManual = 31,
-            /// <summary>
-            /// MissingonRoute has the same value as DeliveryScan, 20, so the two are equal, and
-            /// ToString or GetDescription on that value returns just one of the names.
-            /// </summary>
             [Description("Missing on Route")]
-            MissingonRoute = 20,
+            MissingonRoute = 50,
             [Description("Damaged")]
             Damaged = 41,
             [Description("Rejected")]
