@@ -30,11 +30,12 @@ public partial class GeoLocationService : IGeoLocationService
                         // Start the fallback polling at Medium accuracy with a 2 second timeout
                         // per request.
                         var locatorTask = Geolocation.Default.GetLocationAsync(new GeolocationRequest(accuracyUsed, TimeSpan.FromSeconds(2)));
-                        // The loop ends only when locatorTask is set to null. None of the tasks
-                        // started here is awaited and no result is read from them, so this stage
-                        // always returns the null location.
+                        // Each request is awaited (it ends within its own timeout) and its
+                        // location read; the loop ends once one gives a location or Lowest has
+                        // been tried.
                         while (locatorTask != null)
                         {
+                            location = await locatorTask;
                             // Once the loop reaches Lowest, or a request has been marked slow,
                             // polling stops on the next pass.
                             if (isTakingLongerTime || accuracyUsed == GeolocationAccuracy.Lowest)
@@ -44,26 +45,22 @@ public partial class GeoLocationService : IGeoLocationService
                                 locatorTask = null;
                                 accuracyUsed = GeolocationAccuracy.Lowest;
                             }
-                            //Failed means failed due to service failure like, no internet, no GPS etc.
-                            //Canceled means, failed to cancel the service, not that the service is cancelled.
-                            //probable reason for cancel failure could be that the service is already cancalled or in cancel (running) status.
-                            if ((locatorTask?.IsCompleted ?? false) || (locatorTask?.IsFaulted ?? false) || (locatorTask?.IsCanceled ?? false))
+                            // A failed or canceled request throws from the await above and ends
+                            // this stage through the catch below.
+                            if (location != null || locatorTask == null)
                             {
                                 locatorTask = null;
                             }
                             else
                             {
                                 // Lower the requested accuracy by one enum level on each
-                                // unfinished pass until Lowest is reached.
+                                // pass without a location until Lowest is reached.
                                 if (accuracyUsed != GeolocationAccuracy.Lowest)
                                 {
                                     accuracyUsed--; //reduce by 1 level
                                     isTakingLongerTime = false;
                                 }
-                                // Thread.Sleep blocks the calling thread for 2 seconds on every
-                                // pass. If this runs on the UI thread, the screen freezes while
-                                // polling.
-                                Thread.Sleep(TimeSpan.FromSeconds(2));
+                                await Task.Delay(TimeSpan.FromSeconds(2));
                                 locatorTask = Geolocation.Default.GetLocationAsync(new GeolocationRequest(accuracyUsed, TimeSpan.FromSeconds(2)));
                             }
                             // Accuracy equals Medium again only if the decrement did not happen,
