@@ -57,8 +57,8 @@ namespace TaldeNo.Services
         }
         /// <summary>
         /// With a manifest number, a stop is kept if it has no manifest or a matching one. With an
-        /// empty manifest number, every stop of the driver is kept. The filtered copy then replaces
-        /// the whole "MobileStops" entry, so other drivers' stops leave the cache.
+        /// empty manifest number, every stop of the driver is kept. All the driver's cached stops
+        /// then replace the whole "MobileStops" entry, so other drivers' stops leave the cache.
         /// </summary>
         public List<MobileStop> GetCachedStops(string driverNumber,string manifest_number)
         {
@@ -66,12 +66,12 @@ namespace TaldeNo.Services
             if(string.IsNullOrEmpty(manifest_number)) {
                 stops = CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList();
             }
-            // Keeps the result non-null, so callers and the cache write get an empty list instead.
+            // Keeps the result non-null, so callers get an empty list instead.
             if (stops == null)
             {
                 stops = new List<MobileStop>();
             }
-            CacheService.SaveToCache("MobileStops", new List<MobileStop>(stops));
+            CacheService.SaveToCache("MobileStops", CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList());
             return stops;
         }
         /// <summary>
@@ -240,9 +240,9 @@ namespace TaldeNo.Services
         {
             try
             {
-                // Builds, for example, "{base}/item/42?stopid=7&scan_code=ABC". The id and barcode
-                // are inserted without URL encoding.
-                var response = await ApiService.DeleteAsync<bool>(string.Format(AddOverageEndApipoint, App.APIEndPoint, "/" + itemDetail.Id + "?stopid=" + itemDetail.StopDetailId + "&scan_code=" + itemDetail.Barcode) ?? "");
+                // Builds, for example, "{base}/item/42?stopid=7&scan_code=ABC", with the barcode
+                // URL-encoded.
+                var response = await ApiService.DeleteAsync<bool>(string.Format(AddOverageEndApipoint, App.APIEndPoint, "/" + itemDetail.Id + "?stopid=" + itemDetail.StopDetailId + "&scan_code=" + Uri.EscapeDataString(itemDetail.Barcode)) ?? "");
                 if (response)
                 {
                     // The local delete queue entry is removed only after a true response.
@@ -265,7 +265,7 @@ namespace TaldeNo.Services
         {
             foreach (var item in items)
             {
-                Task.Delay(500);
+                await Task.Delay(500);
                 CacheService.AddToCachedList("StopItemsToSend", item);
             }
             return true;
@@ -425,7 +425,7 @@ namespace TaldeNo.Services
         {
             try
             {
-                var url = String.Format(StopEndApipoint, App.APIEndPoint) + "/pronumberdtl?pronumber=" + pronumber;
+                var url = String.Format(StopEndApipoint, App.APIEndPoint) + "/pronumberdtl?pronumber=" + Uri.EscapeDataString(pronumber);
 
 
                 var response = await ApiService.GetAsync<string>(url);

@@ -1,3 +1,4 @@
+using AndroidStandIn;
 using MobileApi;
 using TaldeNo.Models;
 using TaldeNo.Services;
@@ -61,6 +62,33 @@ public class StopTests : IAsyncLifetime
         Assert.True(scan.Id > 0);
         var stops = await Stops.GetStopsFromApi("D100");
         Assert.Equal(scan.Id, Assert.Single(stops.SelectMany(s => s.ItemDetail).Single(i => i.Barcode == "RCV-1001").ItemScanEvent).Id);
+    }
+
+    [Fact]
+    public async Task Cached_scans_count_as_sent_once_the_server_takes_them_and_a_read_adds_the_servers_scans()
+    {
+        var scans = _app.Get<IItemScanEventService>();
+        var item = (await _app.Get<IItemService>().GetItemList()).Single(i => i.Barcode == "RCV-1001");
+        _app.Get<ICacheService>().SaveToCache("ItemScanEvents", new List<ItemScanEvent> {
+            new() { ItemDetailId = 999999, ScanTypeId = 1, Barcode = "NO-SUCH-PIECE", IsServerUpdated = false },
+            new() { ItemDetailId = item.Id, StopDetailId = item.StopDetailId, ScanTypeId = 1, Barcode = item.Barcode, ScanDatetime = DateTime.Now } });
+
+        await scans.UpdateItemScans();
+
+        Assert.Equal([false, true], scans.GetCachedScanEvents().Select(s => s.IsServerUpdated));
+        Assert.Contains(await scans.GetScanItemsEvents(), s => s.ItemDetailId == item.Id && s.Id > 0);
+    }
+
+    [Fact]
+    public async Task Offline_reading_one_manifests_stops_keeps_the_drivers_other_manifest_cached()
+    {
+        MobileApiServer.Store.Update("Stops", 1102, s => s["Manifest"] = "M-1002");
+        await _app.SignIn("D100", "pass100");
+        _app.Get<ICacheService>().SaveToCache("MobileStops", await Stops.GetStopsFromApi("D100"));
+        AndroidDevice.IsNetworkOn = false;
+
+        Assert.Equal([1101], (await Stops.GetStopsFromApi("D100", manifest_number: "M-1001")).Select(s => s.Id));
+        Assert.Equal([1102], (await Stops.GetStopsFromApi("D100", manifest_number: "M-1002")).Select(s => s.Id));
     }
 
     [Fact]
