@@ -36,6 +36,12 @@ public class DiagnosticsTests
         Assert.True(phone.Shows($"picker Select Scanner: {Scanner} (chosen: none)"));
 
         phone.Pick("Select Scanner", Scanner);
+        // Disconnected before the scanner is reached: it is not connected after all.
+        var diagnostics = ViewModel<DiagnosticsPageViewModel>(phone);
+        AndroidDevice.Dispatcher.RunUntilIdle(() => { diagnostics.ConnectScannerCommand.Execute(null); diagnostics.DisconnectScannerCommand.Execute(null); });
+        phone.Do("wait 1");
+        Assert.Equal("the scanner is not connected to the app", phone.Do("scan 1"));
+        Assert.True(phone.Shows("text: Not Connected"));
         phone.Tap("button (Connect)");
         Assert.True(AndroidDevice.Dispatcher.RunUntil(() => phone.Shows("text: Connected")));
         phone.Pick("Select Picture Quality", "0.5");

@@ -25,7 +25,9 @@ namespace TaldeNo.Platforms.Android.Services
         public void Start(string name)
         {
             // Runs on a pool thread so the blocking sleeps and reads in the loop do not hold up
-            // the caller.
+            // the caller. A new token per start, made before the loop runs so that a Cancel right
+            // after Start reaches it; Cancel only reaches the most recent listening loop.
+            this._ct = new CancellationTokenSource();
             Task.Run(() => Listening(name, false));
         }
 
@@ -36,15 +38,17 @@ namespace TaldeNo.Platforms.Android.Services
 
                 Adapter = BluetoothAdapter.DefaultAdapter;
                 int count = 0;
-                // A new token per start; Cancel only reaches the most recent listening loop.
-                this._ct = new CancellationTokenSource();
                 while (!IsConnect)
                 {
                     try
                     {
                         // Paces retries at 200 ms when no paired device matches or the connect
-                        // attempt fails.
+                        // attempt fails; a Cancel meanwhile ends the retries.
                         System.Threading.Thread.Sleep(200);
+                        if (_ct.IsCancellationRequested)
+                        {
+                            break;
+                        }
 
                         Adapter = global::Android.Bluetooth.BluetoothAdapter.DefaultAdapter;
 
