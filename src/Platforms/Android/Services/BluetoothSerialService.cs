@@ -56,7 +56,7 @@ namespace TaldeNo.Platforms.Android.Services
                         {
                             // Case-insensitive substring match, so "scan" matches a device named
                             // "Scanner-01"; the first bonded match wins.
-                            if (pairedDevice.Name.ToUpper().IndexOf(name.ToUpper()) >= 0)
+                            if (pairedDevice.Name?.ToUpper().IndexOf(name.ToUpper()) >= 0)
                             {
                                 device = pairedDevice;
                                 break;
@@ -148,8 +148,8 @@ namespace TaldeNo.Platforms.Android.Services
                                         if (!BthSocket.IsConnected)
                                         {
                                             DeviceConnectionStatus(false);
-                                            // Leaves the read loop through the catch, so the
-                                            // finally block can close the socket.
+                                            // Leaves the read loop through the catch, which
+                                            // closes the socket.
                                             throw new Exception();
                                         }
                                     }
@@ -163,7 +163,13 @@ namespace TaldeNo.Platforms.Android.Services
                     }
                     catch
                     {
-
+                        // A failed connect or read: the socket is closed and the state reported as
+                        // disconnected.
+                        if (BthSocket != null)
+                        {
+                            BthSocket.Close();
+                        }
+                        DeviceConnectionStatus(false);
                     }
                     finally
                     {
@@ -289,6 +295,7 @@ namespace TaldeNo.Platforms.Android.Services
                             {
                                 result = true;
                             }
+                            mBluetoothSocket.Close();
                         }
                     }
                 }
