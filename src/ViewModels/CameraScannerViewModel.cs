@@ -202,7 +202,7 @@ public class CameraScannerViewModel : BaseViewModel
                 {
                     Barcode = BarCode;
                     IAudioManager audioManager = AudioManager.Current;
-                    Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shortdign.wav");
+                    using Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shortdign.wav");
                     var player = audioManager.CreatePlayer(audioStream);
                     player.Play();
                     // A repeated matching code still plays the match sound, but it does not change
@@ -240,7 +240,7 @@ public class CameraScannerViewModel : BaseViewModel
                         }
                         else
                         {
-                            BarCodeData.Add(new BarCodeResult { ScanResult = BarCode, LoadScanColor = "Black" });
+                            BarCodeData.Add(new BarCodeResult { ScanResult = BarCode, LoadScanColor = "Green" });
                         }
                         // Assigning a new collection raises a change for BarCodeData itself, so
                         // the bound list is rebuilt, including the recoloured entries.
@@ -278,7 +278,7 @@ public class CameraScannerViewModel : BaseViewModel
                     UnexpectedScanned = UnexpectedScanned + 1;
                     BarCodeData = new ObservableCollection<BarCodeResult>(BarCodeData);
                     IAudioManager audioManager = AudioManager.Current;
-                    Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shorterror.mp3");
+                    using Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shorterror.mp3");
                     var player = audioManager.CreatePlayer(audioStream);
                     player.Play();
                 }
