@@ -620,12 +620,14 @@ namespace TaldeNo.ViewModels
                 }
 
                 int statusType = 1;
+                // Codes are matched in upper case, as the stored barcodes are below.
+                barcode = barcode.ToUpper();
                 // Trim already removes whitespace from both ends, so the later TrimEnd and
                 // TrimStart change nothing.
                 BarcodeData = barcode.Trim().TrimEnd().TrimStart();
 
-                // The stored barcode is upper-cased but the input is not. A match needs the
-                // trimmed input to equal the stored code in upper case.
+                // Both the stored barcode and the trimmed input are in upper case, so a match
+                // ignores the case of either.
                 if (RemainBarCodeScanList.Any(x => x.Barcode.ToUpper() == barcode.Trim().TrimEnd().TrimStart()))
                 {
                     // The list is replaced rather than edited, so the bound view receives a new

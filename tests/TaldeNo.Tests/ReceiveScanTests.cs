@@ -138,12 +138,14 @@ public class ReceiveScanTests : IDisposable
 
         Assert.Null(_phone.Do("camera RCV-1003"));
         Assert.True(_phone.Shows("Scn.Pcs: 1") && _phone.Shows("Tot.Pcs: 1"));
+        Assert.Null(_phone.Do("camera rcv-1004"));
         _phone.Tap("button (Complete/Close)");
 
         Assert.IsType<ReceiveScanPage>(_phone.Page);
-        _phone.WaitFor(() => ScanTypes(3103).Count > 0);
+        _phone.WaitFor(() => ScanTypes(3103).Count > 0 && ScanTypes(3104).Count > 0);
         Assert.Equal([1], ScanTypes(3103));
-        Assert.True(_phone.Shows("Scanned/Total : 1/7"));
+        Assert.Equal([1], ScanTypes(3104));
+        Assert.True(_phone.Shows("Scanned/Total : 2/7"));
     }
 
     [Fact]
