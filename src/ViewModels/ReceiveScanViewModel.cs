@@ -511,9 +511,9 @@ namespace TaldeNo.ViewModels
             try
             {
                 DriverActivityLog log = new DriverActivityLog();
-                // This blocks until a location is returned. With no fix, GeoLat and GeoLong keep
-                // their defaults.
-                var locResult = Task.Run(async () => await GeoLocationService.GetLocationAsync()).Result;
+                // This waits, off the UI thread, until a location is returned. With no fix, GeoLat
+                // and GeoLong keep their defaults.
+                var locResult = await Task.Run(async () => await GeoLocationService.GetLocationAsync());
                 if (locResult != null)
                 {
                     log.GeoLat = (decimal)locResult.Latitude;
@@ -535,9 +535,9 @@ namespace TaldeNo.ViewModels
                 log.PhoneName = DeviceInfo.Name;
                 await DriverService.InsertDriverActivityLog(log);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw;
+                Crashes.TrackError(ex);
             }
         }
         #endregion

@@ -328,10 +328,10 @@ namespace TaldeNo.ViewModels
 
                 DriverActivityLog driverActivityLog = new DriverActivityLog();
 
-                // This blocks until the location lookup finishes, so the coordinates are known
-                // before the log is filled.
-                Microsoft.Maui.Devices.Sensors.Location location = Task.Run(async () =>
-                    await GeoLocationService.GetLocationAsync()).Result;
+                // This waits, off the UI thread, until the location lookup finishes, so the
+                // coordinates are known before the log is filled.
+                Microsoft.Maui.Devices.Sensors.Location location = await Task.Run(async () =>
+                    await GeoLocationService.GetLocationAsync());
 
                 // With no location, GeoLat and GeoLong keep their default values.
                 if (location != null)
@@ -358,7 +358,7 @@ namespace TaldeNo.ViewModels
             }
             catch (Exception ex)
             {
-                throw;
+                Crashes.TrackError(ex);
             }
 
         }
