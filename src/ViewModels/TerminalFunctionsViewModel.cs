@@ -199,7 +199,15 @@ namespace TaldeNo.ViewModels
                 IsBusy = true;
 
                 // A null status sends code 0.
-                List<UnknownFreightIssue> unknownFreightIssues = await DriverMessagesService.GetUnknownFreightIssueList(ApplicationStateService.SignedInDriverDetail.Id, UnknownFreightStatus == null ? 0 : UnknownFreightStatus.StatusCode);
+                UnknownFreightStatusLookup status = UnknownFreightStatus;
+                List<UnknownFreightIssue> unknownFreightIssues = await DriverMessagesService.GetUnknownFreightIssueList(ApplicationStateService.SignedInDriverDetail.Id, status == null ? 0 : status.StatusCode);
+                // Reloads overlap and their replies may come back in any order. A reply for a
+                // status that is no longer chosen is dropped; the reload for the chosen one fills
+                // the list.
+                if (status != UnknownFreightStatus)
+                {
+                    return;
+                }
                 // The new collection replaces the old one at once. The items are added later in a
                 // main-thread callback, so IsBusy clears before they appear.
                 UnknownFreightIssueList = new ObservableCollection<UnknownFreightIssue>();
@@ -221,7 +229,7 @@ namespace TaldeNo.ViewModels
             }
             catch (Exception ex)
             {
-
+                Crashes.TrackError(ex);
             }
 
             IsBusy = false;
