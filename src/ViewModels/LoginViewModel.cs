@@ -108,7 +108,7 @@ namespace TaldeNo.ViewModels
                 DriverNumber = driverNumberFromSecureStorage;
             }
             var driverPasswordFromSecureStorage = await SecureStorage.GetAsync("DefaultDriverPasswordForThisDevice");
-            if (driverNumberFromSecureStorage != null && driverNumberFromSecureStorage != "")
+            if (driverPasswordFromSecureStorage != null && driverPasswordFromSecureStorage != "")
             {
                 await SecureStorage.SetAsync("DefaultDriverPasswordForThisDevice", driverPasswordFromSecureStorage);
                 Password = driverPasswordFromSecureStorage;

@@ -39,6 +39,23 @@ public class SignInJobTests
     }
 
     [Fact]
+    public void A_remembered_driver_number_whose_password_is_gone_still_ends_the_session_at_log_out()
+    {
+        var phone = PhoneSteps.Start();
+        phone.Check("check box");
+        phone.SignIn("D200", "pass200");
+        SecureStorage.Remove("DefaultDriverPasswordForThisDevice");
+
+        phone.Tap("button (Log Out)");
+        var points = MobileApiServer.Store.All("Gps").Count();
+        phone.Do("wait 120");
+
+        Assert.IsType<LoginPage>(phone.Page);
+        Assert.True(phone.Shows("entry \"Driver Number\": D200"));
+        Assert.Equal(points, MobileApiServer.Store.All("Gps").Count());
+    }
+
+    [Fact]
     public void A_wrong_password_is_refused()
     {
         var phone = PhoneSteps.Start();
