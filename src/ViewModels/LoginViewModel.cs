@@ -191,6 +191,7 @@ namespace TaldeNo.ViewModels
                         }
                         await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {response2} available. This is mandatory version. You need to update this version", "Okay");
                         await apkUpdater.CheckAndUpdateAsync();
+                        IsBusy = false;
                         return;
                     }
                     var isUpdate = await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {response2} available. Please update to this version as soon as possible. If you want to update now, please select 'Update Now' option", "Update Now", "Close");
@@ -202,6 +203,7 @@ namespace TaldeNo.ViewModels
                             await SecureStorage.SetAsync("DefaultDriverPasswordForThisDevice", Password);
                         }
                         await apkUpdater.CheckAndUpdateAsync();
+                        IsBusy = false;
                         return;
                     }
                 }

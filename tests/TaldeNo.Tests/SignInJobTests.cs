@@ -171,6 +171,7 @@ public class SignInJobTests
         var install = Assert.Single(AndroidDevice.StartedActivities);
         Assert.Equal("content://com.taldeno.dorvefen.fileprovider/cache/DORVEFEN8.apk", install.Data.ToString());
         Assert.IsType<LoginPage>(phone.Page);
+        Assert.False(phone.Shows("Loading..."));
     }
 
     [Fact]
