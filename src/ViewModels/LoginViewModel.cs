@@ -811,8 +811,9 @@ namespace TaldeNo.ViewModels
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
                 IsBusy = false;
                 ShowAlert("Driver number or password is incorrect");
                 IsAdminUserPopup = true;
