@@ -999,7 +999,9 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                     UnknownFreightIssue.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
                     // Timestamps on the issue and its notes are recorded in UTC.
                     UnknownFreightIssue.CreatedAt = DateTime.UtcNow;
-                    UnknownFreightIssue.Status = UnknownFreightStatus.StatusCode;
+                    // With no status chosen (none listed, or the issue's own not in the list) the issue
+                    // keeps its own status.
+                    UnknownFreightIssue.Status = UnknownFreightStatus?.StatusCode ?? UnknownFreightIssue.Status;
                     // A new issue starts with exactly one note, with IssueId 0 because the server
                     // has not assigned an Id yet.
                     UnknownFreightIssue.UnknownFreightNotes = new List<UnknownFreightNotes> {
@@ -1040,7 +1042,7 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                         });
                     }
                     UnknownFreightIssue.TerminalLocatedId = SelectedTerminal.Id;
-                    UnknownFreightIssue.Status = UnknownFreightStatus.StatusCode;
+                    UnknownFreightIssue.Status = UnknownFreightStatus?.StatusCode ?? UnknownFreightIssue.Status;
                     var isUpdated = await DriverMessagesService.UpdateUnknownFreightIssueStatus(UnknownFreightIssue, true);
                     // A null result from the update is treated as not sent, and the issue is
                     // queued for later sending.

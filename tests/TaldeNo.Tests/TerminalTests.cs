@@ -76,6 +76,23 @@ public class TerminalTests
     }
 
     [Fact]
+    public void With_no_statuses_listed_a_new_issue_is_saved_open()
+    {
+        var phone = SignedIn();
+        lock (MobileApiServer.Store) MobileApiServer.Store["FreightIssueStatuses"].Clear();
+        phone.Tap("button (Start New Issue)");
+
+        phone.Pick("Select Terminal", "Seattle Terminal");
+        phone.Tap("button (Take Photo)");
+        phone.Type("Enter Issue", "Crate with no label");
+        phone.Tap("button (Save)");
+
+        Assert.IsType<TerminalFunctionsPage>(phone.Page);
+        var issue = MobileApiServer.Store.All("FreightIssues").Last();
+        Assert.Equal("0 Crate with no label", $"{issue["Status"]} {issue["UnknownFreightNotes"][0]["NoteText"]}");
+    }
+
+    [Fact]
     public void Pro_numbers_are_scanned_typed_and_seen_by_the_camera_and_one_is_removed()
     {
         var phone = SignedIn();
