@@ -1064,10 +1064,13 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
         }
         catch (Exception ex)
         {
+            Crashes.TrackError(ex);
             IsBusy = false;
+            ShowAlert("The issue could not be saved. Please try again");
+            return;
         }
-        // Notes are cleared after a save, after the missing-notes alert or after an error. The
-        // early returns for terminal and images skip this, so typed notes survive those alerts.
+        // Notes are cleared after a save or after the missing-notes alert. The early returns for
+        // terminal and images and an error skip this, so typed notes survive those alerts.
         IssueNotes = string.Empty;
     }
 
