@@ -992,19 +992,19 @@ namespace TaldeNo.ViewModels
                 var storageRead = await Permissions.CheckStatusAsync<Permissions.StorageRead>();
                 var storageWrite = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
-                // Permission is asked only when the status is Denied. All three must be Granted,
+                // Permission is asked when the status is not Granted. All three must be Granted,
                 // or nothing is captured.
-                if (storageRead == PermissionStatus.Denied)
+                if (storageRead != PermissionStatus.Granted)
                 {
                     storageRead = await Permissions.RequestAsync<Permissions.StorageRead>();
                 }
 
-                if (storageWrite == PermissionStatus.Denied)
+                if (storageWrite != PermissionStatus.Granted)
                 {
                     storageWrite = await Permissions.RequestAsync<Permissions.StorageWrite>();
                 }
 
-                if (cameraStatus == PermissionStatus.Denied)
+                if (cameraStatus != PermissionStatus.Granted)
                 {
                     cameraStatus = await Permissions.RequestAsync<Permissions.Camera>();
                 }
@@ -1020,9 +1020,13 @@ namespace TaldeNo.ViewModels
                         Title = $"{DateTime.Now.Ticks}.jpg"
                     };
 
-                    // If capture is cancelled and photo is null, the next line throws; the catch
-                    // logs it and the busy flag is cleared below.
+                    // A cancelled capture gives no photo.
                     var photo = await MediaPicker.Default.CapturePhotoAsync(options);
+                    if (photo == null)
+                    {
+                        this.IsBusy = false;
+                        return;
+                    }
                     var localFilePath = Path.Combine(FileSystem.CacheDirectory, photo.FileName);
                     using (var stream = await photo.OpenReadAsync())
                     {

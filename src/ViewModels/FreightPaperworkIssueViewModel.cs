@@ -658,16 +658,16 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             var storageWrite = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
             // checked camera permission 
 
-            if (storageRead == PermissionStatus.Denied)
+            if (storageRead != PermissionStatus.Granted)
             {
                 storageRead = await Permissions.RequestAsync<Permissions.StorageRead>();
             }
-            if (storageWrite == PermissionStatus.Denied)
+            if (storageWrite != PermissionStatus.Granted)
             {
                 storageWrite = await Permissions.RequestAsync<Permissions.StorageWrite>();
             }
 
-            if (cameraStatus == PermissionStatus.Denied)
+            if (cameraStatus != PermissionStatus.Granted)
             {
                 cameraStatus = await Permissions.RequestAsync<Permissions.Camera>();
             }
@@ -678,6 +678,12 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                     Title = $"{DateTime.Now.Ticks}.jpg"
                 };
                 var photo = await MediaPicker.Default.CapturePhotoAsync(option);
+                // A cancelled capture gives no photo.
+                if (photo == null)
+                {
+                    IsBusy = false;
+                    return;
+                }
 
                 // The re-encoded image is first written into the cache directory under the photo's
                 // own file name.
