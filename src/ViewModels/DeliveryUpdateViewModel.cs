@@ -412,8 +412,9 @@ namespace TaldeNo.ViewModels
                 // A stored delivered count of zero or null falls back to the required count, so a
                 // new stop starts as fully delivered.
                 this.ActualDelPcs = Stop.ActualDelPcs != null && Stop.ActualDelPcs > 0 ? Stop.ActualDelPcs.Value : this.ReqDelPcs;
-                // Each exception setter runs UpdatePiecesValues, so ActualDelPcs ends up as
-                // required minus exceptions, whatever was assigned just above.
+                // Each exception setter that changes a count runs UpdatePiecesValues, so with any
+                // exception ActualDelPcs ends up as required minus exceptions, whatever was
+                // assigned just above.
                 this.ExpItemNotReceived = Stop.ExpItemNotReceived ?? 0;
                 this.ExpCustRejDamage = Stop.ExpCustRejDamage ?? 0;
                 this.ExpCustRejOther = Stop.ExpCustRejOther ?? 0;
@@ -463,7 +464,7 @@ namespace TaldeNo.ViewModels
         }
 
         /// <summary>
-        /// Recomputes delivered pieces whenever a count other than ActualDelPcs changes: delivered
+        /// Recomputes delivered pieces whenever an exception count changes: delivered
         /// = required minus the four exception counts, floored at zero. Example: ReqDelPcs 10, not
         /// received 2, damaged 1, others 0, lost 0 gives 7; exceptions of 12 against 10 required
         /// gives 0. ActualDelPcs itself is excluded so a manual edit is kept and the setter does
@@ -471,9 +472,9 @@ namespace TaldeNo.ViewModels
         /// </summary>
         private void UpdatePiecesValues(string propertyName)
         {
-            // Pallet changes also pass through here, so editing ActualDelPallets or ReqDelPallets
-            // resets ActualDelPcs to the computed value, overwriting any manual piece entry.
-            if (propertyName != nameof(this.ActualDelPcs))
+            // Pallet changes also pass through here but leave the pieces, so a manual piece entry
+            // is kept.
+            if (propertyName != nameof(this.ActualDelPcs) && propertyName != nameof(this.ActualDelPallets) && propertyName != nameof(this.ReqDelPallets))
             {
                 double reqPieces = this.ReqDelPcs;
                 double exceptionPieces = this.ExpItemNotReceived + this.ExpCustRejDamage + this.ExpCustRejOther + this.ExpDrvLostTransit;

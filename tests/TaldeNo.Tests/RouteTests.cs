@@ -173,6 +173,7 @@ public class RouteTests
         var phone = AtDelivery("Mercy Clinic");
 
         phone.Type("Delivered Pcs", "3");
+        phone.Type("Delivered Pallets", "0");
         Assert.StartsWith("Your delivered pieces are more than the total pieces.", Save(phone));
         phone.Type("Delivered Pcs", "1");
         Assert.StartsWith("You have entered a total number of Delivered Pcs that is less than the Req Pcs.", Save(phone));
