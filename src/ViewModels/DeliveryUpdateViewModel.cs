@@ -539,8 +539,8 @@ namespace TaldeNo.ViewModels
 #nullable enable
         /// <summary>
         /// Order of steps: the message gate, validation, the POD photo rule, building the stop,
-        /// images, then the stop, the local copy, and back navigation. Any error is only logged,
-        /// and the screen stays open.
+        /// images, then the stop, the local copy, and back navigation. Any error is logged and
+        /// shown, and the screen stays open.
         /// </summary>
         public async void HandleUpdateDeliveryClick()
         {
@@ -703,6 +703,8 @@ namespace TaldeNo.ViewModels
             catch (Exception ex)
             {
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                this.IsBusy = false;
+                ShowAlert("Your delivery could not be saved. Please try again");
             }
         }
 
