@@ -618,9 +618,9 @@ namespace TaldeNo.ViewModels
                 stopToUpdate.DepartTime = ApplicationStateService.GetCurrentDateTime(true);
                 stopToUpdate.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(true);
                 // A fresh location is awaited here. If it is null, the earlier
-                // ItemDeliveryGeoLocation is replaced with null and the coordinates stay as
+                // ItemDeliveryGeoLocation is kept; with none at all the coordinates stay as
                 // mapped.
-                this.ItemDeliveryGeoLocation = await GetGeoLoaction();
+                await GetGeoLoaction();
                 if (this.ItemDeliveryGeoLocation != null)
                 {
                     stopToUpdate.DeliveryGeoLAt = (decimal)this.ItemDeliveryGeoLocation.Latitude;
