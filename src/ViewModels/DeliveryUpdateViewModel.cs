@@ -421,15 +421,14 @@ namespace TaldeNo.ViewModels
                 this.ExpDrvLostTransit = Stop.ExpDrvLostTransit ?? 0;
                 this.ActualDelPallets = Stop.ActualDelPallets != null && Stop.ActualDelPallets > 0 ? Stop.ActualDelPallets.Value : this.ReqDelPallets;
             }
-            // Counts are rebuilt from MobileImages on every arrival. PODPaperworkImageCount is not
-            // reset here and keeps adding to its earlier value.
-            this.FreightImageCount = PaperworkImageCount = 0;
+            // Counts are rebuilt from MobileImages on every arrival.
+            this.FreightImageCount = PaperworkImageCount = PODPaperworkImageCount = 0;
             if (this.Stop.MobileImages != null && this.Stop.MobileImages.Count > 0)
             {
                 foreach (var image in this.Stop.MobileImages)
                 {
-                    // Any type other than 1, POD paperwork included, is counted as freight. An
-                    // image counts once even if it has both a local and a server path.
+                    // Any type other than 1 and 3 is counted as freight, as on capture. An image
+                    // counts once even if it has both a local and a server path.
                     if (image.ImageType == 1)
                     {
                         if (!string.IsNullOrEmpty(image.PathName) || !string.IsNullOrEmpty(image.ServerPathName))
@@ -437,7 +436,7 @@ namespace TaldeNo.ViewModels
                             this.PaperworkImageCount++;
                         }
                     }
-                    else
+                    else if (image.ImageType != 3)
                     {
                         if (!string.IsNullOrEmpty(image.PathName) || !string.IsNullOrEmpty(image.ServerPathName))
                         {
