@@ -62,7 +62,7 @@ namespace TaldeNo.ViewModels
         private string _selectedException;
         private string _deliveryNotes;
         private ObservableCollection<string> _exceptionCode;
-        private ObservableCollection<ExceptionCodes> _exceptionCodesData;
+        private ObservableCollection<ExceptionCodes> _exceptionCodesData = new ObservableCollection<ExceptionCodes>();
         private ObservableCollection<MobileStopViewModel> _pickupStopsList = new ObservableCollection<MobileStopViewModel>();
 
         #endregion
@@ -446,7 +446,7 @@ namespace TaldeNo.ViewModels
                 case 8:
                     return "Destination Pickup 8 Details";
                 case 9:
-                    return "Destination Pi9kup 9 Details";
+                    return "Destination Pickup 9 Details";
                 case 10:
                     return "Destination Pickup 10 Details";
                 default:
@@ -616,7 +616,8 @@ namespace TaldeNo.ViewModels
                 ExceptionCode = new ObservableCollection<string>();
                 SelectedException = "";
                 DeliveryNotes = ExpStopsInfo.PickupNotes;
-                // When the cache has no codes, ExceptionCodesData keeps whatever it held before.
+                // When the cache has no codes, ExceptionCodesData keeps whatever it held before, at
+                // first an empty list.
                 if (CacheService.CacheAvailable("ExceptionCodes"))
                 {
                     List<ExceptionCodes> cachedData = CacheService.GetCacheByKey<List<ExceptionCodes>>("ExceptionCodes");
