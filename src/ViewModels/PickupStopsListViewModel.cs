@@ -709,7 +709,7 @@ namespace TaldeNo.ViewModels
                 stopToUpdate.ExceptionCodeNavigation = selExceptionCode;
                 stopToUpdate.EventDateTime = this.ApplicationStateService.GetCurrentDateTime(true);
                 // The sync date is stamped here, which makes PopulateList show this stop as
-                // succeeded.
+                // succeeded; SaveStopToCache clears it again when the stop is only queued.
                 stopToUpdate.DeliverySyncDate =this.ApplicationStateService.GetCurrentDateTime(true);
                 // A null location leaves the geo fields as mapped from the stop.
                 ItemDeliveryGeoLocation = await GetGeoLoaction();
