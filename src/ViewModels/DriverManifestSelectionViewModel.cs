@@ -116,7 +116,8 @@ public class DriverManifestSelectionViewModel : BaseViewModel
 
     /// <summary>
     /// async void, so callers cannot await it; every exception is swallowed, which keeps a failed
-    /// fetch from ending the app but also leaves the screen unchanged.
+    /// fetch from ending the app but also leaves the screen unchanged. The list is reloaded on the
+    /// main thread, whichever thread the fetch ran on.
     /// </summary>
     public async void CheckDriverManifests()
     {
@@ -129,7 +130,7 @@ public class DriverManifestSelectionViewModel : BaseViewModel
             {
                 StopPolling();
             }
-            LoadManifestList();
+            MainThread.BeginInvokeOnMainThread(LoadManifestList);
         }
         catch (Exception)
         {
