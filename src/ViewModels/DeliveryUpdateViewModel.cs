@@ -412,23 +412,23 @@ namespace TaldeNo.ViewModels
                 // A stored delivered count of zero or null falls back to the required count, so a
                 // new stop starts as fully delivered.
                 this.ActualDelPcs = Stop.ActualDelPcs != null && Stop.ActualDelPcs > 0 ? Stop.ActualDelPcs.Value : this.ReqDelPcs;
-                // Each exception setter runs UpdatePiecesValues, so ActualDelPcs ends up as
-                // required minus exceptions, whatever was assigned just above.
+                // Each exception setter that changes a count runs UpdatePiecesValues, so with any
+                // exception ActualDelPcs ends up as required minus exceptions, whatever was
+                // assigned just above.
                 this.ExpItemNotReceived = Stop.ExpItemNotReceived ?? 0;
                 this.ExpCustRejDamage = Stop.ExpCustRejDamage ?? 0;
                 this.ExpCustRejOther = Stop.ExpCustRejOther ?? 0;
                 this.ExpDrvLostTransit = Stop.ExpDrvLostTransit ?? 0;
                 this.ActualDelPallets = Stop.ActualDelPallets != null && Stop.ActualDelPallets > 0 ? Stop.ActualDelPallets.Value : this.ReqDelPallets;
             }
-            // Counts are rebuilt from MobileImages on every arrival. PODPaperworkImageCount is not
-            // reset here and keeps adding to its earlier value.
-            this.FreightImageCount = PaperworkImageCount = 0;
+            // Counts are rebuilt from MobileImages on every arrival.
+            this.FreightImageCount = PaperworkImageCount = PODPaperworkImageCount = 0;
             if (this.Stop.MobileImages != null && this.Stop.MobileImages.Count > 0)
             {
                 foreach (var image in this.Stop.MobileImages)
                 {
-                    // Any type other than 1, POD paperwork included, is counted as freight. An
-                    // image counts once even if it has both a local and a server path.
+                    // Any type other than 1 and 3 is counted as freight, as on capture. An image
+                    // counts once even if it has both a local and a server path.
                     if (image.ImageType == 1)
                     {
                         if (!string.IsNullOrEmpty(image.PathName) || !string.IsNullOrEmpty(image.ServerPathName))
@@ -436,7 +436,7 @@ namespace TaldeNo.ViewModels
                             this.PaperworkImageCount++;
                         }
                     }
-                    else
+                    else if (image.ImageType != 3)
                     {
                         if (!string.IsNullOrEmpty(image.PathName) || !string.IsNullOrEmpty(image.ServerPathName))
                         {
@@ -463,7 +463,7 @@ namespace TaldeNo.ViewModels
         }
 
         /// <summary>
-        /// Recomputes delivered pieces whenever a count other than ActualDelPcs changes: delivered
+        /// Recomputes delivered pieces whenever an exception count changes: delivered
         /// = required minus the four exception counts, floored at zero. Example: ReqDelPcs 10, not
         /// received 2, damaged 1, others 0, lost 0 gives 7; exceptions of 12 against 10 required
         /// gives 0. ActualDelPcs itself is excluded so a manual edit is kept and the setter does
@@ -471,9 +471,9 @@ namespace TaldeNo.ViewModels
         /// </summary>
         private void UpdatePiecesValues(string propertyName)
         {
-            // Pallet changes also pass through here, so editing ActualDelPallets or ReqDelPallets
-            // resets ActualDelPcs to the computed value, overwriting any manual piece entry.
-            if (propertyName != nameof(this.ActualDelPcs))
+            // Pallet changes also pass through here but leave the pieces, so a manual piece entry
+            // is kept.
+            if (propertyName != nameof(this.ActualDelPcs) && propertyName != nameof(this.ActualDelPallets) && propertyName != nameof(this.ReqDelPallets))
             {
                 double reqPieces = this.ReqDelPcs;
                 double exceptionPieces = this.ExpItemNotReceived + this.ExpCustRejDamage + this.ExpCustRejOther + this.ExpDrvLostTransit;
@@ -538,8 +538,8 @@ namespace TaldeNo.ViewModels
 #nullable enable
         /// <summary>
         /// Order of steps: the message gate, validation, the POD photo rule, building the stop,
-        /// images, then the stop, the local copy, and back navigation. Any error is only logged,
-        /// and the screen stays open.
+        /// images, then the stop, the local copy, and back navigation. Any error is logged and
+        /// shown, and the screen stays open.
         /// </summary>
         public async void HandleUpdateDeliveryClick()
         {
@@ -617,9 +617,9 @@ namespace TaldeNo.ViewModels
                 stopToUpdate.DepartTime = ApplicationStateService.GetCurrentDateTime(true);
                 stopToUpdate.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(true);
                 // A fresh location is awaited here. If it is null, the earlier
-                // ItemDeliveryGeoLocation is replaced with null and the coordinates stay as
+                // ItemDeliveryGeoLocation is kept; with none at all the coordinates stay as
                 // mapped.
-                this.ItemDeliveryGeoLocation = await GetGeoLoaction();
+                await GetGeoLoaction();
                 if (this.ItemDeliveryGeoLocation != null)
                 {
                     stopToUpdate.DeliveryGeoLAt = (decimal)this.ItemDeliveryGeoLocation.Latitude;
@@ -702,6 +702,8 @@ namespace TaldeNo.ViewModels
             catch (Exception ex)
             {
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                this.IsBusy = false;
+                ShowAlert("Your delivery could not be saved. Please try again");
             }
         }
 
@@ -992,19 +994,19 @@ namespace TaldeNo.ViewModels
                 var storageRead = await Permissions.CheckStatusAsync<Permissions.StorageRead>();
                 var storageWrite = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
-                // Permission is asked only when the status is Denied. All three must be Granted,
+                // Permission is asked when the status is not Granted. All three must be Granted,
                 // or nothing is captured.
-                if (storageRead == PermissionStatus.Denied)
+                if (storageRead != PermissionStatus.Granted)
                 {
                     storageRead = await Permissions.RequestAsync<Permissions.StorageRead>();
                 }
 
-                if (storageWrite == PermissionStatus.Denied)
+                if (storageWrite != PermissionStatus.Granted)
                 {
                     storageWrite = await Permissions.RequestAsync<Permissions.StorageWrite>();
                 }
 
-                if (cameraStatus == PermissionStatus.Denied)
+                if (cameraStatus != PermissionStatus.Granted)
                 {
                     cameraStatus = await Permissions.RequestAsync<Permissions.Camera>();
                 }
@@ -1020,9 +1022,13 @@ namespace TaldeNo.ViewModels
                         Title = $"{DateTime.Now.Ticks}.jpg"
                     };
 
-                    // If capture is cancelled and photo is null, the next line throws; the catch
-                    // logs it and the busy flag is cleared below.
+                    // A cancelled capture gives no photo.
                     var photo = await MediaPicker.Default.CapturePhotoAsync(options);
+                    if (photo == null)
+                    {
+                        this.IsBusy = false;
+                        return;
+                    }
                     var localFilePath = Path.Combine(FileSystem.CacheDirectory, photo.FileName);
                     using (var stream = await photo.OpenReadAsync())
                     {

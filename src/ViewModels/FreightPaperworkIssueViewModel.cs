@@ -658,16 +658,16 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             var storageWrite = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
             // checked camera permission 
 
-            if (storageRead == PermissionStatus.Denied)
+            if (storageRead != PermissionStatus.Granted)
             {
                 storageRead = await Permissions.RequestAsync<Permissions.StorageRead>();
             }
-            if (storageWrite == PermissionStatus.Denied)
+            if (storageWrite != PermissionStatus.Granted)
             {
                 storageWrite = await Permissions.RequestAsync<Permissions.StorageWrite>();
             }
 
-            if (cameraStatus == PermissionStatus.Denied)
+            if (cameraStatus != PermissionStatus.Granted)
             {
                 cameraStatus = await Permissions.RequestAsync<Permissions.Camera>();
             }
@@ -678,6 +678,12 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                     Title = $"{DateTime.Now.Ticks}.jpg"
                 };
                 var photo = await MediaPicker.Default.CapturePhotoAsync(option);
+                // A cancelled capture gives no photo.
+                if (photo == null)
+                {
+                    IsBusy = false;
+                    return;
+                }
 
                 // The re-encoded image is first written into the cache directory under the photo's
                 // own file name.
@@ -999,7 +1005,9 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                     UnknownFreightIssue.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
                     // Timestamps on the issue and its notes are recorded in UTC.
                     UnknownFreightIssue.CreatedAt = DateTime.UtcNow;
-                    UnknownFreightIssue.Status = UnknownFreightStatus.StatusCode;
+                    // With no status chosen (none listed, or the issue's own not in the list) the issue
+                    // keeps its own status.
+                    UnknownFreightIssue.Status = UnknownFreightStatus?.StatusCode ?? UnknownFreightIssue.Status;
                     // A new issue starts with exactly one note, with IssueId 0 because the server
                     // has not assigned an Id yet.
                     UnknownFreightIssue.UnknownFreightNotes = new List<UnknownFreightNotes> {
@@ -1040,7 +1048,7 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                         });
                     }
                     UnknownFreightIssue.TerminalLocatedId = SelectedTerminal.Id;
-                    UnknownFreightIssue.Status = UnknownFreightStatus.StatusCode;
+                    UnknownFreightIssue.Status = UnknownFreightStatus?.StatusCode ?? UnknownFreightIssue.Status;
                     var isUpdated = await DriverMessagesService.UpdateUnknownFreightIssueStatus(UnknownFreightIssue, true);
                     // A null result from the update is treated as not sent, and the issue is
                     // queued for later sending.
@@ -1062,10 +1070,13 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
         }
         catch (Exception ex)
         {
+            Crashes.TrackError(ex);
             IsBusy = false;
+            ShowAlert("The issue could not be saved. Please try again");
+            return;
         }
-        // Notes are cleared after a save, after the missing-notes alert or after an error. The
-        // early returns for terminal and images skip this, so typed notes survive those alerts.
+        // Notes are cleared after a save or after the missing-notes alert. The early returns for
+        // terminal and images and an error skip this, so typed notes survive those alerts.
         IssueNotes = string.Empty;
     }
 

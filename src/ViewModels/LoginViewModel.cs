@@ -108,7 +108,7 @@ namespace TaldeNo.ViewModels
                 DriverNumber = driverNumberFromSecureStorage;
             }
             var driverPasswordFromSecureStorage = await SecureStorage.GetAsync("DefaultDriverPasswordForThisDevice");
-            if (driverNumberFromSecureStorage != null && driverNumberFromSecureStorage != "")
+            if (driverPasswordFromSecureStorage != null && driverPasswordFromSecureStorage != "")
             {
                 await SecureStorage.SetAsync("DefaultDriverPasswordForThisDevice", driverPasswordFromSecureStorage);
                 Password = driverPasswordFromSecureStorage;
@@ -191,6 +191,7 @@ namespace TaldeNo.ViewModels
                         }
                         await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {response2} available. This is mandatory version. You need to update this version", "Okay");
                         await apkUpdater.CheckAndUpdateAsync();
+                        IsBusy = false;
                         return;
                     }
                     var isUpdate = await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {response2} available. Please update to this version as soon as possible. If you want to update now, please select 'Update Now' option", "Update Now", "Close");
@@ -202,6 +203,7 @@ namespace TaldeNo.ViewModels
                             await SecureStorage.SetAsync("DefaultDriverPasswordForThisDevice", Password);
                         }
                         await apkUpdater.CheckAndUpdateAsync();
+                        IsBusy = false;
                         return;
                     }
                 }
@@ -809,8 +811,9 @@ namespace TaldeNo.ViewModels
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
                 IsBusy = false;
                 ShowAlert("Driver number or password is incorrect");
                 IsAdminUserPopup = true;
