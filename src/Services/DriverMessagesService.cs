@@ -368,7 +368,7 @@ namespace TaldeNo.Services
             {
                 // Issue id, barcode type and scan value go in the query string beside the barcode
                 // id in the path.
-                var deleteScan = await ApiService.DeleteAsync<bool>(string.Format(deleteUnknownFreightIssueScanApiEndPoint, App.APIEndPoint, $"/{freightBarcode.Id}?issueid={freightBarcode.IssueId}&type_id={freightBarcode.BarcodeTypeId}&scan_code={freightBarcode.BarcodeValue}") ?? "", true);
+                var deleteScan = await ApiService.DeleteAsync<bool>(string.Format(deleteUnknownFreightIssueScanApiEndPoint, App.APIEndPoint, $"/{freightBarcode.Id}?issueid={freightBarcode.IssueId}&type_id={freightBarcode.BarcodeTypeId}&scan_code={Uri.EscapeDataString(freightBarcode.BarcodeValue ?? "")}") ?? "", true);
                 if (deleteScan)
                 {
                     // After the server confirms the delete, any queued copy of the same delete is
@@ -391,8 +391,7 @@ namespace TaldeNo.Services
 
         public bool AddDeletedStopItemsToSendCache(UnknownFreightBarcode item)
         {
-            CacheService.AddToCachedList("DeleteUnknownFreightBarcodeToSend", item);
-            return true;
+            return CacheService.AddToCachedList("DeleteUnknownFreightBarcodeToSend", item);
         }
 
 
