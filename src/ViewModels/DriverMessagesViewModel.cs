@@ -431,14 +431,13 @@ public class DriverMessagesViewModel : BaseViewModel
             var storageRead = await Permissions.CheckStatusAsync<Permissions.StorageRead>();
             var storageWrite = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
-            // Only Denied statuses trigger a request; other non-granted states are never requested
-            // and skip the picker.
-            if (storageRead == PermissionStatus.Denied)
+            // Any status other than Granted, such as Unknown on first use, triggers a request.
+            if (storageRead != PermissionStatus.Granted)
             {
                 storageRead = await Permissions
                   .RequestAsync<Permissions.StorageRead>();
             }
-            if (storageWrite == PermissionStatus.Denied)
+            if (storageWrite != PermissionStatus.Granted)
             {
                 storageWrite = await Permissions
                   .RequestAsync<Permissions.StorageWrite>();
@@ -582,17 +581,17 @@ public class DriverMessagesViewModel : BaseViewModel
             var storageRead = await Permissions.CheckStatusAsync<Permissions.StorageRead>();
             var storageWrite = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
-            if (storageRead == PermissionStatus.Denied)
+            if (storageRead != PermissionStatus.Granted)
             {
                 storageRead = await Permissions
                   .RequestAsync<Permissions.StorageRead>();
             }
-            if (storageWrite == PermissionStatus.Denied)
+            if (storageWrite != PermissionStatus.Granted)
             {
                 storageWrite = await Permissions
                   .RequestAsync<Permissions.StorageWrite>();
             }
-            if (cameraStatus == PermissionStatus.Denied)
+            if (cameraStatus != PermissionStatus.Granted)
             {
                 cameraStatus = await Permissions
                      .RequestAsync<Permissions.Camera>();
