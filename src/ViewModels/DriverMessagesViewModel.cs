@@ -243,7 +243,8 @@ public class DriverMessagesViewModel : BaseViewModel
             // The boolean argument is passed straight to the service; its meaning is not visible
             // here.
             var messages = await ApplicationStateService.GetDriverMessages(true);
-            DriverMessagesLists = new ObservableCollection<DriverMessageDetail>();
+            var driverMessagesLists = new ObservableCollection<DriverMessageDetail>();
+            DriverMessagesLists = driverMessagesLists;
 
             // With no messages the list stays empty and IsNewMessageAvailable keeps its previous
             // value.
@@ -251,7 +252,8 @@ public class DriverMessagesViewModel : BaseViewModel
             {
                 // Items are added on the UI thread because the ObservableCollection is bound to
                 // the view. The enclosing method does not wait for this block, so IsBusy may be
-                // cleared before the list is filled.
+                // cleared before the list is filled. The block fills this reload's own collection,
+                // so an overlapping reload cannot add the same threads twice.
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
                     foreach (var item in messages)
@@ -303,18 +305,21 @@ public class DriverMessagesViewModel : BaseViewModel
                             }
                         }
 
-                        DriverMessagesLists.Add(item);
+                        driverMessagesLists.Add(item);
                     }
                     // The global flag is copied to the app state so other screens can show the
                     // same indicator.
-                    IsNewMessageAvailable = DriverMessagesLists.Any(x => x.IsNewMessage);
+                    IsNewMessageAvailable = driverMessagesLists.Any(x => x.IsNewMessage);
                     ApplicationStateService.IsNewMessageAvailable = IsNewMessageAvailable;
                 });
             }
             IsBusy = false;
         }
         catch (Exception exp)
-        { }
+        {
+            IsBusy = false;
+            await PageDialogService.DisplayAlertAsync("DriverMessages Error", exp.Message, "OK");
+        }
         IsBusy = false;
     }
 
@@ -502,8 +507,8 @@ public class DriverMessagesViewModel : BaseViewModel
                                 CreatedAt = DateTime.UtcNow,
                             };
                             CurrentDriverMessageItems.DriverMessageImages.Add(driverMessageImage);
-                            // Upload failures are swallowed inside UploadDriverMessageImageToBlob,
-                            // so the list refreshes even if the upload did not happen.
+                            // Upload failures are shown inside UploadDriverMessageImageToBlob,
+                            // and the list refreshes either way.
                             await UploadDriverMessageImageToBlob(driverMessageImage);
                             await GetDriverMessagesList();
                         }
@@ -562,7 +567,7 @@ public class DriverMessagesViewModel : BaseViewModel
 
     /// <summary>
     /// Camera counterpart of AttachImage, with the same rules for new versus existing threads.
-    /// Errors here are swallowed silently rather than shown to the driver.
+    /// A cancelled capture sends nothing; errors are shown to the driver.
     /// </summary>
     private async void TakePhoto()
     {
@@ -604,8 +609,12 @@ public class DriverMessagesViewModel : BaseViewModel
                 {
                     Title = $"{DateTime.Now.Ticks}.jpg"
                 }).ConfigureAwait(true);
-                // If the user cancels the capture, photo is null and this line throws. The catch
-                // then only clears IsBusy.
+                // If the user cancels the capture, photo is null and nothing is stored or sent.
+                if (photo is null)
+                {
+                    IsBusy = false;
+                    return;
+                }
                 string localFilePath = Path.Combine(FileSystem.CacheDirectory, photo.FileName);
 
                 using (Stream sourceStream = await photo.OpenReadAsync().ConfigureAwait(true))
@@ -690,13 +699,13 @@ public class DriverMessagesViewModel : BaseViewModel
         catch (Exception exp)
         {
             IsBusy = false;
+            await PageDialogService.DisplayAlertAsync("TakePhoto Error", exp.Message, "OK");
         }
         IsBusy = false;
     }
 
     /// <summary>
-    /// Best-effort upload: any exception is discarded, so callers cannot tell whether the image
-    /// reached the server.
+    /// Uploads one image to the open thread; a failure is shown to the driver.
     /// </summary>
     private async Task UploadDriverMessageImageToBlob(DriverMessageImages driverMessage)
     {
@@ -704,9 +713,9 @@ public class DriverMessagesViewModel : BaseViewModel
         {
             await ApplicationStateService.AddDriverMessageImage(driverMessage, true);
         }
-        catch
+        catch (Exception exp)
         {
-            return;
+            await PageDialogService.DisplayAlertAsync("UploadImage Error", exp.Message, "OK");
         }
     }
 
@@ -1025,11 +1034,13 @@ public class DriverMessagesViewModel : BaseViewModel
         }
         catch (Exception exp)
         {
-            DriverMessageId = 0;
+            // The popup opens again on the same thread with the typed text, so it can be sent
+            // again.
             IsBusy = false;
-            IsShowDriverMessagePopup = false;
+            IsShowDriverMessagePopup = true;
+            await PageDialogService.DisplayAlertAsync("MessageSend Error", exp.Message, "OK");
+            return;
         }
-        // The input is cleared even on failure, so text that failed to send is lost.
         MessageText = string.Empty;
     }
 
@@ -1068,8 +1079,8 @@ public class DriverMessagesViewModel : BaseViewModel
                 {
                     reply.ReadByDriver = true;
                     // DriverMessageReplies is not set in the initializer above, so this relies on
-                    // the model creating the list itself; if it is null, the catch ends the
-                    // acknowledgement silently.
+                    // the model creating the list itself; if it is null, the catch shows the
+                    // error.
                     driverMessageDetail.DriverMessageReplies.Add(reply);
                 }
             }
@@ -1085,6 +1096,7 @@ public class DriverMessagesViewModel : BaseViewModel
             DriverMessageId = 0;
             IsBusy = false;
             IsShowDriverMessagePopup = false;
+            await PageDialogService.DisplayAlertAsync("Acknowledge Error", exp.Message, "OK");
         }
     }
 
