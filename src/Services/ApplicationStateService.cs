@@ -539,6 +539,11 @@ namespace TaldeNo.Services
                                 }
                             }
                         }
+
+                        if (isNewMessageArrived)
+                        {
+                            break;
+                        }
                     }
 
                     // Calls made from a page skip the event, so only timer pulls publish the

@@ -101,7 +101,7 @@ public class DriverMessagesPageTests
         Open(phone, "UpdateCachePage", new NavigationParameters { { "stop", stop } });
         Assert.False(phone.Shows("New message from the CS team"));
 
-        AddMessage(requiresResponse: true, "Call the office about stop 5001.");
+        var message = AddMessage(requiresResponse: true, "Call the office about stop 5001.");
         phone.Do("wait 60");
 
         Assert.Contains(LocalNotificationCenter.Current.Shown, n => n.Description.StartsWith("New message is received from the CS team"));
@@ -113,6 +113,13 @@ public class DriverMessagesPageTests
         Assert.IsType<DriverMessagesPage>(phone.Page);
         phone.Tap("button (Back)");
         Assert.Same(stop, ((UpdateCacheViewModel)phone.Page.BindingContext).Stop);
+
+        // Acknowledged, with a reply the driver has not read, before a notice already handled.
+        MobileApiServer.Store.Update("Messages", message, m => { m["DriverAcknowledgedDatetime"] = DateTime.Now.ToString("s"); m["DriverMessageReplies"] = new JsonArray(new JsonObject { ["Message"] = "Moved to 3 PM", ["ReadByDriver"] = false }); });
+        var notice = AddMessage(requiresResponse: false, "Gate 4 is closed today.");
+        MobileApiServer.Store.Update("Messages", notice, m => m["DriverAcknowledgedDatetime"] = DateTime.Now.ToString("s"));
+        phone.Do("wait 60");
+        Assert.True(phone.Shows("New message from the CS team"));
     }
 
     /// <summary>
