@@ -897,7 +897,7 @@ namespace TaldeNo.Services
                             MobileStops.Add(stp);
                         }
 
-                        foreach (var itm in stops.SelectMany(x => x.ItemDetail).ToList())
+                        foreach (var itm in stops.Where(x => x.ItemDetail != null).SelectMany(x => x.ItemDetail).ToList())
                         {
                             // Items are keyed on Barcode together with StopDetailId, so the same
                             // barcode on two different stops is kept as two entries.

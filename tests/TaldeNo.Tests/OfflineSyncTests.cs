@@ -70,10 +70,14 @@ public class OfflineSyncTests
         stop["stop_event_id"] = 5099;
         stop["StopName"] = "Late Addition Cafe";
         Store.Add("Stops", stop);
+        stop["stop_event_id"] = 5098;
+        stop["StopName"] = "Empty Dock";
+        stop.Remove("ItemDetail");
+        Store.Add("Stops", stop);
 
         phone.Do("wait 60");
 
-        Assert.True(phone.Shows("link: Late Addition Cafe"));
+        Assert.True(phone.Shows("link: Late Addition Cafe") && phone.Shows("link: Empty Dock"));
         Assert.Contains(LocalNotificationCenter.Current.Shown, n => n.Description == "You have received new stops");
     }
 
