@@ -607,15 +607,19 @@ namespace TaldeNo.Services
             _ = Task.Run(async () =>
             {
                 // Stops are matched on stop_event_id; a stop not already in MobileStops is not
-                // added, only an existing entry is replaced.
-                int foundIndexOfStop = MobileStops.FindIndex(x => x.stop_event_id == mobileStop.stop_event_id);
-                if (foundIndexOfStop >= 0)
+                // added, only an existing entry is replaced. The lock keeps SyncWithApi from
+                // changing the list in between.
+                lock (MobileStops)
                 {
-                    MobileStops[foundIndexOfStop] = mobileStop;
+                    int foundIndexOfStop = MobileStops.FindIndex(x => x.stop_event_id == mobileStop.stop_event_id);
+                    if (foundIndexOfStop >= 0)
+                    {
+                        MobileStops[foundIndexOfStop] = mobileStop;
 
-                    // Save once after replacing
-                    CacheService.SaveToCache("MobileStops",
-                        new List<MobileStop>(MobileStops));
+                        // Save once after replacing
+                        CacheService.SaveToCache("MobileStops",
+                            new List<MobileStop>(MobileStops));
+                    }
                 }
             });
         }
@@ -647,7 +651,10 @@ namespace TaldeNo.Services
 
                         if (StopsToSend != null)
                         {
-                            foreach (var stopToSend in StopsToSend)
+                            // A copy is enumerated, so a stop that SaveStopToCache queues while
+                            // this pass runs neither breaks the loop nor is lost by the filter
+                            // below.
+                            foreach (var stopToSend in StopsToSend.ToList())
                             {
                                 // The status is reset to false before each send so an item read
                                 // back from the cache as true from an earlier state is still kept
@@ -882,19 +889,22 @@ namespace TaldeNo.Services
                             ItemScanEvents.Add(scan);
                         }
 
-                        foreach (var stp in stops)
+                        lock (MobileStops)
                         {
-                            // Stops are matched on stop_event_id; the server copy replaces the
-                            // local one and is appended at the end, so the list order follows the
-                            // order of sync rather than the original order.
-                            if (MobileStops.Any(x => x.stop_event_id == stp.stop_event_id))
+                            foreach (var stp in stops)
                             {
-                                MobileStops.Remove(MobileStops
-                                    .Where(x => x.stop_event_id == stp.stop_event_id)
-                                    .FirstOrDefault());
-                            }
+                                // Stops are matched on stop_event_id; the server copy replaces the
+                                // local one and is appended at the end, so the list order follows
+                                // the order of sync rather than the original order.
+                                if (MobileStops.Any(x => x.stop_event_id == stp.stop_event_id))
+                                {
+                                    MobileStops.Remove(MobileStops
+                                        .Where(x => x.stop_event_id == stp.stop_event_id)
+                                        .FirstOrDefault());
+                                }
 
-                            MobileStops.Add(stp);
+                                MobileStops.Add(stp);
+                            }
                         }
 
                         foreach (var itm in stops.Where(x => x.ItemDetail != null).SelectMany(x => x.ItemDetail).ToList())
