@@ -1492,8 +1492,9 @@ namespace TaldeNo.Services
             {
                 await DriverMessagesService.UpdateDriverMessageStatus(driverMessageDetail, updateCache);
             }
-            catch
+            catch (Exception ex)
             {
+                Crashes.TrackError(ex);
             }
         }
 
@@ -1505,6 +1506,7 @@ namespace TaldeNo.Services
             }
             catch (Exception ex)
             {
+                Crashes.TrackError(ex);
             }
         }
 
