@@ -202,6 +202,18 @@ namespace TaldeNo.ViewModels
                 ApplicationStateService.ItemScanEventsToSend = CacheService.GetCacheByKey<List<ItemScanEvent>>("ItemScanEventsToSend");
             }
 
+            // Pieces added or deleted offline are queued in the cache only, so they are reloaded
+            // too; the uploads below save what is left of these lists over the cache.
+            if (CacheService.CacheAvailable("StopItemsToSend"))
+            {
+                ApplicationStateService.ItemsToSend = CacheService.GetCacheByKey<List<ItemDetail>>("StopItemsToSend");
+            }
+
+            if (CacheService.CacheAvailable("DeletedStopItemsToSend"))
+            {
+                ApplicationStateService.DeleteItemsToSend = CacheService.GetCacheByKey<List<ItemDetail>>("DeletedStopItemsToSend");
+            }
+
             if (ApplicationStateService.StopsToSend != null && ApplicationStateService.StopsToSend.Count > 0 ||
                 ApplicationStateService.ImagesToSend != null && ApplicationStateService.ImagesToSend.Count > 0 ||
                 ApplicationStateService.ItemScanEventsToSend != null && ApplicationStateService.ItemScanEventsToSend.Count > 0 ||
@@ -265,6 +277,7 @@ namespace TaldeNo.ViewModels
             if (ApplicationStateService.StopsToSend != null && ApplicationStateService.StopsToSend.Count > 0 ||
                ApplicationStateService.ImagesToSend != null && ApplicationStateService.ImagesToSend.Count > 0 ||
                ApplicationStateService.ItemScanEventsToSend != null && ApplicationStateService.ItemScanEventsToSend.Count > 0 ||
+               ApplicationStateService.ItemsToSend != null && ApplicationStateService.ItemsToSend.Count > 0 ||
                ApplicationStateService.DeleteItemsToSend != null && ApplicationStateService.DeleteItemsToSend.Count > 0)
             {
                 IsCacheDataAvailable = true;

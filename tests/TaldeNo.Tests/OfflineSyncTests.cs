@@ -62,6 +62,30 @@ public class OfflineSyncTests
     }
 
     [Fact]
+    public void Overage_pieces_added_without_a_network_are_pending_on_the_update_cache_page_and_update_now_sends_them()
+    {
+        var phone = PhoneSteps.OnStopList();
+        phone.Tap("link: Bright Office");
+        phone.Tap("button (Add Overage Pieces)");
+        phone.Do("network off");
+        phone.Type("Piece Barcode", "OVR-0003");
+        phone.Tap("button (Add Piece)");
+        phone.Do("wait 60");
+        phone.Type("Piece Barcode", "OVR-0004");
+        phone.Tap("button (Add Piece)");
+        phone.Tap("button (Close)");
+        phone.Tap("button (Close)");
+
+        OpenUpdateCache(phone);
+        Assert.True(phone.Shows("You have Pending  Pieces that need to be uploaded.") && phone.Shows("Remain Pending Items    : 2"));
+        phone.Do("network on");
+        phone.Tap("button (Update Now)");
+
+        var pieces = Store.Get("Stops", 1003)["ItemDetail"].AsArray().Select(i => i["Barcode"].ToString());
+        Assert.Equal(["OVR-0003", "OVR-0004"], pieces.Where(b => b.StartsWith("OVR")));
+    }
+
+    [Fact]
     public void A_stop_added_on_the_server_arrives_at_the_minute_sync_with_a_notification()
     {
         var phone = PhoneSteps.OnStopList();
