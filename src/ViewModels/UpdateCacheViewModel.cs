@@ -620,9 +620,9 @@ namespace TaldeNo.ViewModels
                         if (addPiecesResult)
                         {
                             ApplicationStateService.ItemsToSend = new List<ItemDetail>();
-                            // Both piece counts go to zero here, including the deleted-piece part
-                            // of them.
-                            PendingItemsCount = RemainItemsCount = 0;
+                            // The added pieces are cleared, so only the deleted pieces that failed
+                            // above remain.
+                            RemainItemsCount = ApplicationStateService.DeleteItemsToSend.Count;
                             // The cache is overwritten only if the key already exists, so no empty
                             // entry is created.
                             if (CacheService.CacheAvailable("StopItemsToSend"))
