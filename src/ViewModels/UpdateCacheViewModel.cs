@@ -202,6 +202,18 @@ namespace TaldeNo.ViewModels
                 ApplicationStateService.ItemScanEventsToSend = CacheService.GetCacheByKey<List<ItemScanEvent>>("ItemScanEventsToSend");
             }
 
+            // Pieces added or deleted offline are queued in the cache only, so they are reloaded
+            // too; the uploads below save what is left of these lists over the cache.
+            if (CacheService.CacheAvailable("StopItemsToSend"))
+            {
+                ApplicationStateService.ItemsToSend = CacheService.GetCacheByKey<List<ItemDetail>>("StopItemsToSend");
+            }
+
+            if (CacheService.CacheAvailable("DeletedStopItemsToSend"))
+            {
+                ApplicationStateService.DeleteItemsToSend = CacheService.GetCacheByKey<List<ItemDetail>>("DeletedStopItemsToSend");
+            }
+
             if (ApplicationStateService.StopsToSend != null && ApplicationStateService.StopsToSend.Count > 0 ||
                 ApplicationStateService.ImagesToSend != null && ApplicationStateService.ImagesToSend.Count > 0 ||
                 ApplicationStateService.ItemScanEventsToSend != null && ApplicationStateService.ItemScanEventsToSend.Count > 0 ||
@@ -265,6 +277,7 @@ namespace TaldeNo.ViewModels
             if (ApplicationStateService.StopsToSend != null && ApplicationStateService.StopsToSend.Count > 0 ||
                ApplicationStateService.ImagesToSend != null && ApplicationStateService.ImagesToSend.Count > 0 ||
                ApplicationStateService.ItemScanEventsToSend != null && ApplicationStateService.ItemScanEventsToSend.Count > 0 ||
+               ApplicationStateService.ItemsToSend != null && ApplicationStateService.ItemsToSend.Count > 0 ||
                ApplicationStateService.DeleteItemsToSend != null && ApplicationStateService.DeleteItemsToSend.Count > 0)
             {
                 IsCacheDataAvailable = true;
@@ -607,9 +620,9 @@ namespace TaldeNo.ViewModels
                         if (addPiecesResult)
                         {
                             ApplicationStateService.ItemsToSend = new List<ItemDetail>();
-                            // Both piece counts go to zero here, including the deleted-piece part
-                            // of them.
-                            PendingItemsCount = RemainItemsCount = 0;
+                            // The added pieces are cleared, so only the deleted pieces that failed
+                            // above remain.
+                            RemainItemsCount = ApplicationStateService.DeleteItemsToSend.Count;
                             // The cache is overwritten only if the key already exists, so no empty
                             // entry is created.
                             if (CacheService.CacheAvailable("StopItemsToSend"))
