@@ -202,8 +202,9 @@ public class CameraScannerViewModel : BaseViewModel
                 {
                     Barcode = BarCode;
                     IAudioManager audioManager = AudioManager.Current;
-                    using Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shortdign.wav");
+                    Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shortdign.wav");
                     var player = audioManager.CreatePlayer(audioStream);
+                    player.PlaybackEnded += (sender, e) => { player.Dispose(); audioStream.Dispose(); };
                     player.Play();
                     // A repeated matching code still plays the match sound, but it does not change
                     // the list, the counts or the display.
@@ -278,8 +279,9 @@ public class CameraScannerViewModel : BaseViewModel
                     UnexpectedScanned = UnexpectedScanned + 1;
                     BarCodeData = new ObservableCollection<BarCodeResult>(BarCodeData);
                     IAudioManager audioManager = AudioManager.Current;
-                    using Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shorterror.mp3");
+                    Stream audioStream = await FileSystem.OpenAppPackageFileAsync(@"shorterror.mp3");
                     var player = audioManager.CreatePlayer(audioStream);
+                    player.PlaybackEnded += (sender, e) => { player.Dispose(); audioStream.Dispose(); };
                     player.Play();
                 }
             }

@@ -688,6 +688,7 @@ namespace TaldeNo.ViewModels
                         // The success sound plays before any network call, so the driver hears it
                         // even when sending is slow.
                         var audioPlayer = audioManager.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shortdign.wav"));
+                        audioPlayer.PlaybackEnded += (sender, e) => audioPlayer.Dispose();
                         audioPlayer.Play();
                         // Losing connectivity switches to automatic offline only when the app is
                         // online. A driver-chosen offline state stays as it is.
@@ -742,6 +743,7 @@ namespace TaldeNo.ViewModels
                 {
                     var audioManager1 = AudioManager.Current;
                     var audioPlayer1 = audioManager1.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shortdign.wav"));
+                    audioPlayer1.PlaybackEnded += (sender, e) => audioPlayer1.Dispose();
                     audioPlayer1.Play();
                 }
                 else
@@ -751,6 +753,7 @@ namespace TaldeNo.ViewModels
                     {
                         var audioManager1 = AudioManager.Current;
                         var audioPlayer1 = audioManager1.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shorterror.mp3"));
+                        audioPlayer1.PlaybackEnded += (sender, e) => audioPlayer1.Dispose();
                         audioPlayer1.Play();
                     }
 

@@ -1,5 +1,6 @@
 // Stand-in for Plugin.Maui.Audio. Sound is a device: playing prints `[sound] <file name>` and
-// records the name in AudioManager.Played, where the host and tests read it.
+// records the name in AudioManager.Played, where the host and tests read it; playback ends at
+// once, and a disposed player closes the stream it was made from.
 namespace Plugin.Maui.Audio
 {
     public interface IAudioManager
@@ -7,8 +8,10 @@ namespace Plugin.Maui.Audio
         IAudioPlayer CreatePlayer(Stream audioStream);
     }
 
-    public interface IAudioPlayer
+    public interface IAudioPlayer : IDisposable
     {
+        event EventHandler PlaybackEnded;
+
         void Play();
     }
 
@@ -20,16 +23,21 @@ namespace Plugin.Maui.Audio
         public static List<string> Played { get; } = new();
 
         public IAudioPlayer CreatePlayer(Stream audioStream)
-            => new AudioPlayer(audioStream is FileStream file ? Path.GetFileName(file.Name) : "sound");
+            => new AudioPlayer(audioStream is FileStream file ? Path.GetFileName(file.Name) : "sound", audioStream);
 
-        private sealed class AudioPlayer(string name) : IAudioPlayer
+        private sealed class AudioPlayer(string name, Stream audioStream) : IAudioPlayer
         {
+            public event EventHandler PlaybackEnded;
+
             public void Play()
             {
                 lock (Played)
                     Played.Add(name);
                 Console.WriteLine($"[sound] {name}");
+                PlaybackEnded?.Invoke(this, EventArgs.Empty);
             }
+
+            public void Dispose() => audioStream.Dispose();
         }
     }
 }
