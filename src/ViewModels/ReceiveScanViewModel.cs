@@ -511,6 +511,8 @@ namespace TaldeNo.ViewModels
             try
             {
                 DriverActivityLog log = new DriverActivityLog();
+                // The driver logging out, read before the wait, which a new sign-in may outlast.
+                DriverDetail signedInDriver = ApplicationStateService.SignedInDriverDetail;
                 // This waits, off the UI thread, until a location is returned. With no fix, GeoLat
                 // and GeoLong keep their defaults.
                 var locResult = await Task.Run(async () => await GeoLocationService.GetLocationAsync());
@@ -522,9 +524,9 @@ namespace TaldeNo.ViewModels
 
                 log.IsActive = true;
                 log.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
-                log.DriverNumber = ApplicationStateService.SignedInDriverDetail.DriverNumber;
-                log.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
-                log.DriverManifestId = ApplicationStateService.SignedInDriverDetail.ManifestId;
+                log.DriverNumber = signedInDriver.DriverNumber;
+                log.DriverDetailId = signedInDriver.Id;
+                log.DriverManifestId = signedInDriver.ManifestId;
                 log.PhoneNumber = DeviceInfoService.GetUniqueNumber();
                 log.ActivityType = 2;
                 log.RecordNote = "";

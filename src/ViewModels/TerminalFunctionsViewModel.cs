@@ -335,6 +335,8 @@ namespace TaldeNo.ViewModels
             {
 
                 DriverActivityLog driverActivityLog = new DriverActivityLog();
+                // The driver logging out, read before the wait, which a new sign-in may outlast.
+                DriverDetail signedInDriver = ApplicationStateService.SignedInDriverDetail;
 
                 // This waits, off the UI thread, until the location lookup finishes, so the
                 // coordinates are known before the log is filled.
@@ -348,11 +350,11 @@ namespace TaldeNo.ViewModels
                     driverActivityLog.GeoLong = (decimal)location.Longitude;
                 }
 
-                driverActivityLog.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
-                driverActivityLog.DriverManifestId = ApplicationStateService.SignedInDriverDetail.ManifestId;
+                driverActivityLog.DriverDetailId = signedInDriver.Id;
+                driverActivityLog.DriverManifestId = signedInDriver.ManifestId;
                 driverActivityLog.IsActive = true;
                 driverActivityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
-                driverActivityLog.DriverNumber = ApplicationStateService.SignedInDriverDetail.DriverNumber;
+                driverActivityLog.DriverNumber = signedInDriver.DriverNumber;
                 driverActivityLog.PhoneNumber = DeviceInfoService.GetUniqueNumber();
                 driverActivityLog.ActivityType = 2;
                 driverActivityLog.RecordNote = "";
