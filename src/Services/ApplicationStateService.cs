@@ -1495,6 +1495,7 @@ namespace TaldeNo.Services
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                throw;
             }
         }
 
@@ -1507,6 +1508,7 @@ namespace TaldeNo.Services
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                throw;
             }
         }
 
@@ -1519,6 +1521,8 @@ namespace TaldeNo.Services
             }
             catch (Exception ex)
             {
+                Crashes.TrackError(ex);
+                throw;
             }
         }
     }
