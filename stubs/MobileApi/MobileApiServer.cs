@@ -31,7 +31,7 @@ public static class MobileApiServer
         var app = builder.Build();
         app.Use(async (c, next) =>
         {
-            // The app sends "DriverActivityLog//{number}"; empty path segments are dropped.
+            // Empty path segments, as a doubled slash leaves, are dropped.
             var path = "/" + string.Join('/', (c.Request.Path.Value ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries));
             c.Request.Path = path;
             if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) && !Public.Contains(path, StringComparer.OrdinalIgnoreCase) && Caller(c) == null)
