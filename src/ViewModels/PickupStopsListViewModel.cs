@@ -797,15 +797,19 @@ namespace TaldeNo.ViewModels
         }
         /// <summary>
         /// Replaces the stop in shared state by stop_event_id and persists a copy of the whole list
-        /// under "MobileStops". An unknown id changes nothing.
+        /// under "MobileStops". An unknown id changes nothing. The lock keeps a background sync
+        /// from changing the list in between.
         /// </summary>
         public void UpdateStopInfo(MobileStop mobileStop)
         {
-            var index = ApplicationStateService.MobileStops.FindIndex(x => x.stop_event_id == mobileStop.stop_event_id);
-            if (index >= 0)
+            lock (ApplicationStateService.MobileStops)
             {
-                ApplicationStateService.MobileStops[index] = mobileStop;
-                CacheService.SaveToCache("MobileStops", new List<MobileStop>(ApplicationStateService.MobileStops));
+                var index = ApplicationStateService.MobileStops.FindIndex(x => x.stop_event_id == mobileStop.stop_event_id);
+                if (index >= 0)
+                {
+                    ApplicationStateService.MobileStops[index] = mobileStop;
+                    CacheService.SaveToCache("MobileStops", new List<MobileStop>(ApplicationStateService.MobileStops));
+                }
             }
         }
         public ICommand OpenMessagesUICommand => new DelegateCommand(HandleOpenMessagesUIClick);
