@@ -17,11 +17,11 @@ public partial class GeoLocationService : IGeoLocationService
         {
             // The first request may wait up to 60 seconds before falling through to the cached
             // position.
-            if (await Geolocation.Default.GetLocationAsync(new GeolocationRequest(CommonConstantStore.Default.GPSAccuracyLevel, TimeSpan.FromSeconds(60))) is not Location loc)
+            if (await Geolocation.Default.GetLocationAsync(new GeolocationRequest(CommonConstantStore.Default.GPSAccuracyLevel, TimeSpan.FromSeconds(60))) is not Location freshLocation)
             {
                 // A last known position is used as-is, even though it may be stale, instead of
                 // polling again.
-                if (await Geolocation.Default.GetLastKnownLocationAsync() is not Location loc1)
+                if (await Geolocation.Default.GetLastKnownLocationAsync() is not Location lastKnownLocation)
                 {
                     try
                     {
@@ -79,9 +79,9 @@ public partial class GeoLocationService : IGeoLocationService
                         throw ex;
                     }
                 }
-                else return loc1; //no need for more iterations
+                else return lastKnownLocation; //no need for more iterations
             }
-            else return loc; //no need for more iterations
+            else return freshLocation; //no need for more iterations
         }
         catch (Exception ex)
         {
