@@ -107,9 +107,9 @@ public static class MauiProgram
                     // Classifies each navigation result; only failures are inspected further, and
                     // Cancelled is checked first because a cancelled result is not read for
                     // success.
-                    var navigationMode = result.Cancelled ? "Cancelled" : result.Result.Success ? "Success" : "Failed";
+                    var navigationOutcome = result.Cancelled ? "Cancelled" : result.Result.Success ? "Success" : "Failed";
 
-                    if (navigationMode == "Failed")
+                    if (navigationOutcome == "Failed")
                     {
                         if (!string.IsNullOrEmpty(result.Result?.Exception?.Message))
                         {
@@ -167,20 +167,20 @@ public static class MauiProgram
                 {
                     android.OnActivityResult((activity, requestCode, resultCode, data) =>
                     {
-                        xl("OnActivityResult", requestCode.ToString());
+                        MarkLifecycleEvent("OnActivityResult", requestCode.ToString());
                     })
                     .OnStart(activity =>
                     {
-                        xl("OnStart");
+                        MarkLifecycleEvent("OnStart");
                     })
                     .OnCreate((activity, bundle) =>
                     {
-                        xl("OnCreate");
+                        MarkLifecycleEvent("OnCreate");
                     })
-                    .OnBackPressed(activity => xl("OnBackPressed") && false)
+                    .OnBackPressed(activity => MarkLifecycleEvent("OnBackPressed") && false)
                     .OnStop(activity =>
                     {
-                        xl("OnStop");
+                        MarkLifecycleEvent("OnStop");
                     });
                 });
             });
@@ -201,7 +201,7 @@ public static class MauiProgram
     /// Always returns true, so it can be joined with &amp;&amp; in lifecycle lambdas without
     /// changing their result.
     /// </summary>
-    internal static bool xl(string eventName, string type = null)
+    internal static bool MarkLifecycleEvent(string eventName, string detail = null)
     {
         return true;
     }
