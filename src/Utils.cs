@@ -113,13 +113,13 @@ namespace TaldeNo
         /// The argument must be a defined enum member: for a combined or undefined value GetField
         /// returns null and the call throws.
         /// </summary>
-        public static string GetDescription(object addrType)
+        public static string GetDescription(object enumValue)
         {
-            var desc = ((DescriptionAttribute[])addrType.GetType().GetField(addrType.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false));
+            var desc = ((DescriptionAttribute[])enumValue.GetType().GetField(enumValue.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false));
 
             if (desc.Length == 0)
             {
-                return addrType.ToString();
+                return enumValue.ToString();
             }
             else
             {
