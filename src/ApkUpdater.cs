@@ -58,27 +58,27 @@ namespace TaldeNo
 
         public async Task<int> CheckVersionForUpdate()
         {
-            int mandatory = 0;
+            int updateState = 0;
             try
             {
-                // 1. Fetch latest version from server
+                // Fetch latest version from server
                 using var client = new HttpClient();
                 var response = await client.GetStringAsync(_versionInfoUrl);
                 var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
 
-                // 2. Convert versions to comparable values, component by component
+                // Convert versions to comparable values, component by component
                 var newVersion = Version.Parse(versionInfo.VersionString);
                 var currentVersion = Version.Parse(AppInfo.VersionString);
 
                 if (newVersion > currentVersion)
                 {
-                    mandatory = 1;
+                    updateState = 1;
                     if (versionInfo.IsMandatory)
                     {
-                        mandatory = 2;
+                        updateState = 2;
                     }
                 }
-                return mandatory;
+                return updateState;
             }
             catch
             {
@@ -93,8 +93,7 @@ namespace TaldeNo
             {
                 var response = await client.GetStringAsync(_versionInfoUrl);
                 var versionInfo = JsonConvert.DeserializeObject<ApkDetails>(response);
-                var newVersion = versionInfo.VersionString;
-                return newVersion;
+                return versionInfo.VersionString;
             }
             finally
             {
