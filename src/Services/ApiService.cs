@@ -1,7 +1,6 @@
 using TaldeNo.Extensions;
 using TaldeNo.Interfaces;
 using Microsoft.AppCenter.Crashes;
-using System.Diagnostics;
 using System.Net.Http.Headers;
 
 namespace TaldeNo.Services {
@@ -46,7 +45,6 @@ namespace TaldeNo.Services {
         public async Task<T> PostAsync<T>(string endpoint, HttpContent content, bool authorizedEndpoint = true) {
             try {
                 await AddOrRemoveAuthorization(authorizedEndpoint);
-                var timer = Stopwatch.StartNew();
                 var response = await Client.PostAsync(endpoint, content);
                 return await HandleResponse<T>(response);
             }
@@ -62,7 +60,6 @@ namespace TaldeNo.Services {
         public async Task<T> PutAsync<T>(string endpoint, HttpContent content, bool authorizedEndpoint = true) {
             try {
                 await AddOrRemoveAuthorization(authorizedEndpoint);
-                var timer = Stopwatch.StartNew();
                 var response = await Client.PutAsync(endpoint, content);
                 return await HandleResponse<T>(response);
             }
@@ -82,7 +79,6 @@ namespace TaldeNo.Services {
             try {
                 await AddOrRemoveAuthorization(authorizedEndpoint);
                 var request = new HttpRequestMessage(HttpMethod.Patch, endpoint) { Content = content };
-                var timer = Stopwatch.StartNew();
                 var response = await Client.SendAsync(request);
                 return await HandleResponse<T>(response);
             }
@@ -102,7 +98,6 @@ namespace TaldeNo.Services {
             try {
                 await AddOrRemoveAuthorization(authorizedEndpoint);
                 var request = new HttpRequestMessage(HttpMethod.Patch, endpoint) { Content = content };
-                var timer = Stopwatch.StartNew();
                 HttpResponseMessage response = await Client.SendAsync(request);
                 return response.IsSuccessStatusCode;
             }
@@ -150,8 +145,7 @@ namespace TaldeNo.Services {
         /// </summary>
         private async Task<T> HandleResponse<T>(HttpResponseMessage response) {
             if (response.IsSuccessStatusCode) {
-                var baseObject = await response.ReadAndDeserialize<T>();
-                return baseObject;
+                return await response.ReadAndDeserialize<T>();
             }
             return default(T);
         }
