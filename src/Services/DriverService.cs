@@ -10,7 +10,7 @@ namespace TaldeNo.Services
 {
     public class DriverService : IDriverService
     {
-        private static string Endpoint = $"{App.APIEndPoint}/drivers/authenticate/";
+        private static string authenticateEndPoint = $"{App.APIEndPoint}/drivers/authenticate/";
         private static string driverActivityEndPoint = $"{App.APIEndPoint}/DriverActivityLog/";
         private static string driverActivityGetEndPoint = "{1}/DriverActivityLog/?driverNumber={0}";
         private static string driverManifestEndPoint = "{0}/manifest";
@@ -42,7 +42,7 @@ namespace TaldeNo.Services
                     PhoneName = DeviceInfo.Name
                 };
 
-                DriverDetail driverDetail = await ApiService.PostAsync<DriverDetail>(Endpoint, body.ToStringContent(), false);
+                DriverDetail driverDetail = await ApiService.PostAsync<DriverDetail>(authenticateEndPoint, body.ToStringContent(), false);
                 if (driverDetail != null)
                 {
                     // Whether or not the backend says this is an admin, if the user attempted to login as an admin user,
@@ -77,10 +77,8 @@ namespace TaldeNo.Services
 
             try
             {
-                string Endpoint = $"{driverActivityGetEndPoint}".Replace("{0}", $"{driverNumber}").Replace("{1}", $"{App.APIEndPoint}");
-                DriverActivityLog driverActivityLog = await ApiService.GetAsync<DriverActivityLog>($"{Endpoint}");
-
-                return driverActivityLog;
+                string activityLogEndPoint = $"{driverActivityGetEndPoint}".Replace("{0}", $"{driverNumber}").Replace("{1}", $"{App.APIEndPoint}");
+                return await ApiService.GetAsync<DriverActivityLog>($"{activityLogEndPoint}");
             }
             catch (Exception ex)
             {
@@ -102,9 +100,7 @@ namespace TaldeNo.Services
                         NullValueHandling = NullValueHandling.Ignore
                     }), Encoding.UTF8, "application/json");
 
-                DriverActivityLog response = await ApiService.SendAsync<DriverActivityLog>($"{driverActivityEndPoint}{driverLog.DriverNumber}", httpContent);
-
-                return response;
+                return await ApiService.SendAsync<DriverActivityLog>($"{driverActivityEndPoint}{driverLog.DriverNumber}", httpContent);
             }
             catch (Exception ex)
             {
@@ -146,9 +142,7 @@ namespace TaldeNo.Services
                 var httpContent = new StringContent(JsonConvert.SerializeObject(body, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore}), Encoding.UTF8, "application/json");
 
                 // Include driver number in body
-                DriverActivityLog response = await ApiService.PostAsync<DriverActivityLog>($"{driverActivityEndPoint}", httpContent);
-
-                return response;
+                return await ApiService.PostAsync<DriverActivityLog>($"{driverActivityEndPoint}", httpContent);
             }
             catch (Exception ex)
             {
@@ -160,9 +154,7 @@ namespace TaldeNo.Services
         public async Task<DriverDetail> GetDriverDetail()
         {
             string driverDetail = await SecureStorage.GetAsync(driverDetailKey);
-            var driverObject = driverDetail == null ? null : JsonConvert.DeserializeObject<DriverDetail>(driverDetail);
-
-            return driverObject;
+            return driverDetail == null ? null : JsonConvert.DeserializeObject<DriverDetail>(driverDetail);
         }
         public async Task SaveDriverDetail(DriverDetail driverDetail)
         {
@@ -229,9 +221,7 @@ namespace TaldeNo.Services
                     }), Encoding.UTF8, "application/json");
 
                 string newDriverManifestEndPoint = $"{driverManifestEndPoint}".Replace("{0}", $"{App.APIEndPoint}") + "/" + manifestDetail.Id;
-                DriverManifestDetail response = await ApiService.PutAsync<DriverManifestDetail>(newDriverManifestEndPoint, httpContent);
-                
-                return response;
+                return await ApiService.PutAsync<DriverManifestDetail>(newDriverManifestEndPoint, httpContent);
             }
             catch (Exception ex)
             {
