@@ -51,9 +51,7 @@ namespace TaldeNo.Services
         }
         public bool IsStopsCacheAvailable()
         {
-            var cacheAvailable = CacheService.CacheAvailable("MobileStops");
-                return cacheAvailable;
-          
+            return CacheService.CacheAvailable("MobileStops");
         }
         /// <summary>
         /// With a manifest number, a stop is kept if it has no manifest or a matching one. With an
@@ -409,8 +407,7 @@ namespace TaldeNo.Services
             {
                 var jsonSettings = new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore };
                 var data = new StringContent(JsonConvert.SerializeObject(gpsLoggingDatas, jsonSettings) ?? "", Encoding.UTF8, "application/json");
-                var response = await ApiService.PostAsync<bool>(string.Format(driverGpsEndPoint, App.APIEndPoint) ?? "", data);
-                return response;
+                return await ApiService.PostAsync<bool>(string.Format(driverGpsEndPoint, App.APIEndPoint) ?? "", data);
             }
             catch (Exception ex)
             {
@@ -428,8 +425,7 @@ namespace TaldeNo.Services
                 var url = String.Format(StopEndApipoint, App.APIEndPoint) + "/pronumberdtl?pronumber=" + Uri.EscapeDataString(pronumber);
 
 
-                var response = await ApiService.GetAsync<string>(url);
-                return response;
+                return await ApiService.GetAsync<string>(url);
             }
             catch (Exception ex)
             {
