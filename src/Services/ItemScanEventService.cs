@@ -128,7 +128,7 @@ namespace TaldeNo.Services
             {
                 if (ConnectivityService.CheckConnectivity())
                 {
-                    ItemScanEvent checkScanEvent = new ItemScanEvent()
+                    ItemScanEvent scanEventToSend = new ItemScanEvent()
                     {
                         Id = itemScanEvent.Id,
                         ItemDetailId = itemScanEvent.ItemDetailId,
@@ -143,7 +143,7 @@ namespace TaldeNo.Services
                         StopEventId = itemScanEvent.StopEventId
                     };
 
-                    var httpContent = new StringContent(JsonConvert.SerializeObject(checkScanEvent,
+                    var httpContent = new StringContent(JsonConvert.SerializeObject(scanEventToSend,
                         new JsonSerializerSettings
                         {
                             Formatting = Formatting.Indented,
