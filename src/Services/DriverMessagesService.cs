@@ -187,12 +187,12 @@ namespace TaldeNo.Services
             {
                 if (ConnectivityService.IsOnline)
                 {
-                    var getStatus = await ApiService.GetAsync<List<UnknownFreightStatusLookup>>(unknownFreightIssueStatusApiEndPoint, true);
+                    var statusList = await ApiService.GetAsync<List<UnknownFreightStatusLookup>>(unknownFreightIssueStatusApiEndPoint, true);
                     // A refreshed list replaces the cached one; a null result is not cached, so an
                     // earlier list survives.
-                    CacheService.SaveToCache("UnknownFreightStatus", getStatus);
+                    CacheService.SaveToCache("UnknownFreightStatus", statusList);
 
-                    return getStatus;
+                    return statusList;
                 }
 
                 if (CacheService.CacheAvailable("UnknownFreightStatus"))
@@ -240,14 +240,14 @@ namespace TaldeNo.Services
                 {
                     if (unknownFreightIssue.UnknownFreightImage != null)
                     {
-                        foreach (UnknownFreightImage messageImage in unknownFreightIssue.UnknownFreightImage.Where(x => !string.IsNullOrEmpty(x.PathName)))
+                        foreach (UnknownFreightImage freightImage in unknownFreightIssue.UnknownFreightImage.Where(x => !string.IsNullOrEmpty(x.PathName)))
                         {
-                            messageImage.Filename = "";
-                            messageImage.ImageByte = File.ReadAllBytes(messageImage.PathName);
-                            messageImage.DriverNumber = messageImage.DriverNumber;
+                            freightImage.Filename = "";
+                            freightImage.ImageByte = File.ReadAllBytes(freightImage.PathName);
+                            freightImage.DriverNumber = freightImage.DriverNumber;
                             // Each photo is linked to this issue's Id before upload.
-                            messageImage.IssueId = unknownFreightIssue.Id;
-                            await AddUnknownFreightIssueImage(messageImage);
+                            freightImage.IssueId = unknownFreightIssue.Id;
+                            await AddUnknownFreightIssueImage(freightImage);
                         }
 
                         // The photo list is emptied so the PUT body carries no image bytes already
@@ -296,12 +296,12 @@ namespace TaldeNo.Services
                 {
                     if (unknownFreightIssue.UnknownFreightImage != null)
                     {
-                        foreach (UnknownFreightImage messageImage in unknownFreightIssue.UnknownFreightImage)
+                        foreach (UnknownFreightImage freightImage in unknownFreightIssue.UnknownFreightImage)
                         {
-                            messageImage.Filename = "";
-                            messageImage.ImageByte = File.ReadAllBytes(messageImage.PathName);
-                            messageImage.DriverNumber = messageImage.DriverNumber;
-                            messageImage.IssueId = messageImage.IssueId;
+                            freightImage.Filename = "";
+                            freightImage.ImageByte = File.ReadAllBytes(freightImage.PathName);
+                            freightImage.DriverNumber = freightImage.DriverNumber;
+                            freightImage.IssueId = freightImage.IssueId;
                         }
                     }
                     var content = new StringContent(JsonConvert.SerializeObject(unknownFreightIssue, new JsonSerializerSettings() { Formatting = Formatting.Indented, ReferenceLoopHandling = ReferenceLoopHandling.Ignore }), Encoding.UTF8, "application/json");
@@ -373,7 +373,7 @@ namespace TaldeNo.Services
                 {
                     // After the server confirms the delete, any queued copy of the same delete is
                     // dropped so it is not resent.
-                    RemoveDeleteStopItemsFromCache(freightBarcode);
+                    RemoveDeletedFreightBarcodeFromCache(freightBarcode);
                     return true;
                 }
                 else
@@ -399,7 +399,7 @@ namespace TaldeNo.Services
         /// Entries match on issue id, barcode value and barcode type; only the first match is
         /// removed.
         /// </summary>
-        public bool RemoveDeleteStopItemsFromCache(UnknownFreightBarcode itm)
+        public bool RemoveDeletedFreightBarcodeFromCache(UnknownFreightBarcode itm)
         {
             if (CacheService.CacheAvailable("DeleteUnknownFreightBarcodeToSend"))
             {
