@@ -389,7 +389,7 @@ namespace TaldeNo.Services
             }
         }
 
-        public bool AddDeletedStopItemsToSendCache(UnknownFreightBarcode item)
+        public bool AddDeletedFreightBarcodeToSendCache(UnknownFreightBarcode item)
         {
             return CacheService.AddToCachedList("DeleteUnknownFreightBarcodeToSend", item);
         }

@@ -38,6 +38,6 @@ namespace TaldeNo.Services
         /// Queues a deleted unknown-freight barcode so it can be sent later; the bool reports
         /// whether queuing succeeded.
         /// </summary>
-        bool AddDeletedStopItemsToSendCache(UnknownFreightBarcode freightBarcode);
+        bool AddDeletedFreightBarcodeToSendCache(UnknownFreightBarcode freightBarcode);
     }
 }

@@ -104,7 +104,7 @@ public class AddFrightScanViewModel : BaseViewModel
                 }
                 else
                 {
-                    DriverMessagesService.AddDeletedStopItemsToSendCache(freightBarcode);
+                    DriverMessagesService.AddDeletedFreightBarcodeToSendCache(freightBarcode);
                 }
             }
             UnknownFreightIssue.UnknownFreightBarcode.Remove(freightBarcode);

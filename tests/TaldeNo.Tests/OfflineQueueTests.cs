@@ -34,7 +34,7 @@ public class OfflineQueueTests
     public void A_freight_barcode_deleted_offline_is_what_the_sync_reads()
     {
         var state = _app.Get<IApplicationStateService>();
-        _app.Get<IDriverMessagesService>().AddDeletedStopItemsToSendCache(new UnknownFreightBarcode { Id = 4, IssueId = 2, BarcodeTypeId = 1, BarcodeValue = "PRO123" });
+        _app.Get<IDriverMessagesService>().AddDeletedFreightBarcodeToSendCache(new UnknownFreightBarcode { Id = 4, IssueId = 2, BarcodeTypeId = 1, BarcodeValue = "PRO123" });
 
         Assert.True(_app.Get<ICacheService>().UpdateDataFromPhoneToServer(state));
         Assert.Equal("PRO123", Assert.Single(state.DeleteUnknownFreightBarcodeToSend).BarcodeValue);
