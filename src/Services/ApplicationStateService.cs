@@ -499,14 +499,14 @@ namespace TaldeNo.Services
                         // A message counts as new if it needs a response, is not in status 2 and
                         // came from a user, or has a reply the driver has not read, or came from a
                         // user and the driver has not acknowledged it.
-                        isNewMessageArrived = driverMessage.RequiresResponse && driverMessage.StatusId != 2 &&
+                        isNewMessageArrived = driverMessage.RequiresResponse && driverMessage.StatusId != (int)DriverMessagesStatus.Closed &&
                                               driverMessage.UserDetailId.HasValue;
                         if (!isNewMessageArrived)
                         {
-                            var isDriverMessageReplyRead =
+                            var hasUnreadReply =
                                 driverMessage.DriverMessageReplies.Any(x =>
                                     !x.ReadByDriver.HasValue || x.ReadByDriver.Value == false);
-                            if (!isDriverMessageReplyRead)
+                            if (!hasUnreadReply)
                             {
                                 if (driverMessage.DriverAcknowledgedDatetime == null)
                                 {
@@ -523,7 +523,7 @@ namespace TaldeNo.Services
                                 break;
                             }
                         }
-                        else if (driverMessage.StatusId != 2)
+                        else if (driverMessage.StatusId != (int)DriverMessagesStatus.Closed)
                         {
                             isNewMessageArrived = driverMessage.DriverMessageReplies.Any(x =>
                                 !x.ReadByDriver.HasValue || x.ReadByDriver.Value == false);
@@ -1050,8 +1050,8 @@ namespace TaldeNo.Services
 
                 // Only new pieces are sent: Id 0 and already load scanned. Others in the queue are
                 // cleared with them once the server accepts the batch.
-                var itemsToSendToSever = ItemsToSend.Where(x => x.Id == 0 && x.IsLoadScanned).ToList();
-                var isUpdatedToServer = await StopService.AddNewPieces(itemsToSendToSever);
+                var itemsToSendToServer = ItemsToSend.Where(x => x.Id == 0 && x.IsLoadScanned).ToList();
+                var isUpdatedToServer = await StopService.AddNewPieces(itemsToSendToServer);
                 if (isUpdatedToServer)
                 {
                     // The queue is emptied only in memory; the "StopItemsToSend" cache entry is
@@ -1330,36 +1330,36 @@ namespace TaldeNo.Services
         public int getTimeZoneHours(string timeZone)
         {
             // Names not listed fall back to -6, the same value as Central.
-            int location = -6;
+            int offsetHours = -6;
             switch (timeZone)
             {
                 case "HST":
                 case "Hawaii Standard Time":
-                    location = -10;
+                    offsetHours = -10;
                     break;
                 case "Alaska Standard Time":
                 case "AKST":
-                    location = -9;
+                    offsetHours = -9;
                     break;
                 case "PST":
                 case "Pacific Standard Time":
-                    location = -8;
+                    offsetHours = -8;
                     break;
                 case "MST":
                 case "Mountain Standard Time":
-                    location = -7;
+                    offsetHours = -7;
                     break;
                 case "CST":
                 case "Central Standard Time":
-                    location = -6;
+                    offsetHours = -6;
                     break;
                 case "EST":
                 case "Eastern Standard Time":
-                    location = -5;
+                    offsetHours = -5;
                     break;
             }
 
-            return location;
+            return offsetHours;
         }
 
 
