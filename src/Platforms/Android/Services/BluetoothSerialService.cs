@@ -21,13 +21,13 @@ namespace TaldeNo.Platforms.Android.Services
         {
             this.EventAggregator = eventAggregator;
         }
-        CancellationTokenSource _ct { get; set; }
+        CancellationTokenSource _cancellationTokenSource { get; set; }
         public void Start(string name)
         {
             // Runs on a pool thread so the blocking sleeps and reads in the loop do not hold up
             // the caller. A new token per start, made before the loop runs so that a Cancel right
             // after Start reaches it; Cancel only reaches the most recent listening loop.
-            this._ct = new CancellationTokenSource();
+            this._cancellationTokenSource = new CancellationTokenSource();
             Task.Run(() => Listening(name, false));
         }
 
@@ -37,7 +37,7 @@ namespace TaldeNo.Platforms.Android.Services
             {
 
                 Adapter = BluetoothAdapter.DefaultAdapter;
-                int count = 0;
+                int socketAttempts = 0;
                 while (!IsConnect)
                 {
                     try
@@ -45,7 +45,7 @@ namespace TaldeNo.Platforms.Android.Services
                         // Paces retries at 200 ms when no paired device matches or the connect
                         // attempt fails; a Cancel meanwhile ends the retries.
                         System.Threading.Thread.Sleep(200);
-                        if (_ct.IsCancellationRequested)
+                        if (_cancellationTokenSource.IsCancellationRequested)
                         {
                             break;
                         }
@@ -81,7 +81,7 @@ namespace TaldeNo.Platforms.Android.Services
                             {
                                 // Counts socket attempts; the finally block ends the retry loop
                                 // once this passes one.
-                                count = count + 1;
+                                socketAttempts = socketAttempts + 1;
                                 if (!BthSocket.IsConnected || !IsConnect)
                                 {
                                     await BthSocket.ConnectAsync();
@@ -98,17 +98,17 @@ namespace TaldeNo.Platforms.Android.Services
 
                                     // Holds the last published code so an immediate repeat scan of
                                     // the same code is not published twice.
-                                    string priousScanCode = "";
+                                    string previousScanCode = "";
                                     string barcode = "";
-                                    char[] chr;
-                                    while (!_ct.IsCancellationRequested)
+                                    char[] readBuffer;
+                                    while (!_cancellationTokenSource.IsCancellationRequested)
                                     {
                                         if (bufferReader.Ready())
                                         {
                                             // A fresh buffer each read, so a zero char marks where
                                             // this read's data ends.
-                                            chr = new char[100];
-                                            await bufferReader.ReadAsync(chr);
+                                            readBuffer = new char[100];
+                                            await bufferReader.ReadAsync(readBuffer);
 
                                             // A leftover carriage return from the previous read
                                             // means that code was already handled, so start over.
@@ -120,7 +120,7 @@ namespace TaldeNo.Platforms.Android.Services
 
                                             // Reads may split a code; chars accumulate across
                                             // reads until a carriage return arrives.
-                                            foreach (char x in chr)
+                                            foreach (char x in readBuffer)
                                             {
                                                 if (x == 0)
                                                     break;
@@ -134,13 +134,13 @@ namespace TaldeNo.Platforms.Android.Services
                                                 // kept; anything after it in the same read is
                                                 // dropped.
                                                 barcode = barcode.Split("\r")[0];
-                                                if (priousScanCode != barcode)
+                                                if (previousScanCode != barcode)
                                                 {
                                                     // Codes are published upper-cased, but the duplicate
                                                     // check compares the raw text.
                                                     this.EventAggregator.GetEvent<BarCodeCaptureEvent>().Publish(barcode.ToUpper());
                                                 }
-                                                priousScanCode = barcode;
+                                                previousScanCode = barcode;
                                                 barcode = "";
                                             }
                                         }
@@ -176,16 +176,16 @@ namespace TaldeNo.Platforms.Android.Services
                         // After the second socket attempt the loop stops, the socket closes and
                         // the state is reported as disconnected; a new Start is needed to listen
                         // again.
-                        if (count > 1)
+                        if (socketAttempts > 1)
                         {
                             IsConnect = true;
                             if (BthSocket != null)
                             {
                                 BthSocket.Close();
                             }
-                            if (_ct != null)
+                            if (_cancellationTokenSource != null)
                             {
-                                _ct.Cancel();
+                                _cancellationTokenSource.Cancel();
                             }
                             device = null;
                             Adapter = null;
@@ -207,9 +207,9 @@ namespace TaldeNo.Platforms.Android.Services
         {
             try
             {
-                if (_ct != null)
+                if (_cancellationTokenSource != null)
                 {
-                    _ct.Cancel();
+                    _cancellationTokenSource.Cancel();
                     if (BthSocket != null)
                     {
                         BthSocket.Close();
@@ -221,7 +221,7 @@ namespace TaldeNo.Platforms.Android.Services
             }
         }
 
-        private bool CheckShocketConnectionStatus()
+        private bool CheckSocketConnectionStatus()
         {
             try
             {
@@ -275,27 +275,27 @@ namespace TaldeNo.Platforms.Android.Services
                     {
                         if (!result)
                         {
-                            BluetoothSocket mBluetoothSocket = null;
+                            BluetoothSocket bluetoothSocket = null;
                             Java.Util.UUID uuid = Java.Util.UUID.FromString("00001101-0000-1000-8000-00805f9b34fb");
                             try
                             {
                                 if ((int)global::Android.OS.Build.VERSION.SdkInt >= 10)
                                 {
-                                    mBluetoothSocket = device.CreateInsecureRfcommSocketToServiceRecord(uuid);
+                                    bluetoothSocket = device.CreateInsecureRfcommSocketToServiceRecord(uuid);
                                 }
                                 else
                                 {
-                                    mBluetoothSocket = device.CreateRfcommSocketToServiceRecord(uuid);
+                                    bluetoothSocket = device.CreateRfcommSocketToServiceRecord(uuid);
                                 }
                             }
                             catch
                             {
                             }
-                            if (mBluetoothSocket.IsConnected)
+                            if (bluetoothSocket.IsConnected)
                             {
                                 result = true;
                             }
-                            mBluetoothSocket.Close();
+                            bluetoothSocket.Close();
                         }
                     }
                 }
