@@ -41,7 +41,6 @@ public partial class GeoLocationService : IGeoLocationService
                             if (isTakingLongerTime || accuracyUsed == GeolocationAccuracy.Lowest)
                             {
                                 //the lowest accuracy didn't give a 'last known available' location
-                                var status = locatorTask.Status;
                                 locatorTask = null;
                                 accuracyUsed = GeolocationAccuracy.Lowest;
                             }
