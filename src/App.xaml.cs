@@ -38,11 +38,10 @@ public partial class App : Application
                            " Message : " + report.Exception?.Message + "";
             exceptionInfo = exceptionInfo + " Stack Trace : " + report.Exception?.StackTrace + " Android Error Details : "
                             + report.AndroidDetails?.ThreadName + " " + report.AndroidDetails?.Throwable + "";
-            ErrorAttachmentLog[] attachments = new[]
+            return new[]
             {
                 ErrorAttachmentLog.AttachmentWithText(exceptionInfo, "DORVEFENExceptionDetails.txt"),
             };
-            return attachments;
         };
     }
 }
