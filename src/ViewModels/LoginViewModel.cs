@@ -156,8 +156,8 @@ namespace TaldeNo.ViewModels
                 // whether or not settings are opened.
                 if (!AreDeviceNotificationsEnabled())
                 {
-                    var notificationSetting = await PageDialogService.DisplayAlertAsync("Alert", "Notifications services are not enabled on this device. Please enable notifications services before logging in", "Okay", "Cancel");
-                    if (notificationSetting)
+                    var openSettings = await PageDialogService.DisplayAlertAsync("Alert", "Notifications services are not enabled on this device. Please enable notifications services before logging in", "Okay", "Cancel");
+                    if (openSettings)
                     {
                         AppInfo.ShowSettingsUI();
                     }
@@ -172,14 +172,14 @@ namespace TaldeNo.ViewModels
                     return;
                 }
                 IsBusy = true;
-                var response = await apkUpdater.CheckVersionForUpdate();
+                var updateState = await apkUpdater.CheckVersionForUpdate();
                 // CheckVersionForUpdate returns a code: zero or less skips the update step, 2
                 // forces the update and ends login, and any other positive value offers an
                 // optional update the driver may close.
-                if (response > 0)
+                if (updateState > 0)
                 {
-                    string response2 = await apkUpdater.GetLatestVersion();
-                    if ( response == 2)
+                    string latestVersion = await apkUpdater.GetLatestVersion();
+                    if ( updateState == 2)
                     {
                         // Credentials are written before the updater runs so that, when remember
                         // is on, OnNavigatedTo can prefill both fields once the updated app opens
@@ -189,12 +189,12 @@ namespace TaldeNo.ViewModels
                             await SecureStorage.SetAsync("DefaultDriverNumberForThisDevice", DriverNumber);
                             await SecureStorage.SetAsync("DefaultDriverPasswordForThisDevice", Password);
                         }
-                        await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {response2} available. This is mandatory version. You need to update this version", "Okay");
+                        await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {latestVersion} available. This is mandatory version. You need to update this version", "Okay");
                         await apkUpdater.CheckAndUpdateAsync();
                         IsBusy = false;
                         return;
                     }
-                    var isUpdate = await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {response2} available. Please update to this version as soon as possible. If you want to update now, please select 'Update Now' option", "Update Now", "Close");
+                    var isUpdate = await PageDialogService.DisplayAlertAsync("Alert", $"You are using version {AppInfo.VersionString} -- there is a newer version {latestVersion} available. Please update to this version as soon as possible. If you want to update now, please select 'Update Now' option", "Update Now", "Close");
                     if(isUpdate)
                     {
                         if (IsRemeberUserDetails)
