@@ -414,25 +414,24 @@ public abstract class BaseViewModel : BindableBase, INavigatedAware
     private string TimeZoneAbbr(TimeZoneInfo zone)
     {
         // Picks the daylight name while daylight saving is in effect, otherwise the standard name.
-        string daylightName = TimeZoneInfo.Local.IsDaylightSavingTime(DateTime.Now) ? TimeZoneInfo.Local.DaylightName : TimeZoneInfo.Local.StandardName;
+        string zoneName = TimeZoneInfo.Local.IsDaylightSavingTime(DateTime.Now) ? TimeZoneInfo.Local.DaylightName : TimeZoneInfo.Local.StandardName;
 
         // If the platform reports no name, it falls back to the older TimeZone API's standard
         // name.
-        if (string.IsNullOrEmpty(daylightName))
+        if (string.IsNullOrEmpty(zoneName))
         {
-            daylightName = TimeZone.CurrentTimeZone.StandardName;
+            zoneName = TimeZone.CurrentTimeZone.StandardName;
         }
 
-        string abbreviation = daylightName;
         // A name that is already three characters (for example "EST") is returned unchanged.
-        if (!string.IsNullOrEmpty(abbreviation) && abbreviation.Length == 3)
+        if (!string.IsNullOrEmpty(zoneName) && zoneName.Length == 3)
         {
-            return abbreviation;
+            return zoneName;
         }
         // A longer name is reduced to its capitals: "Eastern Standard Time" becomes "EST" and
         // "Central European Summer Time" becomes "CEST". A name with no capitals yields an empty
         // string.
-        return CapitalLetters(abbreviation);
+        return CapitalLetters(zoneName);
     }
 
     /// <summary>
