@@ -589,11 +589,11 @@ namespace TaldeNo.ViewModels
         /// Prepares the exception popup for one stop. The notes box starts with the stop's current
         /// pickup notes.
         /// </summary>
-        public void ShowStopExceptionClick(MobileStopViewModel stp)
+        public void ShowStopExceptionClick(MobileStopViewModel stop)
         {
             try
             {
-                if (stp == null)
+                if (stop == null)
                 {
                     return;
                 }
@@ -612,7 +612,7 @@ namespace TaldeNo.ViewModels
                 }
                 this.IsBusy = true;
                 ExpStopsInfo = new MobileStopViewModel();
-                ExpStopsInfo = stp;
+                ExpStopsInfo = stop;
                 ExceptionCode = new ObservableCollection<string>();
                 SelectedException = "";
                 DeliveryNotes = ExpStopsInfo.PickupNotes;
@@ -644,9 +644,9 @@ namespace TaldeNo.ViewModels
                 this.IsBusy = false;
                 IsShowPickupExceptionPopupWindow = true;
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                Crashes.TrackError(ee);
+                Crashes.TrackError(ex);
                 IsShowPickupExceptionPopupWindow = false;
                 this.IsBusy = false;
             }
@@ -777,9 +777,9 @@ namespace TaldeNo.ViewModels
                         }
                     }
                 }
-                catch (Exception rex)
+                catch (Exception ex)
                 {
-                    Crashes.TrackError(rex);
+                    Crashes.TrackError(ex);
                     ApplicationStateService.SaveStopToCache(stopToUpdate);
                 }
                 //save stop inforon stop
