@@ -105,8 +105,8 @@ public class PickupUpdateViewModel : BaseViewModel
         BolVerified = Stop.BolVerified ?? false;
         PickupReceivedBy = Stop.PickupReceivedBy;
         PickupNotes = Stop.PickupNotes;
-        var proLength = ApplicationStateService.ConfigSettings?.FirstOrDefault(x => x.Setting == "pu_pro_length");
-        ProLabelLength = proLength != null ? Convert.ToInt32(proLength.ValueForSetting) : 9;
+        var proLengthSetting = ApplicationStateService.ConfigSettings?.FirstOrDefault(x => x.Setting == "pu_pro_length");
+        ProLabelLength = proLengthSetting != null ? Convert.ToInt32(proLengthSetting.ValueForSetting) : 9;
     }
 
     public ICommand UpdatePickupCommand => new DelegateCommand(HandleUpdatePickupClick);
