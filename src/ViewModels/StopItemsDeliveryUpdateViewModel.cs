@@ -165,9 +165,9 @@ public class StopItemsDeliveryUpdateViewModel : BaseViewModel
 
         if (parameters["UniqueScansList"] is List<string> scans)
         {
-            foreach (string bar in scans)
+            foreach (string barcode in scans)
             {
-                await HandledBarCodeCapture(bar);
+                await HandledBarCodeCapture(barcode);
             }
         }
     }
