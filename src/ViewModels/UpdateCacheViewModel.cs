@@ -324,7 +324,7 @@ namespace TaldeNo.ViewModels
                 parameters.Add("ScanType", ScanType);
             }
 
-            parameters.Add("IsNaviFromBack", true!);
+            parameters.Add("IsNaviFromBack", true);
         }
 
 
@@ -363,7 +363,7 @@ namespace TaldeNo.ViewModels
             // present.
             if (ApplicationStateService.IsWorkInOffline.HasValue)
             {
-                if (!ApplicationStateService.IsWorkInOffline!.Value)
+                if (!ApplicationStateService.IsWorkInOffline.Value)
                 {
                     if (ConnectivityService.CheckConnectivity())
                     {
@@ -403,25 +403,25 @@ namespace TaldeNo.ViewModels
             }
             else
             {
-                bool isConncetion = false;
+                bool isRetryOver = false;
 
                 if (await PageDialogService.DisplayAlertAsync("Alert", "You do not seem to have a\u00A0internet connection available.\u00A0 You may have airplane mode enabled or not have WiFi access.\u00A0 You will need to fix that before I can connect.", "Try again", "Cancel and Exit"))
                 {
                     // Loops until a connection is found or the driver picks "Cancel and Exit".
                     // Each pass waits on the dialog, so the loop never spins without input.
-                    while (!isConncetion)
+                    while (!isRetryOver)
                     {
                         if (ConnectivityService.CheckConnectivity())
                         {
                             IsConnectionAvailable = false;
                             ApplicationStateService.IsWorkInOffline = null;
-                            isConncetion = true;
+                            isRetryOver = true;
                             UpdateCacheData();
                         }
                         else
                         if (!await PageDialogService.DisplayAlertAsync("Alert", "You do not seem to have a\u00A0internet connection available.\u00A0 You may have airplane mode enabled or not have WiFi access.\u00A0 You will need to fix that before I can connect.", "Try again", "Cancel and Exit"))
                         {
-                            isConncetion = true;
+                            isRetryOver = true;
                         }
                     }
                 }
@@ -451,7 +451,7 @@ namespace TaldeNo.ViewModels
             {
                 try
                 {
-                    var isDeliveredStop = false;
+                    var isSyncDateStamped = false;
 
                     // Stop statuses 30 and 40 are handled as delivered and get a delivery sync
                     // date and sync status text.
@@ -460,7 +460,7 @@ namespace TaldeNo.ViewModels
                         stopToSend.IsServerUpdated = false;
                         // Reset for each stop. It records whether this pass stamped the delivery
                         // sync date, so a failure can clear the stamp it made.
-                        isDeliveredStop = false;
+                        isSyncDateStamped = false;
 
                         if (stopToSend.Status is 30 or 40)
                         {
@@ -469,7 +469,7 @@ namespace TaldeNo.ViewModels
                             if (stopToSend.DeliverySyncDate is null)
                             {
                                 stopToSend.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
-                                isDeliveredStop = true;
+                                isSyncDateStamped = true;
                             }
                         }
 
@@ -499,12 +499,12 @@ namespace TaldeNo.ViewModels
                                 // pass stamped the date. Clearing the date lets the next attempt
                                 // stamp it again, and the count and time appear in the sync status
                                 // text.
-                                if ((stopToSend.Status is 30 or 40) && isDeliveredStop)
+                                if ((stopToSend.Status is 30 or 40) && isSyncDateStamped)
                                 {
                                     stopToSend.SyncTryingDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
                                     stopToSend.SyncTryingCount += 1;
                                     stopToSend.DeliverySyncDate = null;
-                                    stopToSend.ServerSyncDetails = $"Failed{(stopToSend.SyncTryingDate is null ? "" : $"-{stopToSend.SyncTryingDate!.Value.ToString("hh:mm tt")}({stopToSend.SyncTryingCount})")}";
+                                    stopToSend.ServerSyncDetails = $"Failed{(stopToSend.SyncTryingDate is null ? "" : $"-{stopToSend.SyncTryingDate.Value.ToString("hh:mm tt")}({stopToSend.SyncTryingCount})")}";
                                     stopToSend.ServerSyncDetailsColor = "#FF0000";
 
                                     ApplicationStateService.UpdateStop(stopToSend);
@@ -536,8 +536,8 @@ namespace TaldeNo.ViewModels
                     foreach (ItemScanEvent itemScanEventToSend in ApplicationStateService.ItemScanEventsToSend)
                     {
                         itemScanEventToSend.IsServerUpdated = false;
-                        var updateManualScanEventResult = await ItemScanEventService.AddItemScanEvent(itemScanEventToSend, false);
-                        if (updateManualScanEventResult.Id > 0)
+                        var addedScanEvent = await ItemScanEventService.AddItemScanEvent(itemScanEventToSend, false);
+                        if (addedScanEvent.Id > 0)
                         {
                             RemainScansCount -= 1;
                             itemScanEventToSend.IsServerUpdated = true;
@@ -697,8 +697,8 @@ namespace TaldeNo.ViewModels
                         remainingDatastrBuilder.Append($"{PendingImagesCount} Images of {PendingImagesCount - RemainImagesCount}\n");
                     }
 
-                    // Reused here as the exit flag for the retry loop, not as a stop status.
-                    var isDeliveredStop = false;
+                    // Ends the retry loop once a connection is found or the driver cancels.
+                    var isRetryOver = false;
                     IsShowPopup = false;
                     IsBusy = false;
 
@@ -706,11 +706,11 @@ namespace TaldeNo.ViewModels
 
                     if (await PageDialogService.DisplayAlertAsync("Alert", remainingDatastrBuilder.ToString(), "Try again", "Cancel and Exit"))
                     {
-                        while (!isDeliveredStop)
+                        while (!isRetryOver)
                         {
                             if (ConnectivityService.CheckConnectivity())
                             {
-                                isDeliveredStop = true;
+                                isRetryOver = true;
                                 // Starts a new upload pass without awaiting it. That pass reports
                                 // its own result or failure.
                                 UpdateCacheData();
@@ -718,7 +718,7 @@ namespace TaldeNo.ViewModels
                             else
                             if (!await PageDialogService.DisplayAlertAsync("Alert", "You do not seem to have a\u00A0internet connection available.\u00A0 You may have airplane mode enabled or not have WiFi access.\u00A0 You will need to fix that before I can connect.", "Try again", "Cancel and Exit"))
                             {
-                                isDeliveredStop = true;
+                                isRetryOver = true;
                             }
                         }
                     }
