@@ -370,7 +370,7 @@ public abstract class BaseViewModel : BindableBase, INavigatedAware
     /// Alert to respond to open messages
     /// </summary>
     /// <param name="pageDialogService"></param>
-    public async void UpdateNewMessageStatus(IPageDialogService pageDialogService)
+    public async void ShowOpenMessagesAlert(IPageDialogService pageDialogService)
     {
         await pageDialogService.DisplayAlertAsync("Alert", "Please respond to open message requests before continuing", "Okay");
     }

@@ -551,7 +551,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -816,7 +816,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -872,7 +872,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -922,7 +922,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -986,7 +986,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }

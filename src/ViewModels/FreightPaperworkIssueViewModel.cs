@@ -577,12 +577,12 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
         try
         {
             // A null IsAdmin counts as not admin. Non-admin drivers with an unread message are
-            // sent to UpdateNewMessageStatus, and the action stops.
+            // sent to ShowOpenMessagesAlert, and the action stops.
             if (ApplicationStateService.SignedInDriverDetail.IsAdmin == null || ApplicationStateService.SignedInDriverDetail.IsAdmin == false)
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }
@@ -648,7 +648,7 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }

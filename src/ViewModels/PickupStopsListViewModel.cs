@@ -471,12 +471,12 @@ namespace TaldeNo.ViewModels
             {
                 if (this.IsNewMessageAvailable)
                 {
-                    this.UpdateNewMessageStatus(this.PageDialogService);
+                    this.ShowOpenMessagesAlert(this.PageDialogService);
                     return;
                 }
                 else if (this.ApplicationStateService.IsNewMessageAvailable)
                 {
-                    this.UpdateNewMessageStatus(this.PageDialogService);
+                    this.ShowOpenMessagesAlert(this.PageDialogService);
                     return;
                 }
             }
@@ -601,12 +601,12 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                     else if (this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -672,12 +672,12 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                     else if (this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }

@@ -490,7 +490,7 @@ namespace TaldeNo.ViewModels
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }
@@ -556,7 +556,7 @@ namespace TaldeNo.ViewModels
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }
@@ -833,7 +833,7 @@ namespace TaldeNo.ViewModels
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }
@@ -879,7 +879,7 @@ namespace TaldeNo.ViewModels
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }
@@ -897,7 +897,7 @@ namespace TaldeNo.ViewModels
             {
                 if (IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable)
                 {
-                    UpdateNewMessageStatus(PageDialogService);
+                    ShowOpenMessagesAlert(PageDialogService);
                     return;
                 }
             }

@@ -325,7 +325,7 @@ public class StopItemsDeliveryUpdateViewModel : BaseViewModel
     {
         if (IsBlockedByNewMessage())
         {
-            UpdateNewMessageStatus(PageDialogService);
+            ShowOpenMessagesAlert(PageDialogService);
             return;
         }
         IsManualDelivery = !IsManualDelivery;
@@ -340,7 +340,7 @@ public class StopItemsDeliveryUpdateViewModel : BaseViewModel
     {
         if (IsBlockedByNewMessage())
         {
-            UpdateNewMessageStatus(PageDialogService);
+            ShowOpenMessagesAlert(PageDialogService);
             return;
         }
         try
@@ -364,7 +364,7 @@ public class StopItemsDeliveryUpdateViewModel : BaseViewModel
     {
         if (IsBlockedByNewMessage())
         {
-            UpdateNewMessageStatus(PageDialogService);
+            ShowOpenMessagesAlert(PageDialogService);
             return;
         }
         var navigationParameters = new NavigationParameters

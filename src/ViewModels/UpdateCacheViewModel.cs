@@ -392,7 +392,7 @@ namespace TaldeNo.ViewModels
 
             else if ((IsNewMessageAvailable || ApplicationStateService.IsNewMessageAvailable))
             {
-                UpdateNewMessageStatus(PageDialogService);
+                ShowOpenMessagesAlert(PageDialogService);
                 return;
             }
             if (ConnectivityService.CheckConnectivity())
