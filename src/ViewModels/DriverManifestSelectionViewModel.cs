@@ -375,9 +375,9 @@ public class DriverManifestSelectionViewModel : BaseViewModel
             activityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
             activityLog.DriverNumber = DriverNumber;
             activityLog.PhoneNumber = uniqueNumber;
-            // Activity type 1 is written on each route open; the manifest id comes from the driver
+            // A login activity is written on each route open; the manifest id comes from the driver
             // detail set above and may be null.
-            activityLog.ActivityType = 1;
+            activityLog.ActivityType = (int)Utils.ActivityType.Login;
             activityLog.RecordNote = "";
             activityLog.AppVersion = AppInfo.VersionString;
             activityLog.OsVersion = DeviceInfo.VersionString;

@@ -260,7 +260,7 @@ namespace TaldeNo.ViewModels
                             terminalActivityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
                             terminalActivityLog.DriverNumber = DriverNumber;
                             terminalActivityLog.PhoneNumber = phoneNumber;
-                            terminalActivityLog.ActivityType = 1; //Login
+                            terminalActivityLog.ActivityType = (int)Utils.ActivityType.Login;
                             terminalActivityLog.RecordNote = "";
                             terminalActivityLog.AppVersion = AppInfo.VersionString;
                             terminalActivityLog.OsVersion = DeviceInfo.VersionString;
@@ -374,7 +374,7 @@ namespace TaldeNo.ViewModels
                         activityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
                         activityLog.DriverNumber = DriverNumber;
                         activityLog.PhoneNumber = newPhoneNumber;
-                        activityLog.ActivityType = 1; //Login
+                        activityLog.ActivityType = (int)Utils.ActivityType.Login;
                         activityLog.RecordNote = "";
                         activityLog.AppVersion = AppInfo.VersionString;
                         activityLog.OsVersion = DeviceInfo.VersionString;
@@ -391,7 +391,7 @@ namespace TaldeNo.ViewModels
                             {
                                 DriverNumber = DriverNumber,
                                 IsActive = false,
-                                ActivityType = 2, //Logout
+                                ActivityType = (int)Utils.ActivityType.Logout,
                                  AppVersion = AppInfo.VersionString,
                                                 OsVersion = DeviceInfo.VersionString,
                                                 PhoneManf = DeviceInfo.Manufacturer,

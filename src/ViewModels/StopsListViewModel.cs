@@ -202,7 +202,7 @@ public class StopsListViewModel : BaseViewModel
             log.DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id;
             log.DriverManifestId = ApplicationStateService.SignedInDriverDetail.ManifestId;
             log.PhoneNumber = DeviceInfoService.GetUniqueNumber();
-            log.ActivityType = 2;
+            log.ActivityType = (int)Utils.ActivityType.Logout;
             log.RecordNote = "";
             log.AppVersion = AppInfo.VersionString;
             log.OsVersion = DeviceInfo.VersionString;
