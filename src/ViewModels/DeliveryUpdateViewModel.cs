@@ -588,7 +588,7 @@ namespace TaldeNo.ViewModels
                 stopToUpdate.ActualDelPallets = (int)ActualDelPallets;
                 // Stop status code written for a completed delivery; the exception code is cleared
                 // and the stop is marked as not yet on the server.
-                stopToUpdate.Status = 30;
+                stopToUpdate.Status = (int)Utils.StopStatus.Delivered;
                 stopToUpdate.ExceptionCode = null;
                 stopToUpdate.IsServerUpdated = false;
 

@@ -527,7 +527,7 @@ namespace TaldeNo.ViewModels
                 await UpdateStop(Mapper.Map<MobileStop>(stop));
                 NavigationParameters parameters = new NavigationParameters();
                 parameters.Add("stop", stop);
-                if (stop.Status == 30)
+                if (stop.Status == (int)Utils.StopStatus.Delivered)
                 {
                     await NavigationService.NavigateAsync(PageUris.StopDetailPageUri, parameters);
                 }
@@ -703,7 +703,7 @@ namespace TaldeNo.ViewModels
                 IsShowPickupExceptionPopupWindow = false;
                 this.IsBusy = true;
                 await Task.Delay(1000);
-                stopToUpdate.Status = 40;
+                stopToUpdate.Status = (int)Utils.StopStatus.StopException;
                 stopToUpdate.PickupNotes = DeliveryNotes;
                 stopToUpdate.ExceptionCode = selExceptionCode.Id;
                 stopToUpdate.ExceptionCodeNavigation = selExceptionCode;

@@ -140,7 +140,7 @@ public class PickupUpdateViewModel : BaseViewModel
             stopToUpdate.BolVerified = BolVerified;
             stopToUpdate.PickupReceivedBy = PickupReceivedBy;
             stopToUpdate.PickupNotes = PickupNotes;
-            stopToUpdate.Status = 30;
+            stopToUpdate.Status = (int)Utils.StopStatus.Delivered;
             stopToUpdate.PickupActualDatetime = ApplicationStateService.GetCurrentDateTime(true);
             stopToUpdate.PickupDepartTime = ApplicationStateService.GetCurrentDateTime(true);
             stopToUpdate.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(true);

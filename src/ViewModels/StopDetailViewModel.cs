@@ -67,8 +67,8 @@ public class StopDetailViewModel : BaseViewModel
         }
         Stop = Mapper.Map<MobileStopViewModel>(parameters["stop"]);
         PcsPalletsDetails = $"Pcs : {Stop.ReqDelPcs} | Pallets : {Stop.ReqDelPallets}";
-        IsDelivered = Stop.Status == 30;
-        StopStatus = "Status : " + (IsDelivered ? "Delivered" : Stop.Status == 40 ? "Exception" : "Open");
+        IsDelivered = Stop.Status == (int)Utils.StopStatus.Delivered;
+        StopStatus = "Status : " + (IsDelivered ? "Delivered" : Stop.Status == (int)Utils.StopStatus.StopException ? "Exception" : "Open");
     }
 
     public ICommand DeliverCommand => new DelegateCommand(HandleDeliverClick);

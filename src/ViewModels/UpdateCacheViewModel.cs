@@ -462,7 +462,7 @@ namespace TaldeNo.ViewModels
                         // sync date, so a failure can clear the stamp it made.
                         isSyncDateStamped = false;
 
-                        if (stopToSend.Status is 30 or 40)
+                        if (stopToSend.Status is (int)Utils.StopStatus.Delivered or (int)Utils.StopStatus.StopException)
                         {
                             // A stop that already has a sync date keeps it, so a retry does not
                             // move the delivery time.
@@ -478,7 +478,7 @@ namespace TaldeNo.ViewModels
                             stopToSend.IsServerUpdated = true;
                             RemainStopsCount -= 1;
 
-                            if (stopToSend.Status is 30 or 40)
+                            if (stopToSend.Status is (int)Utils.StopStatus.Delivered or (int)Utils.StopStatus.StopException)
                             {
                                 stopToSend.ServerSyncDetailsColor = "#fff700";
                                 // On success the sync date is replaced with the time the server
@@ -499,7 +499,7 @@ namespace TaldeNo.ViewModels
                                 // pass stamped the date. Clearing the date lets the next attempt
                                 // stamp it again, and the count and time appear in the sync status
                                 // text.
-                                if ((stopToSend.Status is 30 or 40) && isSyncDateStamped)
+                                if ((stopToSend.Status is (int)Utils.StopStatus.Delivered or (int)Utils.StopStatus.StopException) && isSyncDateStamped)
                                 {
                                     stopToSend.SyncTryingDate = ApplicationStateService.GetCurrentDateTime(isConvertUnspecified: true);
                                     stopToSend.SyncTryingCount += 1;
