@@ -551,7 +551,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -588,7 +588,7 @@ namespace TaldeNo.ViewModels
                 stopToUpdate.ActualDelPallets = (int)ActualDelPallets;
                 // Stop status code written for a completed delivery; the exception code is cleared
                 // and the stop is marked as not yet on the server.
-                stopToUpdate.Status = 30;
+                stopToUpdate.Status = (int)Utils.StopStatus.Delivered;
                 stopToUpdate.ExceptionCode = null;
                 stopToUpdate.IsServerUpdated = false;
 
@@ -816,7 +816,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -872,7 +872,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -922,7 +922,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -986,7 +986,7 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable || this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        UpdateNewMessageStatus(this.PageDialogService);
+                        ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }

@@ -471,12 +471,12 @@ namespace TaldeNo.ViewModels
             {
                 if (this.IsNewMessageAvailable)
                 {
-                    this.UpdateNewMessageStatus(this.PageDialogService);
+                    this.ShowOpenMessagesAlert(this.PageDialogService);
                     return;
                 }
                 else if (this.ApplicationStateService.IsNewMessageAvailable)
                 {
-                    this.UpdateNewMessageStatus(this.PageDialogService);
+                    this.ShowOpenMessagesAlert(this.PageDialogService);
                     return;
                 }
             }
@@ -527,7 +527,7 @@ namespace TaldeNo.ViewModels
                 await UpdateStop(Mapper.Map<MobileStop>(stop));
                 NavigationParameters parameters = new NavigationParameters();
                 parameters.Add("stop", stop);
-                if (stop.Status == 30)
+                if (stop.Status == (int)Utils.StopStatus.Delivered)
                 {
                     await NavigationService.NavigateAsync(PageUris.StopDetailPageUri, parameters);
                 }
@@ -589,11 +589,11 @@ namespace TaldeNo.ViewModels
         /// Prepares the exception popup for one stop. The notes box starts with the stop's current
         /// pickup notes.
         /// </summary>
-        public void ShowStopExceptionClick(MobileStopViewModel stp)
+        public void ShowStopExceptionClick(MobileStopViewModel stop)
         {
             try
             {
-                if (stp == null)
+                if (stop == null)
                 {
                     return;
                 }
@@ -601,18 +601,18 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                     else if (this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
                 this.IsBusy = true;
                 ExpStopsInfo = new MobileStopViewModel();
-                ExpStopsInfo = stp;
+                ExpStopsInfo = stop;
                 ExceptionCode = new ObservableCollection<string>();
                 SelectedException = "";
                 DeliveryNotes = ExpStopsInfo.PickupNotes;
@@ -644,9 +644,9 @@ namespace TaldeNo.ViewModels
                 this.IsBusy = false;
                 IsShowPickupExceptionPopupWindow = true;
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                Crashes.TrackError(ee);
+                Crashes.TrackError(ex);
                 IsShowPickupExceptionPopupWindow = false;
                 this.IsBusy = false;
             }
@@ -672,12 +672,12 @@ namespace TaldeNo.ViewModels
                 {
                     if (this.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                     else if (this.ApplicationStateService.IsNewMessageAvailable)
                     {
-                        this.UpdateNewMessageStatus(this.PageDialogService);
+                        this.ShowOpenMessagesAlert(this.PageDialogService);
                         return;
                     }
                 }
@@ -703,7 +703,7 @@ namespace TaldeNo.ViewModels
                 IsShowPickupExceptionPopupWindow = false;
                 this.IsBusy = true;
                 await Task.Delay(1000);
-                stopToUpdate.Status = 40;
+                stopToUpdate.Status = (int)Utils.StopStatus.StopException;
                 stopToUpdate.PickupNotes = DeliveryNotes;
                 stopToUpdate.ExceptionCode = selExceptionCode.Id;
                 stopToUpdate.ExceptionCodeNavigation = selExceptionCode;
@@ -777,9 +777,9 @@ namespace TaldeNo.ViewModels
                         }
                     }
                 }
-                catch (Exception rex)
+                catch (Exception ex)
                 {
-                    Crashes.TrackError(rex);
+                    Crashes.TrackError(ex);
                     ApplicationStateService.SaveStopToCache(stopToUpdate);
                 }
                 //save stop inforon stop

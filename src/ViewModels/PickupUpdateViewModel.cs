@@ -105,8 +105,8 @@ public class PickupUpdateViewModel : BaseViewModel
         BolVerified = Stop.BolVerified ?? false;
         PickupReceivedBy = Stop.PickupReceivedBy;
         PickupNotes = Stop.PickupNotes;
-        var proLength = ApplicationStateService.ConfigSettings?.FirstOrDefault(x => x.Setting == "pu_pro_length");
-        ProLabelLength = proLength != null ? Convert.ToInt32(proLength.ValueForSetting) : 9;
+        var proLengthSetting = ApplicationStateService.ConfigSettings?.FirstOrDefault(x => x.Setting == "pu_pro_length");
+        ProLabelLength = proLengthSetting != null ? Convert.ToInt32(proLengthSetting.ValueForSetting) : 9;
     }
 
     public ICommand UpdatePickupCommand => new DelegateCommand(HandleUpdatePickupClick);
@@ -140,7 +140,7 @@ public class PickupUpdateViewModel : BaseViewModel
             stopToUpdate.BolVerified = BolVerified;
             stopToUpdate.PickupReceivedBy = PickupReceivedBy;
             stopToUpdate.PickupNotes = PickupNotes;
-            stopToUpdate.Status = 30;
+            stopToUpdate.Status = (int)Utils.StopStatus.Delivered;
             stopToUpdate.PickupActualDatetime = ApplicationStateService.GetCurrentDateTime(true);
             stopToUpdate.PickupDepartTime = ApplicationStateService.GetCurrentDateTime(true);
             stopToUpdate.DeliverySyncDate = ApplicationStateService.GetCurrentDateTime(true);
