@@ -3,7 +3,7 @@ namespace TaldeNo.Views
 {
     public partial class PickupStopsListPage : global::Microsoft.Maui.Controls.ContentPage
     {
-        private sealed partial class cf
+        private sealed partial class StopItemTemplateLoader
         {
             /// <summary>
             /// Builds one list row as a template cell with a six-row grid: heading, pickup number,
@@ -371,7 +371,7 @@ namespace TaldeNo.Views
             /// </summary>
             private object FindReference(string name)
             {
-                var scopes = new global::Microsoft.Maui.Controls.Internals.INameScope[] { _scope348, _scope339, _scope154, _scope147, _scope146, _scope0 };
+                var scopes = new global::Microsoft.Maui.Controls.Internals.INameScope[] { pageScope };
                 foreach (var scope in scopes)
                 {
                     var value = scope?.FindByName(name);
