@@ -22,7 +22,7 @@ namespace TaldeNo.Views
             get {
                 // This group is only used when no group exists yet for the driver's terminal;
                 // otherwise it is dropped and the entry joins the existing group.
-                EnumerableViewTerminalFunctionalityGroup groupedData = new EnumerableViewTerminalFunctionalityGroup { };              
+                EnumerableViewTerminalFunctionalityGroup newTerminalGroup = new EnumerableViewTerminalFunctionalityGroup { };              
 
                 // Retrieving the Driver details of this session and assigning to variable
                 Driver driver = SessionInfo.DriverDetails;
@@ -74,50 +74,50 @@ namespace TaldeNo.Views
 
                     };
                     // Get collection item with same TerminalNa- me as driver.Terminal.Name
-                    EnumerableViewTerminalFunctionalityGroup viewterminal = DriverViewModel.GetViewTerminalFunctionalityGroup.Where(t => t.TerminalName == driver.Terminal.Name).FirstOrDefault();
+                    EnumerableViewTerminalFunctionalityGroup terminalGroup = DriverViewModel.GetViewTerminalFunctionalityGroup.Where(t => t.TerminalName == driver.Terminal.Name).FirstOrDefault();
 
                     // If driver LocationId is the same as Terminal Location Id
                     if (driver.LocationId == driver.Terminal.LocationId)
                     {
                         // Add ViewTerminalFunctionality object to the Terminal group
-                        if (viewterminal == null)
+                        if (terminalGroup == null)
                         {
                             // Groups are matched by TerminalName only, so terminals with the same
                             // name share one group, and its LocationId comes from whichever driver
                             // created it.
-                            groupedData.TerminalName = driver.Terminal.Name;
-                            groupedData.LocationId = driver.Terminal.LocationId;
-                            groupedData.Add(viewTerminalFunctionality);
+                            newTerminalGroup.TerminalName = driver.Terminal.Name;
+                            newTerminalGroup.LocationId = driver.Terminal.LocationId;
+                            newTerminalGroup.Add(viewTerminalFunctionality);
                             // Adding to the ObservableCollection raises CollectionChanged, so a
                             // list bound to it shows the new group.
-                            DriverViewModel.GetViewTerminalFunctionalityGroup.Add(groupedData);
+                            DriverViewModel.GetViewTerminalFunctionalityGroup.Add(newTerminalGroup);
                         }
                         else
                         {
                             // Groups derive from List<T>, so adding to an existing group raises no
                             // collection change notification.
-                            viewterminal.Add(viewTerminalFunctionality);
+                            terminalGroup.Add(viewTerminalFunctionality);
                         }
                     }
                     // If driver LocationId and Terminal LocationId is different
                     else
                     {
                         // Get the ENROUTE group
-                        EnumerableViewTerminalFunctionalityGroup viewEnroute = DriverViewModel.GetViewTerminalFunctionalityGroup.Where(t => t.TerminalName == "ENROUTE").FirstOrDefault();
+                        EnumerableViewTerminalFunctionalityGroup enrouteGroup = DriverViewModel.GetViewTerminalFunctionalityGroup.Where(t => t.TerminalName == "ENROUTE").FirstOrDefault();
                         // A null driver LocationId never equals the terminal's LocationId, so such
                         // a driver also lands in the en-route group.
-                        if (viewEnroute == null)
+                        if (enrouteGroup == null)
                         {
-                            viewEnroute = new EnumerableViewTerminalFunctionalityGroup();
+                            enrouteGroup = new EnumerableViewTerminalFunctionalityGroup();
                             // The en-route group keeps a null LocationId and is found by the name
                             // "ENROUTE". A terminal with that exact name would share this group.
-                            viewEnroute.TerminalName = "ENROUTE";
-                            viewEnroute.Add(viewTerminalFunctionality);
-                            DriverViewModel.GetViewTerminalFunctionalityGroup.Add(viewEnroute);
+                            enrouteGroup.TerminalName = "ENROUTE";
+                            enrouteGroup.Add(viewTerminalFunctionality);
+                            DriverViewModel.GetViewTerminalFunctionalityGroup.Add(enrouteGroup);
                         }
                         else
                         {
-                            viewEnroute.Add(viewTerminalFunctionality);
+                            enrouteGroup.Add(viewTerminalFunctionality);
                         }
 
                         // Both exits return 0, so the getter's value carries nothing; only the

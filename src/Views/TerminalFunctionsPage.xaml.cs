@@ -12,7 +12,7 @@ namespace TaldeNo.Views
 
         TerminalFunctionsPage TerminalFunctions;
         RadSideDrawer drawer;
-        Telerik.Maui.Controls.Compatibility.DataControls.RadListView radOpenStopsList;
+        Telerik.Maui.Controls.Compatibility.DataControls.RadListView radIssuesList;
 
         public TerminalFunctionsPage()
         {
@@ -23,10 +23,10 @@ namespace TaldeNo.Views
             // attached and pushes its value.
             drawer.IsOpen = false;
 
-            // radOpenStopsList is only assigned inside InitializeComponent (via
+            // radIssuesList is only assigned inside InitializeComponent (via
             // CreateMainContent), so this line must stay after that call or it throws a
             // NullReferenceException.
-            radOpenStopsList.Behaviors.Add(new G_RadListView_Behavior());
+            radIssuesList.Behaviors.Add(new G_RadListView_Behavior());
 
             // Only the MC9190-G model reserves extra height; every other model keeps a buffer of
             // 0, so portrait height is used unchanged.
@@ -321,11 +321,11 @@ namespace TaldeNo.Views
             };
 
             // Kept in a field so the constructor can attach its behavior after the page is built.
-            radOpenStopsList = new Telerik.Maui.Controls.Compatibility.DataControls.RadListView
+            radIssuesList = new Telerik.Maui.Controls.Compatibility.DataControls.RadListView
             {
                 ItemTemplate = new DataTemplate(CreateIssueItemTemplate)
             };
-            radOpenStopsList.SetBinding(Telerik.Maui.Controls.Compatibility.DataControls.RadListView.ItemsSourceProperty,
+            radIssuesList.SetBinding(Telerik.Maui.Controls.Compatibility.DataControls.RadListView.ItemsSourceProperty,
                 new Binding("UnknownFreightIssueList", BindingMode.TwoWay));
 
             var startButton = new Button
@@ -360,7 +360,7 @@ namespace TaldeNo.Views
             mainGrid.Add(statusFrame, 0, 2);
             // Row 3 is the only star row, so the issue list scrolls within the leftover space
             // instead of pushing the button off screen.
-            mainGrid.Add(radOpenStopsList, 0, 3);
+            mainGrid.Add(radIssuesList, 0, 3);
             mainGrid.Add(buttonGrid, 0, 4);
 
             return mainGrid;
