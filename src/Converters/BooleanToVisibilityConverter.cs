@@ -9,7 +9,7 @@ namespace TaldeNo.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is bool flag && flag;
+            return value is bool visible && visible;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

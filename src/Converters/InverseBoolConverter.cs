@@ -9,12 +9,12 @@ namespace TaldeNo.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return !(value is bool flag && flag);
+            return !(value is bool isTrue && isTrue);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return !(value is bool flag && flag);
+            return !(value is bool isTrue && isTrue);
         }
     }
 }

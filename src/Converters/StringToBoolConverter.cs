@@ -9,7 +9,7 @@ namespace TaldeNo.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return bool.TryParse(value as string, out var flag) && flag;
+            return bool.TryParse(value as string, out var parsed) && parsed;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -30,7 +30,7 @@ public partial class DriverMessagesPage : ContentPage
     /// <summary>
     /// The image stream is ignored; a fresh view model replaces the list's DataContext.
     /// </summary>
-    private void ImageTakenForDriverMessage(Stream obj)
+    private void ImageTakenForDriverMessage(Stream imageStream)
     {
        radMessagesList.BindingContext = BindingContext;
     }
