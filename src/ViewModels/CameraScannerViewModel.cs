@@ -38,7 +38,7 @@ public class CameraScannerViewModel : BaseViewModel
     private List<ItemDetail>? _totItemDetail = new();
     private bool _isStopServerUpdate;
     private string _barCode;
-    private string _uniqueScanCode;
+    private string _matchedBarcode;
 
     public bool IsTorchOn { get => _isTorchOn; set => SetProperty(ref _isTorchOn, value); }
     public bool IsScanning { get => _isScanning; set => SetProperty(ref _isScanning, value); }
@@ -79,7 +79,7 @@ public class CameraScannerViewModel : BaseViewModel
     /// BarCode holds the latest detected value, whether it matched or not. Barcode holds only the
     /// latest value that matched, and that value is what gets sent back on navigation.
     /// </summary>
-    public string Barcode { get => _uniqueScanCode; set => SetProperty(ref _uniqueScanCode, value); }
+    public string Barcode { get => _matchedBarcode; set => SetProperty(ref _matchedBarcode, value); }
     public bool DrawerStatus { get => _drawerStatus; set => SetProperty(ref _drawerStatus, value); }
     public IApplicationStateService ApplicationStateService { get; }
     /// <summary>
@@ -184,12 +184,11 @@ public class CameraScannerViewModel : BaseViewModel
         }
     }
 
-    public ICommand ScanningCommand => new DelegateCommand<BarcodeDetectionEventArgs>(HandleOpenSettingsClick);
+    public ICommand ScanningCommand => new DelegateCommand<BarcodeDetectionEventArgs>(HandleBarcodesDetected);
     /// <summary>
-    /// Handles camera detections; the name does not describe what it does. Scanning is paused while
-    /// results are processed.
+    /// Handles camera detections. Scanning is paused while results are processed.
     /// </summary>
-    public async void HandleOpenSettingsClick(BarcodeDetectionEventArgs e)
+    public async void HandleBarcodesDetected(BarcodeDetectionEventArgs e)
     {
         try
         {
