@@ -131,10 +131,10 @@ public class DriverMessagesViewModel : BaseViewModel
     /// </summary>
     private async Task<Location> GetGeoLoaction()
     {
-        Location loc = await GeoLocationService.GetLocationAsync();
-        if (loc != null)
-            ItemDeliveryGeoLocation = loc;
-        return loc;
+        Location location = await GeoLocationService.GetLocationAsync();
+        if (location != null)
+            ItemDeliveryGeoLocation = location;
+        return location;
     }
 
     /// <summary>
@@ -261,9 +261,9 @@ public class DriverMessagesViewModel : BaseViewModel
                         // Drops the time part so threads group and compare by calendar day.
                         item.MessageDate = item.MessageDate.Date;
                         item.RepliesCount = item.DriverMessageReplies.Count();
-                        // A message is new when it needs a response, its status is not 2, and it
+                        // A message is new when it needs a response, it is not Closed, and it
                         // came from a staff user (UserDetailId set).
-                        item.IsNewMessage = item.RequiresResponse && item.StatusId != 2 && item.UserDetailId != null;
+                        item.IsNewMessage = item.RequiresResponse && item.StatusId != (int)DriverMessagesStatus.Closed && item.UserDetailId != null;
 
                         // Even when no response is required, a thread is new if any reply is
                         // unread by the driver, or if staff sent it and the driver has not
@@ -288,7 +288,7 @@ public class DriverMessagesViewModel : BaseViewModel
                             // This re-evaluates the flag. A message that needs a response but has
                             // every reply read and was already acknowledged is no longer counted
                             // as new.
-                            if (item.StatusId != 2)
+                            if (item.StatusId != (int)DriverMessagesStatus.Closed)
                             {
                                 item.IsNewMessage = item.DriverMessageReplies.Any(x => x.ReadByDriver == null || x.ReadByDriver == false);
                                 if (!item.IsNewMessage)
@@ -366,7 +366,7 @@ public class DriverMessagesViewModel : BaseViewModel
             // The popup is opened before the thread is loaded. If loading throws synchronously,
             // the catch closes it again.
             IsShowDriverMessagePopup = true;
-            HandledDriverMessagesEvent(messageDetail);
+            ShowMessageThread(messageDetail);
         }
         catch
         {
@@ -530,14 +530,14 @@ public class DriverMessagesViewModel : BaseViewModel
                                 CreatedAtUtc = DateTime.UtcNow,
                                 DriverMessageImages = new List<DriverMessageImages>(),
                             };
-                            var images = new DriverMessageImages
+                            var driverMessageImage = new DriverMessageImages
                             {
                                 DriverMessageDetailId= 0,
                                 DriverNumber = ApplicationStateService.SignedInDriverDetail.DriverNumber,
                                 PathName = result.FullPath,
                                 CreatedAt = DateTime.UtcNow,
                             };
-                            newMessageDetail.DriverMessageImages.Add(images);
+                            newMessageDetail.DriverMessageImages.Add(driverMessageImage);
                             await ApplicationStateService
                                 .AddDriverMessage(newMessageDetail, true);
                             IsBusy = false;
@@ -680,14 +680,14 @@ public class DriverMessagesViewModel : BaseViewModel
                             CreatedAtUtc = DateTime.UtcNow,
                             DriverMessageImages = new List<DriverMessageImages>(),
                         };
-                        var images = new DriverMessageImages
+                        var driverMessageImage = new DriverMessageImages
                         {
                             DriverMessageDetailId = 0,
                             DriverNumber = ApplicationStateService.SignedInDriverDetail.DriverNumber,
                             PathName = photo.FullPath,
                             CreatedAt = DateTime.UtcNow,
                         };
-                        newMessageDetail.DriverMessageImages.Add(images);
+                        newMessageDetail.DriverMessageImages.Add(driverMessageImage);
                         await ApplicationStateService
                             .AddDriverMessage(newMessageDetail, true);
                         IsBusy = false;
@@ -707,11 +707,11 @@ public class DriverMessagesViewModel : BaseViewModel
     /// <summary>
     /// Uploads one image to the open thread; a failure is shown to the driver.
     /// </summary>
-    private async Task UploadDriverMessageImageToBlob(DriverMessageImages driverMessage)
+    private async Task UploadDriverMessageImageToBlob(DriverMessageImages driverMessageImage)
     {
         try
         {
-            await ApplicationStateService.AddDriverMessageImage(driverMessage, true);
+            await ApplicationStateService.AddDriverMessageImage(driverMessageImage, true);
         }
         catch (Exception exp)
         {
@@ -724,7 +724,7 @@ public class DriverMessagesViewModel : BaseViewModel
     /// images grouped by day and sorted by time within each day. A null detail just closes the
     /// popup.
     /// </summary>
-    public async void HandledDriverMessagesEvent(DriverMessageDetail detail)
+    public async void ShowMessageThread(DriverMessageDetail detail)
     {
         if (detail != null)
         {
