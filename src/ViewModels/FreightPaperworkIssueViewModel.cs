@@ -271,12 +271,12 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
 
     private async Task<Location> GetGeoLoaction()
     {
-        var locaction = await GeoLocationService.GetLocationAsync();
-        if (locaction != null)
+        var location = await GeoLocationService.GetLocationAsync();
+        if (location != null)
         {
-            ItemDeliveryGeoLocation = locaction;
+            ItemDeliveryGeoLocation = location;
         }
-        return locaction;
+        return location;
     }
 
     /// <summary>
@@ -343,18 +343,18 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
         FreightImageCount = 0;
         // A missing or false flag means fresh navigation. Returning from a child page keeps the
         // status list, the chosen status and the selected terminal as the driver left them.
-        var IsNaviFromBack = (parameters)["IsNaviFromBack"] as bool?;
-        if (IsNaviFromBack == null || IsNaviFromBack == false)
+        var isNaviFromBack = (parameters)["IsNaviFromBack"] as bool?;
+        if (isNaviFromBack == null || isNaviFromBack == false)
         {
             UnknownFreightStatusList = new ObservableCollection<UnknownFreightStatusLookup>();
             UnknownFreightStatus = new UnknownFreightStatusLookup();
             //Getting the status list
-            var statues = await DriverMessagesService.GetUnknownFreightIssueStatus();
-            if (statues != null)
+            var statuses = await DriverMessagesService.GetUnknownFreightIssueStatus();
+            if (statuses != null)
             {
-                foreach (var statu in statues)
+                foreach (var status in statuses)
                 {
-                    UnknownFreightStatusList.Add(statu);
+                    UnknownFreightStatusList.Add(status);
                 }
             }
             // The status defaults to the first lookup entry, or null when the service returned
@@ -374,7 +374,7 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                 UnknownFreightNotesHistory = new ObservableCollection<UnknownFreightNotes>(UnknownFreightIssue.UnknownFreightNotes);
             }
 
-            if (IsNaviFromBack == null || IsNaviFromBack == false)
+            if (isNaviFromBack == null || isNaviFromBack == false)
             {
 
                 // On fresh navigation the status is matched by StatusCode against the lookup list.
@@ -402,7 +402,7 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             {
                 Terminals.Add(terminal);
             }
-            if (IsNaviFromBack == null || IsNaviFromBack == false)
+            if (isNaviFromBack == null || isNaviFromBack == false)
             {
                 if (UnknownFreightIssue.TerminalLocatedId != null)
                 {
@@ -486,13 +486,13 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             {
                 // Only values that parse as a 64-bit integer are accepted. The stored text is the
                 // parsed number, so "000123" becomes "123" and "+45" becomes "45".
-                if (Int64.TryParse(proNumber, out long pronumber))
+                if (Int64.TryParse(proNumber, out long parsedProNumber))
                 {
                     // An existing pro number is kept; only an empty or "UNASSIGNED" value is
                     // replaced, so the first valid scan wins.
                     if (string.IsNullOrEmpty(PRODetails) || PRODetails == "UNASSIGNED")
                     {
-                        PRODetails = pronumber.ToString();
+                        PRODetails = parsedProNumber.ToString();
                     }
                 }
                 else
@@ -594,16 +594,16 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             // copy, when both paths are set.
             if (UnknownFreightIssue.UnknownFreightImage != null && UnknownFreightIssue.UnknownFreightImage.Count > 0)
             {
-                foreach (var unknowfreightimage in UnknownFreightIssue.UnknownFreightImage)
+                foreach (var freightImage in UnknownFreightIssue.UnknownFreightImage)
                 {
                     string statusColor = "";
-                    if (!string.IsNullOrEmpty(unknowfreightimage.PathName))
+                    if (!string.IsNullOrEmpty(freightImage.PathName))
                     {
-                        ImagesData.Add(new PaperWorkImageSource { ImageSource = ImageSource.FromFile(unknowfreightimage.PathName), ImagePath = unknowfreightimage.PathName, ImageStatusColor = statusColor });
+                        ImagesData.Add(new PaperWorkImageSource { ImageSource = ImageSource.FromFile(freightImage.PathName), ImagePath = freightImage.PathName, ImageStatusColor = statusColor });
                     }
-                    if (!string.IsNullOrEmpty(unknowfreightimage.ServerPathName))
+                    if (!string.IsNullOrEmpty(freightImage.ServerPathName))
                     {
-                        ImagesData.Add(new PaperWorkImageSource { ImageSource = ImageSource.FromUri(new Uri(unknowfreightimage.ServerPathName)), ImagePath = unknowfreightimage.ServerPathName, ImageStatusColor = statusColor });
+                        ImagesData.Add(new PaperWorkImageSource { ImageSource = ImageSource.FromUri(new Uri(freightImage.ServerPathName)), ImagePath = freightImage.ServerPathName, ImageStatusColor = statusColor });
                     }
                 }
             }
@@ -690,10 +690,9 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                 string localFilePath = Path.Combine(FileSystem.CacheDirectory, photo.FileName);
                 using (var sourceStream = await photo.OpenReadAsync())
                 {
-                    var original = Microsoft.Maui.Graphics.Platform.PlatformImage.FromStream(sourceStream);
-                    if (original != null)
+                    var image = Microsoft.Maui.Graphics.Platform.PlatformImage.FromStream(sourceStream);
+                    if (image != null)
                     {
-                        var image = original;
                         using (FileStream newLocalFileStream = System.IO.File.OpenWrite(localFilePath))
                         {
                             // Picture quality comes from the application state service and is
@@ -805,15 +804,15 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                 // The inner RadEntry is found by walking the masked entry's layout tree to force a
                 // numeric keyboard and focus. Failures here are swallowed so the window still
                 // opens.
-                var entry1 = ChildrenOfType<RadEntry>(entry).FirstOrDefault();
-                if (entry1 != null)
+                var innerEntry = ChildrenOfType<RadEntry>(entry).FirstOrDefault();
+                if (innerEntry != null)
                 {
-                    entry1.Keyboard = Keyboard.Numeric;
-                    entry1.Focus();
+                    innerEntry.Keyboard = Keyboard.Numeric;
+                    innerEntry.Focus();
                     MainThread.BeginInvokeOnMainThread(async () =>
                     {
-                        entry1.CursorPosition = 0;
-                        entry1.ShowKeyboardAsync();
+                        innerEntry.CursorPosition = 0;
+                        innerEntry.ShowKeyboardAsync();
                         entry.Focus();
                     });
                 }
@@ -862,15 +861,15 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             ProNumber = "";
             try
             {
-                var entry1 = ChildrenOfType<RadEntry>(entry).FirstOrDefault();
-                if (entry1 != null)
+                var innerEntry = ChildrenOfType<RadEntry>(entry).FirstOrDefault();
+                if (innerEntry != null)
                 {
-                    entry1.Keyboard = Keyboard.Numeric;
-                    entry1.Focus();
+                    innerEntry.Keyboard = Keyboard.Numeric;
+                    innerEntry.Focus();
                     MainThread.BeginInvokeOnMainThread(async () =>
                     {
-                        entry1.CursorPosition = 0;
-                        entry1.ShowKeyboardAsync();
+                        innerEntry.CursorPosition = 0;
+                        innerEntry.ShowKeyboardAsync();
                         entry.Focus();
                     });
                 }
@@ -1015,10 +1014,10 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                             NoteText = IssueNotes, IssueId = 0, DriverDetailId = ApplicationStateService.SignedInDriverDetail.Id, CreatedAt = DateTime.UtcNow
                         }
                     };
-                    var isAdded = await DriverMessagesService.AddUnknownFreightIssue(UnknownFreightIssue, true);
+                    var addedIssue = await DriverMessagesService.AddUnknownFreightIssue(UnknownFreightIssue, true);
                     // An Id of 0 from the service means the issue was not stored. It is queued on
                     // the state service to be sent later.
-                    if (isAdded.Id == 0)
+                    if (addedIssue.Id == 0)
                     {
                         ApplicationStateService.UnknownFreightIssueUpdateToSend.Add(UnknownFreightIssue);
                     }
@@ -1049,10 +1048,10 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
                     }
                     UnknownFreightIssue.TerminalLocatedId = SelectedTerminal.Id;
                     UnknownFreightIssue.Status = UnknownFreightStatus?.StatusCode ?? UnknownFreightIssue.Status;
-                    var isUpdated = await DriverMessagesService.UpdateUnknownFreightIssueStatus(UnknownFreightIssue, true);
+                    var updatedIssue = await DriverMessagesService.UpdateUnknownFreightIssueStatus(UnknownFreightIssue, true);
                     // A null result from the update is treated as not sent, and the issue is
                     // queued for later sending.
-                    if (isUpdated == null)
+                    if (updatedIssue == null)
                     {
                         ApplicationStateService.UnknownFreightIssueUpdateToSend.Add(UnknownFreightIssue);
                     }
