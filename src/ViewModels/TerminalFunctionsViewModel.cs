@@ -216,9 +216,9 @@ namespace TaldeNo.ViewModels
 
                     MainThread.BeginInvokeOnMainThread(async () =>
                     {
-                        foreach (UnknownFreightIssue governmentMessage in unknownFreightIssues)
+                        foreach (UnknownFreightIssue unknownFreightIssue in unknownFreightIssues)
                         {
-                            UnknownFreightIssueList.Add(governmentMessage);
+                            UnknownFreightIssueList.Add(unknownFreightIssue);
                         }
 
                     });
@@ -356,7 +356,7 @@ namespace TaldeNo.ViewModels
                 driverActivityLog.LoginDatetime = ApplicationStateService.GetCurrentDateTime(true);
                 driverActivityLog.DriverNumber = signedInDriver.DriverNumber;
                 driverActivityLog.PhoneNumber = DeviceInfoService.GetUniqueNumber();
-                driverActivityLog.ActivityType = 2;
+                driverActivityLog.ActivityType = (int)Utils.ActivityType.Logout;
                 driverActivityLog.RecordNote = "";
                 driverActivityLog.AppVersion = AppInfo.Current.VersionString;
                 driverActivityLog.OsVersion = DeviceInfo.Current.VersionString;
