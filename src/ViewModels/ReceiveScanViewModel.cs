@@ -57,10 +57,10 @@ namespace TaldeNo.ViewModels
             {
                 // This blocks the constructor until the saved scanner name is read. OnNavigatedTo
                 // uses it to reconnect the Bluetooth scanner without asking the driver again.
-                var result = SecureStorage.GetAsync("ScannerName").Result;
-                if (!string.IsNullOrEmpty(result))
+                var scannerName = SecureStorage.GetAsync("ScannerName").Result;
+                if (!string.IsNullOrEmpty(scannerName))
                 {
-                    ApplicationStateService.ScannerName = result;
+                    ApplicationStateService.ScannerName = scannerName;
 
                 }
             }
@@ -76,18 +76,18 @@ namespace TaldeNo.ViewModels
                 {
                     ApplicationStateService.LastSyncDateTime =ApplicationStateService.GetCurrentDateTime(true);
                 }
-                List<ItemDetail> ItemDetailList = new List<ItemDetail>(ApplicationStateService.ItemsListToScan);
+                List<ItemDetail> itemDetailList = new List<ItemDetail>(ApplicationStateService.ItemsListToScan);
                 foreach (var itm in items)
                 {
                     // Entries already in ItemsListToScan win, because they may carry scan events
                     // recorded in this session. Incoming items whose barcode already exists,
                     // ignoring case, are dropped.
-                    if (!ItemDetailList.Any(x => x.Barcode.ToLower() == itm.Barcode.ToLower()))
+                    if (!itemDetailList.Any(x => x.Barcode.ToLower() == itm.Barcode.ToLower()))
                     {
-                        ItemDetailList.Add(itm);
+                        itemDetailList.Add(itm);
                     }
                 }
-                ApplicationStateService.ItemsListToScan = ItemDetailList;
+                ApplicationStateService.ItemsListToScan = itemDetailList;
 
             }
             // This is not awaited. It only resets lists and starts a location fix.
@@ -320,7 +320,7 @@ namespace TaldeNo.ViewModels
             // From here on, this list is whatever ApplicationStateService.ItemScanEvents returns,
             // so additions below go into that list.
             ItemScanEventList = ApplicationStateService.ItemScanEvents;
-            ScanType = 1;
+            ScanType = (int)Utils.ScanTypesFormat.ReceiveScanned;
             IsBusy = false;
 
             // Not awaited. Scans taken before the fix arrives record 0 for latitude and longitude.
@@ -390,8 +390,8 @@ namespace TaldeNo.ViewModels
                     ItemsList.Add(item);
                     // A piece is pending only if neither the session events nor the item's own
                     // events hold a scan of type 1 (barcode scan) or type 2 (manual mark) for it.
-                    if (!ItemScanEventList.Any(z => z.ItemDetailId == item.Id && (z.ScanTypeId == 1 || z.ScanTypeId == 2)) &&
-                        !item.ItemScanEvent.Any(z => z.ItemDetailId == item.Id && (z.ScanTypeId == 1 || z.ScanTypeId == 2)))
+                    if (!ItemScanEventList.Any(z => z.ItemDetailId == item.Id && (z.ScanTypeId == (int)Utils.ScanTypesFormat.ReceiveScanned || z.ScanTypeId == (int)Utils.ScanTypesFormat.ReceiveScanManual)) &&
+                        !item.ItemScanEvent.Any(z => z.ItemDetailId == item.Id && (z.ScanTypeId == (int)Utils.ScanTypesFormat.ReceiveScanned || z.ScanTypeId == (int)Utils.ScanTypesFormat.ReceiveScanManual)))
                     {
                         // Rows are added on the main thread, after this loop has queued them.
                         InsertOrUpdateToSource(BarCodeData, new BarCodeResult
@@ -528,7 +528,7 @@ namespace TaldeNo.ViewModels
                 log.DriverDetailId = signedInDriver.Id;
                 log.DriverManifestId = signedInDriver.ManifestId;
                 log.PhoneNumber = DeviceInfoService.GetUniqueNumber();
-                log.ActivityType = 2;
+                log.ActivityType = (int)Utils.ActivityType.Logout;
                 log.RecordNote = "";
                 log.AppVersion = AppInfo.VersionString;
                 log.OsVersion = DeviceInfo.VersionString;
@@ -621,7 +621,7 @@ namespace TaldeNo.ViewModels
                     }
                 }
 
-                int statusType = 1;
+                int scanTypeId = (int)Utils.ScanTypesFormat.ReceiveScanned;
                 // Codes are matched in upper case, as the stored barcodes are below.
                 barcode = barcode.ToUpper();
                 // Trim already removes whitespace from both ends, so the later TrimEnd and
@@ -635,7 +635,7 @@ namespace TaldeNo.ViewModels
                     // The list is replaced rather than edited, so the bound view receives a new
                     // collection.
                     RemainBarCodeScanList = new ObservableCollection<ItemDetail>(RemainBarCodeScanList.Where(x => x.Barcode.ToUpper() != barcode.Trim().TrimEnd().TrimStart()).ToList());
-                    await InsertItemScans(barcode.Trim().TrimEnd().TrimStart(), statusType);
+                    await InsertItemScans(barcode.Trim().TrimEnd().TrimStart(), scanTypeId);
                 }
                 else
                 {
@@ -650,7 +650,7 @@ namespace TaldeNo.ViewModels
             }
         }
 
-        async Task InsertItemScans(string barCode, int statusType)
+        async Task InsertItemScans(string barCode, int scanTypeId)
         {
 
             try
@@ -680,7 +680,7 @@ namespace TaldeNo.ViewModels
                             RecordCreated = ApplicationStateService.GetCurrentDateTime(true),
                             GeoLAt = ItemDeliveryGeoLocation != null ? (decimal)ItemDeliveryGeoLocation.Latitude : 0,
                             GeoLong = ItemDeliveryGeoLocation != null ? (decimal)ItemDeliveryGeoLocation.Longitude : 0,
-                            ScanTypeId = statusType,
+                            ScanTypeId = scanTypeId,
                             IsServerUpdated = false,
                             Barcode = itemDetail.Barcode
                         };
@@ -743,20 +743,20 @@ namespace TaldeNo.ViewModels
                 // the success sound, not the error. The comparison is case-sensitive.
                 if (ItemsList.Any(x => x.Barcode == BarcodeData))
                 {
-                    var audioManager1 = AudioManager.Current;
-                    var audioPlayer1 = audioManager1.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shortdign.wav"));
-                    audioPlayer1.PlaybackEnded += (sender, e) => audioPlayer1.Dispose();
-                    audioPlayer1.Play();
+                    var audioManager = AudioManager.Current;
+                    var audioPlayer = audioManager.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shortdign.wav"));
+                    audioPlayer.PlaybackEnded += (sender, e) => audioPlayer.Dispose();
+                    audioPlayer.Play();
                 }
                 else
                 {
                     // An empty barcode plays no sound at all.
                     if (BarcodeData != "" && !ItemsList.Any(x => x.Barcode == BarcodeData))
                     {
-                        var audioManager1 = AudioManager.Current;
-                        var audioPlayer1 = audioManager1.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shorterror.mp3"));
-                        audioPlayer1.PlaybackEnded += (sender, e) => audioPlayer1.Dispose();
-                        audioPlayer1.Play();
+                        var audioManager = AudioManager.Current;
+                        var audioPlayer = audioManager.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("shorterror.mp3"));
+                        audioPlayer.PlaybackEnded += (sender, e) => audioPlayer.Dispose();
+                        audioPlayer.Play();
                     }
 
                 }
@@ -768,13 +768,13 @@ namespace TaldeNo.ViewModels
             }
 
         }
-        private void UpdateItemScans(ItemDetail Item, ItemScanEvent updatedItemScanEvent)
+        private void UpdateItemScans(ItemDetail item, ItemScanEvent updatedItemScanEvent)
         {
             try
             {
                 // Every entry with the same barcode, ignoring case, gets the event, so duplicates
                 // in the list stay consistent.
-                foreach (var x in ApplicationStateService.ItemsListToScan.Where(x => x.Barcode.ToLower() == Item.Barcode.ToLower()))
+                foreach (var x in ApplicationStateService.ItemsListToScan.Where(x => x.Barcode.ToLower() == item.Barcode.ToLower()))
                 {
                     x.ItemScanEvent.Add(updatedItemScanEvent);
                 }
@@ -913,39 +913,39 @@ namespace TaldeNo.ViewModels
             await Task.Delay(500);
             try
             {
-                int statusType = 2;
+                int scanTypeId = (int)Utils.ScanTypesFormat.ReceiveScanManual;
                 foreach (var result in BarCodeData)
                 {
                     if (result.IsManualChecked)
                     {
-                        // The barcode match here is exact. If no item matches, Item is null, the
+                        // The barcode match here is exact. If no item matches, item is null, the
                         // next line throws, and the catch ends the whole loop.
-                        ItemDetail Item = ItemsList.Where(x => x.Barcode == result.ScanResult).FirstOrDefault();
+                        ItemDetail item = ItemsList.Where(x => x.Barcode == result.ScanResult).FirstOrDefault();
 
                         // This skips items that already have a manual mark, so one item never gets
                         // two type-2 events.
-                        if (!ItemScanEventList.Any(x => x.ItemDetailId == Item.Id && x.ScanTypeId == statusType))
+                        if (!ItemScanEventList.Any(x => x.ItemDetailId == item.Id && x.ScanTypeId == scanTypeId))
                         {
                             ItemScanEvent updatedItemScanEvent = new ItemScanEvent
                             {
                                 Id = 0,
-                                ItemDetailId = Item.Id,
-                                StopDetailId = Item.StopDetailId,
-                                ItemDetail = Item,
+                                ItemDetailId = item.Id,
+                                StopDetailId = item.StopDetailId,
+                                ItemDetail = item,
                                 ScanDatetime = ApplicationStateService.GetCurrentDateTime(false),
                                 ScanNote = "Mobile API",
                                 DriverId = ApplicationStateService.SignedInDriverDetail.Id,
                                 RecordCreated = ApplicationStateService.GetCurrentDateTime(true),
                                 GeoLAt = ItemDeliveryGeoLocation != null ? (decimal)ItemDeliveryGeoLocation.Latitude : 0,
                                 GeoLong = ItemDeliveryGeoLocation != null ? (decimal)ItemDeliveryGeoLocation.Longitude : 0,
-                                ScanTypeId = statusType,
+                                ScanTypeId = scanTypeId,
                                 IsServerUpdated = false,
-                                Barcode = Item.Barcode
+                                Barcode = item.Barcode
                             };
 
                             RemainScanPiecesCount += 1;
                             ItemScanEventList.Add(updatedItemScanEvent);
-                            UpdateItemScans(Item, updatedItemScanEvent);
+                            UpdateItemScans(item, updatedItemScanEvent);
 
                             // Unlike barcode scans, this path checks connectivity directly and
                             // does not switch the app into automatic offline mode.
