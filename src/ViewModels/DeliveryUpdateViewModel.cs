@@ -327,14 +327,14 @@ namespace TaldeNo.ViewModels
             this.StopName = this.DriverDetails = this.PRODetails = this.StopCustomerDisplayName = this.StopCustomerFullName = string.Empty;
             // Not awaited: the location arrives in the background and fills
             // ItemDeliveryGeoLocation only if one is returned.
-            GetGeoLoaction();
+            GetGeoLocation();
         }
 
         /// <summary>
         /// Returns null when no location is available; callers keep the old ItemDeliveryGeoLocation
         /// in that case only through this null check.
         /// </summary>
-        private async Task<Location> GetGeoLoaction()
+        private async Task<Location> GetGeoLocation()
         {
             var location = await this.GeoLocationService.GetLocationAsync();
             if (location != null)
@@ -364,7 +364,7 @@ namespace TaldeNo.ViewModels
             // The one second delay and the busy flag run before the stop is read, so the page
             // shows busy while it loads.
             await Task.Delay(1000);
-            GetGeoLoaction();
+            GetGeoLocation();
 
             // Drops earlier subscriptions before subscribing, so only one new message handler is
             // live after repeated navigation.
@@ -619,7 +619,7 @@ namespace TaldeNo.ViewModels
                 // A fresh location is awaited here. If it is null, the earlier
                 // ItemDeliveryGeoLocation is kept; with none at all the coordinates stay as
                 // mapped.
-                await GetGeoLoaction();
+                await GetGeoLocation();
                 if (this.ItemDeliveryGeoLocation != null)
                 {
                     stopToUpdate.DeliveryGeoLAt = (decimal)this.ItemDeliveryGeoLocation.Latitude;

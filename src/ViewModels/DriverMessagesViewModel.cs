@@ -122,14 +122,14 @@ public class DriverMessagesViewModel : BaseViewModel
         DriverManifestInfo = "Manifest : " + (ApplicationStateService.SignedInDriverDetail?.ManifestNumber ?? "Pending");
         // Not awaited, so the constructor returns before a location exists and
         // ItemDeliveryGeoLocation may stay null for a while.
-        GetGeoLoaction();
+        GetGeoLocation();
     }
 
     /// <summary>
     /// Caches the latest location on the view model. A null result keeps the previous value instead
     /// of clearing it.
     /// </summary>
-    private async Task<Location> GetGeoLoaction()
+    private async Task<Location> GetGeoLocation()
     {
         Location location = await GeoLocationService.GetLocationAsync();
         if (location != null)
@@ -197,7 +197,7 @@ public class DriverMessagesViewModel : BaseViewModel
             // A fixed one second delay runs before loading while the busy indicator is shown.
             await Task.Delay(1000);
             // Not awaited; the location is refreshed in the background while messages load.
-            GetGeoLoaction();
+            GetGeoLocation();
             // Earlier subscriptions are removed before a new token is stored. Without this, each
             // visit would add another handler and reload the list several times per event.
             ApplicationStateService.UnsubscribeEvents();

@@ -266,10 +266,10 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
             }
         }
         // The location lookup is not awaited. A null result keeps the previously stored location.
-        _ = GetGeoLoaction();
+        _ = GetGeoLocation();
     }
 
-    private async Task<Location> GetGeoLoaction()
+    private async Task<Location> GetGeoLocation()
     {
         var location = await GeoLocationService.GetLocationAsync();
         if (location != null)
@@ -288,7 +288,7 @@ public class FreightPaperworkIssueViewModel : BaseViewModel
         DrawerStatus = false;
         IsBusy = true;
         await Task.Delay(1000);
-        _ = GetGeoLoaction();
+        _ = GetGeoLocation();
         ProLabelLength = 9;
         ProLabelFormat = "a a a a a a a a a";
         if (ApplicationStateService.ConfigSettings.Count() > 0)

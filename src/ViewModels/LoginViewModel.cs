@@ -288,7 +288,7 @@ namespace TaldeNo.ViewModels
                         // one.
                         var driverActivityLog = await DriverService.GetDriverActivityLog(DriverNumber);
                         var newPhoneNumber = DeviceInfoService.GetUniqueNumber();
-                        bool isAlredyLoggedIn = false;
+                        bool isAlreadyLoggedIn = false;
                         if (driverActivityLog != null)
                         {
                             if (driverActivityLog.IsActive != null && driverActivityLog.IsActive == true)
@@ -298,7 +298,7 @@ namespace TaldeNo.ViewModels
                                 // A null phone number or the same device never triggers the alert.
                                 if (driverActivityLog.PhoneNumber != null && driverActivityLog.PhoneNumber != newPhoneNumber)
                                 {
-                                    isAlredyLoggedIn = true;
+                                    isAlreadyLoggedIn = true;
                                     ShowAlert("Another user is logged in onto a different device with same credentials");
                                 }
                             }
@@ -385,7 +385,7 @@ namespace TaldeNo.ViewModels
                         // When another device held the session, a logout record (type 2) is sent
                         // before the new login record is inserted. This keeps at most the newest
                         // login active for the driver.
-                        if (isAlredyLoggedIn)
+                        if (isAlreadyLoggedIn)
                         {
                             var driverLogoutActivityLog = new DriverActivityLog
                             {

@@ -194,7 +194,7 @@ namespace TaldeNo.ViewModels
 
         #endregion
         #region === Methods ===
-        private async Task<Location> GetGeoLoaction()
+        private async Task<Location> GetGeoLocation()
         {
             Location location = await GeoLocationService.GetLocationAsync();
             if (location != null)
@@ -214,7 +214,7 @@ namespace TaldeNo.ViewModels
             this.DrawerStatus = false;
             this.IsBusy = true;
             await Task.Delay(1000);
-            GetGeoLoaction();
+            GetGeoLocation();
             // Earlier subscriptions are dropped before subscribing again, and the new token is
             // stored on the service so later unsubscribes can find it.
             ApplicationStateService.UnsubscribeEvents();
@@ -712,7 +712,7 @@ namespace TaldeNo.ViewModels
                 // succeeded; SaveStopToCache clears it again when the stop is only queued.
                 stopToUpdate.DeliverySyncDate =this.ApplicationStateService.GetCurrentDateTime(true);
                 // A null location leaves the geo fields as mapped from the stop.
-                ItemDeliveryGeoLocation = await GetGeoLoaction();
+                ItemDeliveryGeoLocation = await GetGeoLocation();
                 if (ItemDeliveryGeoLocation != null)
                 {
                     stopToUpdate.DeliveryGeoLAt = (decimal)ItemDeliveryGeoLocation.Latitude;

@@ -301,7 +301,7 @@ namespace TaldeNo.ViewModels
         /// A null fix leaves the last known ItemDeliveryGeoLocation in place. Scans then keep the
         /// older coordinates rather than 0.
         /// </summary>
-        private async Task<Location> GetGeoLoaction()
+        private async Task<Location> GetGeoLocation()
         {
             var location = await GeoLocationService.GetLocationAsync();
             if (location != null)
@@ -324,7 +324,7 @@ namespace TaldeNo.ViewModels
             IsBusy = false;
 
             // Not awaited. Scans taken before the fix arrives record 0 for latitude and longitude.
-            GetGeoLoaction();
+            GetGeoLocation();
         }
         public override void OnNavigatedTo(INavigationParameters parameters)
         {

@@ -150,7 +150,7 @@ public class StopItemsDeliveryUpdateViewModel : BaseViewModel
             ItemsList = Stop.ItemDetail?.ToList() ?? new List<ItemDetail>();
         }
         LoadBarCodeData();
-        _ = GetGeoLoaction();
+        _ = GetGeoLocation();
 
         if (string.IsNullOrWhiteSpace(ApplicationStateService.ScannerName))
         {
@@ -172,7 +172,7 @@ public class StopItemsDeliveryUpdateViewModel : BaseViewModel
         }
     }
 
-    private async Task GetGeoLoaction()
+    private async Task GetGeoLocation()
     {
         var location = await GeoLocationService.GetLocationAsync();
         if (location != null)

@@ -119,10 +119,10 @@ namespace TaldeNo.ViewModels
 
             // This is not awaited. ItemDeliveryGeoLocation fills in later, and a null result keeps
             // the previous value.
-            GetGeoLoaction();
+            GetGeoLocation();
         }
 
-        private async Task<Location> GetGeoLoaction()
+        private async Task<Location> GetGeoLocation()
         {
             Microsoft.Maui.Devices.Sensors.Location location = await GeoLocationService.GetLocationAsync();
             // A null location leaves the last known location in place.
@@ -142,7 +142,7 @@ namespace TaldeNo.ViewModels
                 DrawerStatus = false;
                 IsBusy = true;
                 await Task.Delay(1000);
-                GetGeoLoaction();//Fetch Current Location
+                GetGeoLocation();//Fetch Current Location
                 ApplicationStateService.UnsubscribeEvents();
                 IsNewMessageAvailable = ApplicationStateService.IsNewMessageAvailable;
 

@@ -240,7 +240,7 @@ namespace TaldeNo.ViewModels
             UpdateCacheStatus();
             // Not awaited. ItemDeliveryGeoLocation is filled in later, and only when a location
             // comes back.
-            GetGeoLoaction();
+            GetGeoLocation();
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace TaldeNo.ViewModels
         /// Reads the current location. A null result leaves the last known ItemDeliveryGeoLocation
         /// in place.
         /// </summary>
-        async Task<Location> GetGeoLoaction()
+        async Task<Location> GetGeoLocation()
         {
             var location = await GeoLocationService.GetLocationAsync();
             if (location != null)
