@@ -60,16 +60,17 @@ namespace TaldeNo.Services
         /// </summary>
         public List<MobileStop> GetCachedStops(string driverNumber,string manifest_number)
         {
-            var stops = CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber && (string.IsNullOrEmpty(d.Manifest) || d.Manifest == manifest_number)).ToList();
+            var driverStops = CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList();
+            var stops = driverStops.Where(d => string.IsNullOrEmpty(d.Manifest) || d.Manifest == manifest_number).ToList();
             if(string.IsNullOrEmpty(manifest_number)) {
-                stops = CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList();
+                stops = new List<MobileStop>(driverStops);
             }
             // Keeps the result non-null, so callers get an empty list instead.
             if (stops == null)
             {
                 stops = new List<MobileStop>();
             }
-            CacheService.SaveToCache("MobileStops", CacheService.GetCacheByKey<List<MobileStop>>("MobileStops").Where(d => d.DriverNumber == driverNumber).ToList());
+            CacheService.SaveToCache("MobileStops", driverStops);
             return stops;
         }
         /// <summary>
